@@ -1,0 +1,9 @@
+using Volo.Abp;
+using Volo.Abp.Modularity;
+
+namespace Jalrinix.SparePart;
+
+[DependsOn(typeof(SparePartDomainModule), typeof(AbpDddApplicationContractsModule))]
+public class SparePartApplicationContractsModule : AbpModule
+{
+}

@@ -1,0 +1,8 @@
+using Volo.Abp.Localization;
+
+namespace Jalrinix.SparePart.Localization;
+
+[LocalizationResourceName("SparePart")]
+public class SparePartResource
+{
+}

@@ -1,0 +1,18 @@
+using System;
+using Volo.Abp.Domain.Entities.Auditing;
+using Volo.Abp.MultiTenancy;
+
+namespace Jalrinix.SparePart.Products.ProductSkus;
+
+/// <summary>The stock of one product on one shelf of a store room.</summary>
+public class ProductSku : FullAuditedAggregateRoot<Guid>, IMultiTenant
+{
+    public Guid? TenantId { get; set; }
+    public Guid ProductId { get; set; }
+    public Guid RoomId { get; set; }
+    public int Num { get; set; }
+
+    protected ProductSku() { }
+
+    public ProductSku(Guid id) : base(id) { }
+}
