@@ -58,7 +58,7 @@ namespace Jalrinix.SparePart.StoreRooms
                     using (CurrentTenant.Change(item.TenantId))
                     {
                         var skus = await skuRepository.GetListAsync(x => x.RoomId == item.Id);
-                        var statistic = await roomStockRepository.FirstOrDefaultAsync(x => x.Date == Clock.Now.Date);
+                        var statistic = await roomStockRepository.FirstOrDefaultAsync(x => x.RoomId == item.Id && x.Date == Clock.Now.Date);
                         if (statistic == null)
                         {
                             // Sum over an empty SKU list gives 0, so a room with no stock still

@@ -191,14 +191,12 @@ namespace Volo.Abp.AspNetCore.Mvc
             var message = status == 500 ? "An internal error occurred during your request!" : ex.Message;
             if (status == 500) context.HttpContext.RequestServices.GetRequiredService<ILogger<AbpExceptionFilter>>().LogError(ex, "Unhandled error");
             var error = new Dictionary<string, object> { ["message"] = message };
-            if (ex is IHasErrorCodeLike code && code.Code != null) error["code"] = code.Code;
             if (ex is BusinessException be && be.Code != null) error["code"] = be.Code;
             if (ex is UserFriendlyException ue && ue.Details != null) error["details"] = ue.Details;
             context.Result = new ObjectResult(new { error }) { StatusCode = status };
             context.ExceptionHandled = true;
             return Task.CompletedTask;
         }
-        private interface IHasErrorCodeLike { string Code { get; } }
     }
 
     public class ModelStateValidationFilter : IActionFilter

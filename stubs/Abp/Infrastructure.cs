@@ -185,7 +185,7 @@ namespace Volo.Abp.EventBus
 
         public virtual async Task PublishAsync(Type eventType, object eventData, bool onUnitOfWorkComplete = true)
         {
-            Published.Add(eventData);
+            PublishedEvents.Enqueue(eventData);
             foreach (var (handlerType, handledType) in _registry.Find(_handlerInterface, eventType))
             {
                 using var scope = _scopeFactory.CreateScope();
@@ -199,8 +199,6 @@ namespace Volo.Abp.EventBus
 
         /// <summary>Every event published in this process, newest last.</summary>
         public System.Collections.Concurrent.ConcurrentQueue<object> PublishedEvents { get; } = new();
-        private ICollection<object> Published => new QueueAdder(PublishedEvents);
-        private sealed class QueueAdder : List<object> { private readonly System.Collections.Concurrent.ConcurrentQueue<object> _q; public QueueAdder(System.Collections.Concurrent.ConcurrentQueue<object> q) { _q = q; } public new void Add(object o) => _q.Enqueue(o); }
     }
 
     /// <summary>The handler classes found among the registered services.</summary>
@@ -219,7 +217,7 @@ namespace Volo.Abp.EventBus
 namespace Volo.Abp.EventBus.Local
 {
     public interface ILocalEventBus : IEventBus { }
-    public class LocalEventBus : InProcessEventBus, ILocalEventBus
+    public class LocalEventBus : InProcessEventBus, ILocalEventBus, ISingletonDependency
     {
         public LocalEventBus(IServiceScopeFactory scopeFactory, IUnitOfWorkManager uowManager, HandlerRegistry registry)
             : base(scopeFactory, uowManager, registry, typeof(ILocalEventHandler<>)) { }
@@ -234,7 +232,7 @@ namespace Volo.Abp.EventBus.Distributed
         Task PublishAsync<TEvent>(TEvent eventData, bool onUnitOfWorkComplete = true, bool useOutbox = true) where TEvent : class;
     }
     /// <summary>Stands in for a message broker: events are delivered in-process to the distributed handlers.</summary>
-    public class DistributedEventBus : InProcessEventBus, IDistributedEventBus
+    public class DistributedEventBus : InProcessEventBus, IDistributedEventBus, ISingletonDependency
     {
         public DistributedEventBus(IServiceScopeFactory scopeFactory, IUnitOfWorkManager uowManager, HandlerRegistry registry)
             : base(scopeFactory, uowManager, registry, typeof(IDistributedEventHandler<>)) { }
