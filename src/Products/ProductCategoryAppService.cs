@@ -1,12 +1,10 @@
 using AutoMapper;
 using Extension.DataManager;
-using Jalrinix.Coder.Application.Contracts;
 using Jalrinix.SparePart.Products.Dtos;
 using Jalrinix.SparePart.Products.Products;
 using Jalrinix.SparePart.StoreFroms;
 using Jalrinix.SparePart.StoreRoomAreas;
 using Jalrinix.SparePart.StoreRooms;
-using Jalrinix.Utility;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;

@@ -93,6 +93,7 @@ namespace Volo.Abp.Linq
         Task<double> SumAsync<T>(IQueryable<T> queryable, Expression<Func<T, double>> selector, CancellationToken cancellationToken = default);
         Task<decimal?> SumAsync<T>(IQueryable<T> queryable, Expression<Func<T, decimal?>> selector, CancellationToken cancellationToken = default);
         Task<int?> SumAsync<T>(IQueryable<T> queryable, Expression<Func<T, int?>> selector, CancellationToken cancellationToken = default);
+        Task<int> SumAsync(IQueryable<int> source, CancellationToken cancellationToken = default);
     }
 
     /// <summary>Runs queries with EF Core's async operators when the query is EF Core's, else in memory.</summary>
@@ -114,6 +115,7 @@ namespace Volo.Abp.Linq
         public async Task<double> SumAsync<T>(IQueryable<T> q, Expression<Func<T, double>> s, CancellationToken ct = default) => IsEf(q) ? await q.SumAsync(s, ct) : q.Sum(s);
         public async Task<decimal?> SumAsync<T>(IQueryable<T> q, Expression<Func<T, decimal?>> s, CancellationToken ct = default) => IsEf(q) ? await q.SumAsync(s, ct) : q.Sum(s);
         public async Task<int?> SumAsync<T>(IQueryable<T> q, Expression<Func<T, int?>> s, CancellationToken ct = default) => IsEf(q) ? await q.SumAsync(s, ct) : q.Sum(s);
+        public async Task<int> SumAsync(IQueryable<int> q, CancellationToken ct = default) => IsEf(q) ? await q.SumAsync(ct) : q.Sum();
     }
 }
 

@@ -10,6 +10,8 @@ public class ProductSku : FullAuditedAggregateRoot<Guid>, IMultiTenant
     public Guid? TenantId { get; set; }
     public Guid ProductId { get; set; }
     public Guid RoomId { get; set; }
+    /// <summary>The shelf (store room area) that holds the stock.</summary>
+    public Guid? ShelfId { get; set; }
     public int Num { get; set; }
 
     protected ProductSku() { }

@@ -12,6 +12,10 @@ public class StoreProductEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
 {
     public Guid? TenantId { get; set; }
     public string ProductName { get; set; }
+    /// <summary>The product's category (a <c>DataDictionary</c> row).</summary>
+    public Guid CategoryId { get; set; }
+    public Guid? FactoryId { get; set; }
+    public Guid? SupplierId { get; set; }
     /// <summary>Days between two maintenances of a device.</summary>
     public int MaintenancePeriod { get; set; }
     public ICollection<ProductTag> Tags { get; set; } = new List<ProductTag>();

@@ -1,0 +1,19 @@
+using System;
+using Volo.Abp.Domain.Entities.Auditing;
+using Volo.Abp.MultiTenancy;
+
+namespace Jalrinix.SparePart.StoreRoomWarnings;
+
+/// <summary>The stock of one product in one store room.</summary>
+public class StoreRoomWarning : FullAuditedAggregateRoot<Guid>, IMultiTenant
+{
+    public Guid? TenantId { get; set; }
+    public Guid RoomId { get; set; }
+    public Guid ProductId { get; set; }
+    /// <summary>How many are in the room now.</summary>
+    public int CurrentNum { get; set; }
+
+    protected StoreRoomWarning() { }
+
+    public StoreRoomWarning(Guid id) : base(id) { }
+}
