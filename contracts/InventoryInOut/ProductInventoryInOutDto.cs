@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Jalrinix.SparePart.Inventories;
 using Volo.Abp.Application.Dtos;
 
 namespace Jalrinix.SparePart.Store.InventoryInOut;
@@ -9,4 +10,13 @@ public class ProductInventoryInOutDto : EntityDto<Guid>
     public string ProductName { get; set; }
     public string CategoryCode { get; set; }
     public List<string> Tags { get; set; }
+    public Guid? CategoryId { get; set; }
+    public string CategoryName { get; set; }
+    /// <summary>The product's batches (SKUs), by room.</summary>
+    public List<InventoryDto> InventoryList { get; set; }
+    public int CurrentNum { get; set; }
+    /// <summary>In a ledger list: the day of the entry, its quantity and its direction.</summary>
+    public DateTime? OperationTime { get; set; }
+    public int SkuNum { get; set; }
+    public string InventoryInOut { get; set; }
 }

@@ -8,6 +8,13 @@ namespace Jalrinix.SparePart.RequestProductForms;
 public class RequestProductFormItemEntity : FullAuditedEntity<long>, IMultiTenant
 {
     public Guid? TenantId { get; set; }
+    public Guid ProductId { get; set; }
+    /// <summary>The room the line takes its stock from, where the line names one.</summary>
+    public Guid? RoomId { get; set; }
+    /// <summary>Where the line stands in the requisition's course.</summary>
+    public HighValueConsumableMaterialStateEnum MaterialRequisitionsFormStatus { get; set; }
+    /// <summary>The quantity the director approved.</summary>
+    public int QuantityRequisitionDirectorLead { get; set; }
 
     protected RequestProductFormItemEntity() { }
 

@@ -12,6 +12,15 @@ public class StoreRoomWarning : FullAuditedAggregateRoot<Guid>, IMultiTenant
     public Guid ProductId { get; set; }
     /// <summary>How many are in the room now.</summary>
     public int CurrentNum { get; set; }
+    public string ProductName { get; set; }
+    public string ProductCode { get; set; }
+    /// <summary>The warning limits; -1: none.</summary>
+    public int MaxLimit { get; set; }
+    public int MinLimit { get; set; }
+    public int? DefaultProductionDay { get; set; }
+    public string PackageSpec { get; set; }
+    public string Unit { get; set; }
+    public string MinUnit { get; set; }
 
     protected StoreRoomWarning() { }
 

@@ -79,6 +79,8 @@ public class SparePartDbContext : AbpDbContext<SparePartDbContext>
             b.HasOne(x => x.Product).WithMany(x => x.Tags).HasForeignKey(x => x.ProductId);
             b.HasOne(x => x.Tag).WithMany().HasForeignKey(x => x.TagId);
         });
+        // A product's stock and limits per room (StoreRoomWarning.ProductId).
+        builder.Entity<StoreProductEntity>(b => b.HasMany(x => x.StoreRoomWarnings).WithOne().HasForeignKey(x => x.ProductId));
         builder.Entity<StoreRoom>(b =>
         {
             b.HasMany(x => x.StoreRoomAdministrators).WithOne().HasForeignKey(x => x.StoreRoomId).OnDelete(DeleteBehavior.Cascade);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Jalrinix.SparePart.StoreRoomWarnings;
 using Jalrinix.SparePart.Tags;
 using Volo.Abp.Domain.Entities.Auditing;
 using Volo.Abp.MultiTenancy;
@@ -18,6 +19,22 @@ public class StoreProductEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
     public Guid? SupplierId { get; set; }
     /// <summary>Days between two maintenances of a device.</summary>
     public int MaintenancePeriod { get; set; }
+    public string ProductCode { get; set; }
+    /// <summary>A number telling the kind of product; 0 or none: any.</summary>
+    public int? ProductType { get; set; }
+    /// <summary>The room the product is kept in by default.</summary>
+    public Guid? RoomId { get; set; }
+    /// <summary>Whether the product is kept by batch (SKU).</summary>
+    public bool HasSku { get; set; }
+    public int LowerLimit { get; set; }
+    public int UpperLimit { get; set; }
+    public string Unit { get; set; }
+    public string PackageSpec { get; set; }
+    public string MinUnit { get; set; }
+    /// <summary>Days a batch keeps after its production date.</summary>
+    public int? DefaultProductionDay { get; set; }
+    /// <summary>The product's stock and warning limits in each room.</summary>
+    public ICollection<StoreRoomWarning> StoreRoomWarnings { get; set; } = new List<StoreRoomWarning>();
     public ICollection<ProductTag> Tags { get; set; } = new List<ProductTag>();
 
     protected StoreProductEntity() { }

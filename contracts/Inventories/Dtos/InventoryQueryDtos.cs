@@ -1,0 +1,97 @@
+using System;
+using System.Collections.Generic;
+using Volo.Abp.Application.Dtos;
+
+namespace Jalrinix.SparePart.Inventories;
+
+/// <summary>Sort orders that the inventory queries fix.</summary>
+public static class StoreSortConst
+{
+    /// <summary>The order of the products-with-room-and-SKU list: by product code, then name.</summary>
+    public const string PRODUCT_WITH_INVENTORY = "ProductCode ASC, ProductName ASC";
+}
+
+/// <summary>Products with their stock: filters, paging and sorting.</summary>
+public class QueryProductWithInventoryDto : PagedAndSortedResultRequestDto
+{
+    /// <summary>A second sort field that some queries set; the list sorts by <see cref="PagedAndSortedResultRequestDto.Sorting"/>.</summary>
+    public string Sort { get; set; }
+    public int? ProductType { get; set; }
+    public Guid? CategoryId { get; set; }
+    public Guid? RoomId { get; set; }
+    public string ProductName { get; set; }
+    /// <summary>Drops the room warnings whose available stock is zero or less.</summary>
+    public bool? IsFilterLowStockData { get; set; }
+}
+
+/// <summary>One batch (SKU) of a product in a room and on a shelf.</summary>
+public class SkuDto : EntityDto<Guid>
+{
+    public Guid ProductId { get; set; }
+    public int Num { get; set; }
+    public Guid RoomId { get; set; }
+    public string RoomName { get; set; }
+    public Guid? ShelfId { get; set; }
+    public string ShelfName { get; set; }
+    public DateTime? ProductionDate { get; set; }
+    public DateTime? ProductionInDate { get; set; }
+    public DateTime CreationTime { get; set; }
+}
+
+/// <summary>The stock of a product in one room with its limits and the flags computed from them.</summary>
+public class StoreRoomWarningDto
+{
+    public Guid? RoomId { get; set; }
+    public Guid ProductId { get; set; }
+    public string ProductName { get; set; }
+    public string ProductCode { get; set; }
+    public int CurrentNum { get; set; }
+    public decimal LockNum { get; set; }
+    public decimal TotalAvaliableNum { get; set; }
+    /// <summary>-1: no upper limit.</summary>
+    public int MaxLimit { get; set; }
+    /// <summary>-1: no lower limit.</summary>
+    public int MinLimit { get; set; }
+    public int? DefaultProductionDay { get; set; }
+    public string PackageSpec { get; set; }
+    public string Unit { get; set; }
+    public string MinUnit { get; set; }
+    public bool IsOverLock { get; set; }
+    public bool IsOverMax { get; set; }
+    public bool IsOverMin { get; set; }
+    public bool IsNormal { get; set; }
+}
+
+/// <summary>The warning limits of a product in a room.</summary>
+public class SetStoreRoomWarningDto
+{
+    public Guid ProductId { get; set; }
+    public Guid RoomId { get; set; }
+    public int MaxLimit { get; set; }
+    public int MinLimit { get; set; }
+}
+
+/// <summary>The ledger (inventory entries): a creation-date range and a product; paged and sorted.</summary>
+public class QueryInventoryDto : PagedAndSortedResultRequestDto
+{
+    public DateTime? StartDate { get; set; }
+    public DateTime? EndDate { get; set; }
+    /// <summary>The product (the name is spelt so by its callers).</summary>
+    public Guid? ProeuctId { get; set; }
+}
+
+public class QueryProductWarningDto
+{
+    public Guid? RoomId { get; set; }
+}
+
+/// <summary>A product's warning row for a room.</summary>
+public class ProductRoomWarningDto
+{
+    public Guid ProductId { get; set; }
+    public IEnumerable<StoreRoomWarningDto> RoomWarning { get; set; }
+    public List<SkuDto> SKUList { get; set; }
+    public int CurrentNum { get; set; }
+    public decimal LockNum { get; set; }
+    public bool IsOverLock { get; set; }
+}
