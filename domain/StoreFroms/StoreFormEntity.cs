@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Volo.Abp.Domain.Entities.Auditing;
 using Volo.Abp.MultiTenancy;
 
@@ -8,6 +9,7 @@ namespace Jalrinix.SparePart.StoreFroms;
 public class StoreFormEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
 {
     public Guid? TenantId { get; set; }
+    public List<StoreFormItemEntity> StoreFormItems { get; set; } = new();
 
     protected StoreFormEntity() { }
 

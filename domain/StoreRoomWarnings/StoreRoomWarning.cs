@@ -10,8 +10,9 @@ public class StoreRoomWarning : FullAuditedAggregateRoot<Guid>, IMultiTenant
     public Guid? TenantId { get; set; }
     public Guid RoomId { get; set; }
     public Guid ProductId { get; set; }
+    public string ProductName { get; set; }
     /// <summary>How many are in the room now.</summary>
-    public int CurrentNum { get; set; }
+    public decimal CurrentNum { get; set; }
 
     protected StoreRoomWarning() { }
 

@@ -71,8 +71,19 @@ public class SparePartDbContext : AbpDbContext<SparePartDbContext>
     {
     }
 
+    /// <summary>SQLite has no decimal type: decimals are stored as REAL, so that they sum, order and compare as numbers.</summary>
+    protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+    {
+        configurationBuilder.Properties<decimal>().HaveConversion<double>();
+        base.ConfigureConventions(configurationBuilder);
+    }
+
     protected override void OnModelCreating(ModelBuilder builder)
     {
+        builder.Entity<ProductWarningSetting>(b =>
+        {
+            b.HasOne(x => x.Product).WithMany(x => x.WarningSettings).HasForeignKey(x => x.ProductId);
+        });
         builder.Entity<ProductTag>(b =>
         {
             b.HasKey(x => new { x.ProductId, x.TagId });

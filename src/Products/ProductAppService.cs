@@ -1,7 +1,6 @@
 using Jalrinix.SparePart.Factories;
 using Jalrinix.SparePart.InStoreAndOutStores;
 using Jalrinix.SparePart.Products.Dtos;
-using Jalrinix.SparePart.Products.ProductCategories.Dto;
 using Jalrinix.SparePart.Products.ProductSkus;
 using Jalrinix.SparePart.Products.ProductWarnings;
 using Jalrinix.SparePart.Products.Products;

@@ -78,9 +78,10 @@ public class ProductWarningGenerateJob : AsyncBackgroundJob<ProductWarningGenera
                                 var productWarning = await _productWarningRepository.FindAsync(x => x.ProductId == product.Id && x.RoomId == warningSetting.RoomId);
                                 if (productWarning == null)
                                 {
-                                    // The limits passed in come from the product itself, not from
-                                    // this setting. The room id is not passed either.
-                                    productWarning = new ProductWarning(GuidGenerator.Create(), item.Key, product.ProductName, product.ProductCode, product.MaxLimit, product.MinLimit, item.Sum(x => x.Num), product.TenantId);
+                                    // Mended: the limits come from this setting (they came from the
+                                    // product, whose own limits an update clears) and the warning keeps
+                                    // the setting's room, so that the lookup above finds it next time.
+                                    productWarning = new ProductWarning(GuidGenerator.Create(), item.Key, product.ProductName, product.ProductCode, warningSetting.MaxLimit, warningSetting.MinLimit, item.Sum(x => x.Num), product.TenantId) { RoomId = warningSetting.RoomId };
                                     // A new warning is saved only if its computed level is above
                                     // Passed, so in-range products never get a row.
                                     if (productWarning.Level != ProductWarningLevel.Passed)
@@ -93,7 +94,7 @@ public class ProductWarningGenerateJob : AsyncBackgroundJob<ProductWarningGenera
                                     // Recomputes the level from the current stock. A warning that
                                     // is back to Passed is deleted, so stored rows stay limited to
                                     // products that are out of range.
-                                    productWarning.Update(productWarning.Id, item.Key, product.ProductName, product.ProductCode, product.MaxLimit, product.MinLimit, item.Sum(x => x.Num));
+                                    productWarning.Update(productWarning.Id, item.Key, product.ProductName, product.ProductCode, warningSetting.MaxLimit, warningSetting.MinLimit, item.Sum(x => x.Num));
                                     if (productWarning.Level != ProductWarningLevel.Passed)
                                     {
                                         await _productWarningRepository.UpdateAsync(productWarning);
