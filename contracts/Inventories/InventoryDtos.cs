@@ -7,7 +7,7 @@ namespace Jalrinix.SparePart.Inventories;
 public class InventoryDto : EntityDto<Guid>
 {
     public Guid ProductId { get; set; }
-    public int Num { get; set; }
+    public decimal Num { get; set; }
     public Guid? RoomId { get; set; }
     public string RoomName { get; set; }
     public Guid? ShelfId { get; set; }
@@ -34,7 +34,7 @@ public class ProductInventoryDto : EntityDto<Guid>
     public int? ProductType { get; set; }
     public List<StoreRoomWarningDto> RoomWarnings { get; set; }
     /// <summary>The product's stock: the sum over its SKUs.</summary>
-    public int SkuNum { get; set; }
+    public decimal SkuNum { get; set; }
     public string CategoryCode { get; set; }
     public List<string> Tags { get; set; }
 }
@@ -44,5 +44,5 @@ public class ProductWithSkuDto : EntityDto<Guid>
     public string ProductName { get; set; }
     public List<SkuDto> SkuList { get; set; }
     /// <summary>The sum of the SKUs' quantities.</summary>
-    public int CurrentNum { get; set; }
+    public decimal CurrentNum { get; set; }
 }

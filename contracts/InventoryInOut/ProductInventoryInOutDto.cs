@@ -14,9 +14,9 @@ public class ProductInventoryInOutDto : EntityDto<Guid>
     public string CategoryName { get; set; }
     /// <summary>The product's batches (SKUs), by room.</summary>
     public List<InventoryDto> InventoryList { get; set; }
-    public int CurrentNum { get; set; }
+    public decimal CurrentNum { get; set; }
     /// <summary>In a ledger list: the day of the entry, its quantity and its direction.</summary>
     public DateTime? OperationTime { get; set; }
-    public int SkuNum { get; set; }
+    public decimal SkuNum { get; set; }
     public string InventoryInOut { get; set; }
 }

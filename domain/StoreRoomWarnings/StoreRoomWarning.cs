@@ -10,13 +10,13 @@ public class StoreRoomWarning : FullAuditedAggregateRoot<Guid>, IMultiTenant
     public Guid? TenantId { get; set; }
     public Guid RoomId { get; set; }
     public Guid ProductId { get; set; }
-    /// <summary>How many are in the room now.</summary>
-    public int CurrentNum { get; set; }
     public string ProductName { get; set; }
+    /// <summary>How many are in the room now.</summary>
+    public decimal CurrentNum { get; set; }
     public string ProductCode { get; set; }
     /// <summary>The warning limits; -1: none.</summary>
-    public int MaxLimit { get; set; }
-    public int MinLimit { get; set; }
+    public decimal MaxLimit { get; set; }
+    public decimal MinLimit { get; set; }
     public int? DefaultProductionDay { get; set; }
     public string PackageSpec { get; set; }
     public string Unit { get; set; }

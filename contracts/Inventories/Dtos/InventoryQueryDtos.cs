@@ -28,7 +28,7 @@ public class QueryProductWithInventoryDto : PagedAndSortedResultRequestDto
 public class SkuDto : EntityDto<Guid>
 {
     public Guid ProductId { get; set; }
-    public int Num { get; set; }
+    public decimal Num { get; set; }
     public Guid RoomId { get; set; }
     public string RoomName { get; set; }
     public Guid? ShelfId { get; set; }
@@ -45,13 +45,13 @@ public class StoreRoomWarningDto
     public Guid ProductId { get; set; }
     public string ProductName { get; set; }
     public string ProductCode { get; set; }
-    public int CurrentNum { get; set; }
+    public decimal CurrentNum { get; set; }
     public decimal LockNum { get; set; }
     public decimal TotalAvaliableNum { get; set; }
     /// <summary>-1: no upper limit.</summary>
-    public int MaxLimit { get; set; }
+    public decimal MaxLimit { get; set; }
     /// <summary>-1: no lower limit.</summary>
-    public int MinLimit { get; set; }
+    public decimal MinLimit { get; set; }
     public int? DefaultProductionDay { get; set; }
     public string PackageSpec { get; set; }
     public string Unit { get; set; }
@@ -67,8 +67,8 @@ public class SetStoreRoomWarningDto
 {
     public Guid ProductId { get; set; }
     public Guid RoomId { get; set; }
-    public int MaxLimit { get; set; }
-    public int MinLimit { get; set; }
+    public decimal MaxLimit { get; set; }
+    public decimal MinLimit { get; set; }
 }
 
 /// <summary>The ledger (inventory entries): a creation-date range and a product; paged and sorted.</summary>
@@ -91,7 +91,7 @@ public class ProductRoomWarningDto
     public Guid ProductId { get; set; }
     public IEnumerable<StoreRoomWarningDto> RoomWarning { get; set; }
     public List<SkuDto> SKUList { get; set; }
-    public int CurrentNum { get; set; }
+    public decimal CurrentNum { get; set; }
     public decimal LockNum { get; set; }
     public bool IsOverLock { get; set; }
 }
