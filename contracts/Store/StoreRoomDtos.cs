@@ -45,5 +45,5 @@ public class StoreRoomStockDto
 {
     public Guid RoomId { get; set; }
     public string RoomName { get; set; }
-    public int Stock { get; set; }
+    public decimal Stock { get; set; }
 }

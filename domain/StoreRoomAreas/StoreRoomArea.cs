@@ -30,6 +30,22 @@ public class StoreRoomArea : FullAuditedAggregateRoot<Guid>, IMultiTenant
         LevelCode = levelCode;
     }
 
+    /// <summary>
+    /// The names of the areas from the top of the room's tree down to this one, joined by '/': "A/03" for shelf "03"
+    /// under area "A". The areas above are looked up in <paramref name="roomAreas"/> (the room's areas) by level code.
+    /// </summary>
+    public string GetFullName(IEnumerable<StoreRoomArea> roomAreas)
+    {
+        var areas = roomAreas.Where(x => x.RoomId == RoomId).ToList();
+        var names = new List<string>();
+        for (var code = LevelCode ?? ""; code.Length >= 3; code = code[..^3])
+        {
+            var area = code == LevelCode ? this : areas.FirstOrDefault(x => x.LevelCode == code);
+            if (area != null) names.Insert(0, area.AreaName);
+        }
+        return names.Count == 0 ? AreaName : string.Join("/", names);
+    }
+
     /// <summary>Links a category to the shelf unless it is linked already.</summary>
     public void AddProductCategory(string categoryCode)
     {

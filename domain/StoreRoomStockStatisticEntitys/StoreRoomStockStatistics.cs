@@ -11,11 +11,11 @@ public class StoreRoomStockStatistics : CreationAuditedAggregateRoot<Guid>, IMul
     public Guid RoomId { get; set; }
     public string RoomName { get; set; }
     public DateTime Date { get; set; }
-    public int Stock { get; set; }
+    public decimal Stock { get; set; }
 
     protected StoreRoomStockStatistics() { }
 
-    public StoreRoomStockStatistics(Guid id, Guid roomId, string roomName, DateTime date, int stock, Guid? tenantId) : base(id)
+    public StoreRoomStockStatistics(Guid id, Guid roomId, string roomName, DateTime date, decimal stock, Guid? tenantId) : base(id)
     {
         RoomId = roomId;
         RoomName = roomName;

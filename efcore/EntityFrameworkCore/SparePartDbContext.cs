@@ -71,6 +71,13 @@ public class SparePartDbContext : AbpDbContext<SparePartDbContext>
     {
     }
 
+    /// <summary>SQLite has no decimal type: decimals are stored as REAL, so that they sum, order and compare as numbers.</summary>
+    protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+    {
+        configurationBuilder.Properties<decimal>().HaveConversion<double>();
+        base.ConfigureConventions(configurationBuilder);
+    }
+
     protected override void OnModelCreating(ModelBuilder builder)
     {
         builder.Entity<ProductTag>(b =>
@@ -93,6 +100,24 @@ public class SparePartDbContext : AbpDbContext<SparePartDbContext>
         builder.Entity<StoreFormItemEntity>(b => b.Property(x => x.Id).ValueGeneratedOnAdd());
         builder.Entity<RequestProductFormItemEntity>(b => b.Property(x => x.Id).ValueGeneratedOnAdd());
         builder.Entity<ApplyProductPlanItem>(b => b.Property(x => x.Id).ValueGeneratedOnAdd());
+        // The lines of store forms, request forms and amendments are part of them: always loaded with them (as
+        // ABP's repositories load an aggregate's details), and so are a room's administrators.
+        builder.Entity<StoreFormEntity>(b =>
+        {
+            b.HasMany(x => x.StoreFormItems).WithOne(x => x.StoreForm).HasForeignKey(x => x.FormId);
+            b.Navigation(x => x.StoreFormItems).AutoInclude();
+        });
+        builder.Entity<RequestProductFormEntity>(b =>
+        {
+            b.HasMany(x => x.RequestProductFormItems).WithOne().HasForeignKey(x => x.RequestProductFormId);
+            b.Navigation(x => x.RequestProductFormItems).AutoInclude();
+        });
+        builder.Entity<AmendForm>(b =>
+        {
+            b.HasMany(x => x.Items).WithOne().HasForeignKey(x => x.FormId);
+            b.Navigation(x => x.Items).AutoInclude();
+        });
+        builder.Entity<StoreRoom>(b => b.Navigation(x => x.StoreRoomAdministrators).AutoInclude());
         base.OnModelCreating(builder);
     }
 }

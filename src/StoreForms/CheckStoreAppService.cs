@@ -1,20 +1,17 @@
 using AutoMapper.Internal.Mappers;
 using DataPipeline.Application.Contracts.OrgaizationUnits;
 using DataPipeline.Application.Contracts.Users;
-using Flowable.Shared;
 using Jalrinix.SparePart.Inventories;
 using Jalrinix.SparePart.Products.ProductSkus;
 using Jalrinix.SparePart.Products.Products;
 using Jalrinix.SparePart.RequestProductForms;
 using Jalrinix.SparePart.RequestProductForms.Dtos;
-using Jalrinix.SparePart.RequestProductForms.UseCases;
 using Jalrinix.SparePart.SparePartOperateRecords;
 using Jalrinix.SparePart.Store;
 using Jalrinix.SparePart.StoreFroms;
 using Jalrinix.SparePart.StoreRoomAreas;
 using Jalrinix.SparePart.StoreRooms;
 using Jalrinix.SparePart.StoreRoomWarnings;
-using Jalrinix.Utility;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -34,7 +31,6 @@ using Volo.Abp.Domain.Entities;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Json;
 using Volo.Abp.ObjectMapping;
-using Volo.Abp.Specifications;
 using Volo.Abp.Users;
 using static System.Collections.Specialized.BitVector32;
 

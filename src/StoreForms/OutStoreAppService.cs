@@ -440,6 +440,38 @@ namespace Jalrinix.SparePart.StoreForms
 
         public async Task OutStoreFromWmsAsync(ImportOutStoreFormDto input)
         {
+            if (input.Items == null || input.Items.Count == 0)
+                throw new UserFriendlyException("出库的产品明细不能为空！");
+
+            if (input.Items.Any(p => p.ProductCode.IsNullOrWhiteSpace()))
+                throw new UserFriendlyException("产品编码不能为空！");
+
+            var storeRoom = await _storeRoomRepository.FindAsync(r => r.RoomCode == input.RoomCode)
+                            ?? throw new UserFriendlyException("编号[" + input.RoomCode + "]的仓库不存在！");
+
+            //查询产品信息
+            var allProductCodes = input.Items.Select(p => p.ProductCode).Distinct().ToList();
+            var allProductList = (await _productRepository.GetQueryableAsync())
+                .Where(p => allProductCodes.Contains(p.ProductCode)).ToList();
+
+            //转换出库明细：每个产品从其库存单元中按生产日期先后取数
+            var allItemList = new List<OutStoreFormItemDto>();
+            foreach (var item in input.Items)
+            {
+                var product = allProductList.FirstOrDefault(p => item.ProductCode.Equals(p.ProductCode, StringComparison.OrdinalIgnoreCase))
+                              ?? throw new UserFriendlyException("编号[" + item.ProductCode + "]的产品不存在！");
+                var skus = await _storeProductManager.GetSkusAsync(storeRoom.Id, product.Id, item.Num);
+                allItemList.AddRange(skus.Select(s => new OutStoreFormItemDto { Num = s.Count, ProductSkuId = s.SkuId }));
+            }
+
+            //出库
+            await OutStoreAsync(new CreateOutStoreFormDto
+            {
+                RoomId = storeRoom.Id,
+                StoreFormRemark = "WMS出库",
+                FormType = StoreFormOperateTypeEnum.Out,
+                Items = allItemList
+            });
         }
     }
 }

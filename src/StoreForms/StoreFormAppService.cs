@@ -1,14 +1,10 @@
-using Jalrinix.AbpExtensions.Core;
-using Jalrinix.Coder.Application.Contracts.CoderRecords;
 using Jalrinix.SparePart.Products.Products;
-using Jalrinix.SparePart.Provider.Dtos;
 using Jalrinix.SparePart.RequestProductForms;
 using Jalrinix.SparePart.RequestProductForms.Dtos;
 using Jalrinix.SparePart.Store;
 using Jalrinix.SparePart.StoreFroms;
 using Jalrinix.SparePart.StoreRooms;
 using Jalrinix.SparePart.StoreRoomAreas;
-using Jalrinix.SparePart.StoreStockRealtimes;
 using Jalrinix.Utility.Date;
 using Microsoft.AspNetCore.Authorization;
 using SparePart.Core;

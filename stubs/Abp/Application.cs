@@ -94,6 +94,7 @@ namespace Volo.Abp.Linq
         Task<decimal?> SumAsync<T>(IQueryable<T> queryable, Expression<Func<T, decimal?>> selector, CancellationToken cancellationToken = default);
         Task<int?> SumAsync<T>(IQueryable<T> queryable, Expression<Func<T, int?>> selector, CancellationToken cancellationToken = default);
         Task<int> SumAsync(IQueryable<int> source, CancellationToken cancellationToken = default);
+        Task<decimal> SumAsync(IQueryable<decimal> source, CancellationToken cancellationToken = default);
     }
 
     /// <summary>Runs queries with EF Core's async operators when the query is EF Core's, else in memory.</summary>
@@ -116,6 +117,27 @@ namespace Volo.Abp.Linq
         public async Task<decimal?> SumAsync<T>(IQueryable<T> q, Expression<Func<T, decimal?>> s, CancellationToken ct = default) => IsEf(q) ? await q.SumAsync(s, ct) : q.Sum(s);
         public async Task<int?> SumAsync<T>(IQueryable<T> q, Expression<Func<T, int?>> s, CancellationToken ct = default) => IsEf(q) ? await q.SumAsync(s, ct) : q.Sum(s);
         public async Task<int> SumAsync(IQueryable<int> q, CancellationToken ct = default) => IsEf(q) ? await q.SumAsync(ct) : q.Sum();
+        public async Task<decimal> SumAsync(IQueryable<decimal> q, CancellationToken ct = default) => IsEf(q) ? await q.SumAsync(ct) : q.Sum();
+    }
+}
+
+namespace System.Linq
+{
+    using System.Linq.Expressions;
+    using Volo.Abp.Application.Dtos;
+
+    public static class AbpPagedResultRequestQueryableExtensions
+    {
+        /// <summary>
+        /// Skips <see cref="IPagedResultRequest.SkipCount"/> rows and takes <see cref="ILimitedResultRequest.MaxResultCount"/>;
+        /// the query keeps its type, so an ordered query stays ordered.
+        /// </summary>
+        public static TQueryable PageBy<TQueryable>(this TQueryable query, IPagedResultRequest pagedResultRequest) where TQueryable : IQueryable
+        {
+            var skip = Expression.Call(typeof(Queryable), nameof(Queryable.Skip), new[] { query.ElementType }, query.Expression, Expression.Constant(pagedResultRequest.SkipCount));
+            var take = Expression.Call(typeof(Queryable), nameof(Queryable.Take), new[] { query.ElementType }, skip, Expression.Constant(pagedResultRequest.MaxResultCount));
+            return (TQueryable)query.Provider.CreateQuery(take);
+        }
     }
 }
 
@@ -277,6 +299,17 @@ namespace Volo.Abp.Application.Services
         }
 
         protected virtual async Task<IQueryable<TEntity>> CreateFilteredQueryAsync(TGetListInput input) => await ReadOnlyRepository.GetQueryableAsync();
+
+        protected virtual Task CheckCreatePolicyAsync() => CheckPolicyAsync(CreatePolicyName);
+        protected virtual Task CheckUpdatePolicyAsync() => CheckPolicyAsync(UpdatePolicyName);
+        protected virtual Task<TEntity> GetEntityByIdAsync(TKey id) => Repository.GetAsync(id);
+
+        /// <summary>Sets a new multi-tenant entity's tenant to the current one, when there is a current tenant.</summary>
+        protected virtual void TryToSetTenantId(TEntity entity)
+        {
+            if (entity is IMultiTenant && CurrentTenant.Id.HasValue && typeof(TEntity).GetProperty("TenantId") is { CanWrite: true } tenantProp)
+                tenantProp.SetValue(entity, CurrentTenant.Id);
+        }
 
         protected virtual IQueryable<TEntity> ApplySorting(IQueryable<TEntity> query, TGetListInput input)
         {

@@ -3,6 +3,7 @@
 using System.Linq.Expressions;
 using System.Reflection;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Volo.Abp.Auditing;
 using Volo.Abp.Data;
@@ -184,10 +185,12 @@ namespace Volo.Abp.EntityFrameworkCore
             foreach (var selector in propertySelectors ?? Array.Empty<Expression<Func<TEntity, object>>>()) query = query.Include(selector);
             return query;
         }
+        /// <summary>With details, a query of <see cref="WithDetailsAsync"/> without selectors: what a custom repository loads with its entities.</summary>
+        protected async Task<IQueryable<TEntity>> GetQueryableAsync(bool includeDetails) => includeDetails ? await WithDetailsAsync() : await GetQueryableAsync();
         public virtual async Task<List<TEntity>> GetListAsync(bool includeDetails = false, CancellationToken cancellationToken = default)
-            => await (await GetQueryableAsync()).ToListAsync(cancellationToken);
+            => await (await GetQueryableAsync(includeDetails)).ToListAsync(cancellationToken);
         public virtual async Task<List<TEntity>> GetListAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = false, CancellationToken cancellationToken = default)
-            => await (await GetQueryableAsync()).Where(predicate).ToListAsync(cancellationToken);
+            => await (await GetQueryableAsync(includeDetails)).Where(predicate).ToListAsync(cancellationToken);
         public virtual async Task<List<TEntity>> GetPagedListAsync(int skipCount, int maxResultCount, string sorting, bool includeDetails = false, CancellationToken cancellationToken = default)
         {
             var query = await GetQueryableAsync();
@@ -196,7 +199,7 @@ namespace Volo.Abp.EntityFrameworkCore
         }
         public virtual async Task<long> GetCountAsync(CancellationToken cancellationToken = default) => await (await GetQueryableAsync()).LongCountAsync(cancellationToken);
         public virtual async Task<TEntity> FindAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = true, CancellationToken cancellationToken = default)
-            => await (await GetQueryableAsync()).Where(predicate).SingleOrDefaultAsync(cancellationToken);
+            => await (await GetQueryableAsync(includeDetails)).Where(predicate).SingleOrDefaultAsync(cancellationToken);
         public virtual async Task<TEntity> GetAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = true, CancellationToken cancellationToken = default)
             => await FindAsync(predicate, includeDetails, cancellationToken) ?? throw new EntityNotFoundException(typeof(TEntity));
 
@@ -247,7 +250,7 @@ namespace Volo.Abp.EntityFrameworkCore
         public EfCoreRepository(IDbContextProvider<TDbContext> dbContextProvider) : base(dbContextProvider) { }
 
         public virtual async Task<TEntity> FindAsync(TKey id, bool includeDetails = true, CancellationToken cancellationToken = default)
-            => await (await GetQueryableAsync()).Where(e => e.Id.Equals(id)).FirstOrDefaultAsync(cancellationToken);
+            => await (await GetQueryableAsync(includeDetails)).Where(e => e.Id.Equals(id)).FirstOrDefaultAsync(cancellationToken);
         public virtual async Task<TEntity> GetAsync(TKey id, bool includeDetails = true, CancellationToken cancellationToken = default)
             => await FindAsync(id, includeDetails, cancellationToken) ?? throw new EntityNotFoundException(typeof(TEntity), id);
         public virtual async Task DeleteAsync(TKey id, bool autoSave = false, CancellationToken cancellationToken = default)
@@ -261,20 +264,23 @@ namespace Volo.Abp.EntityFrameworkCore
 
     public static class AbpEfCoreServiceCollectionExtensions
     {
-        /// <summary>Registers the DbContext and a default repository for every entity it maps.</summary>
+        /// <summary>
+        /// Registers the DbContext and a default repository for every entity it maps, unless a custom repository of the
+        /// entity (registered before, by convention) serves as its default repository already.
+        /// </summary>
         public static IServiceCollection AddAbpDbContext<TDbContext>(this IServiceCollection services, Action<IServiceProvider, DbContextOptionsBuilder> configure) where TDbContext : DbContext
         {
             services.AddDbContext<TDbContext>((sp, options) => configure(sp, options));
             services.AddTransient<IDbContextProvider<TDbContext>, UnitOfWorkDbContextProvider<TDbContext>>();
             foreach (var entityType in typeof(TDbContext).GetProperties().Where(p => p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition() == typeof(DbSet<>)).Select(p => p.PropertyType.GetGenericArguments()[0]))
             {
-                services.AddTransient(typeof(IRepository<>).MakeGenericType(entityType), typeof(EfCoreRepository<,>).MakeGenericType(typeof(TDbContext), entityType));
+                services.TryAddTransient(typeof(IRepository<>).MakeGenericType(entityType), typeof(EfCoreRepository<,>).MakeGenericType(typeof(TDbContext), entityType));
                 var keyType = entityType.GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEntity<>))?.GetGenericArguments()[0];
                 if (keyType == null) continue;
                 var repo = typeof(EfCoreRepository<,,>).MakeGenericType(typeof(TDbContext), entityType, keyType);
-                services.AddTransient(typeof(IRepository<,>).MakeGenericType(entityType, keyType), repo);
-                services.AddTransient(typeof(IBasicRepository<,>).MakeGenericType(entityType, keyType), repo);
-                services.AddTransient(typeof(IReadOnlyRepository<,>).MakeGenericType(entityType, keyType), repo);
+                services.TryAddTransient(typeof(IRepository<,>).MakeGenericType(entityType, keyType), repo);
+                services.TryAddTransient(typeof(IBasicRepository<,>).MakeGenericType(entityType, keyType), repo);
+                services.TryAddTransient(typeof(IReadOnlyRepository<,>).MakeGenericType(entityType, keyType), repo);
             }
             return services;
         }

@@ -23,6 +23,8 @@ namespace DataPipeline.Application.Contracts.Users
     {
         Task<HdUserDto> GetAsync(Guid id);
         Task<HdUserDto> FindByIdAsync(Guid id);
+        /// <summary>The user's details, or null when the user is unknown.</summary>
+        Task<HdUserDto> GetUserDetailAsyncByUserId(Guid userId);
     }
 
     /// <summary>The users of the settings' "StandInUsers:Users" list.</summary>
@@ -34,6 +36,7 @@ namespace DataPipeline.Application.Contracts.Users
         public List<HdUserDto> Users => _configuration.GetSection("StandInUsers:Users").Get<List<HdUserDto>>() ?? new List<HdUserDto>();
 
         public Task<HdUserDto> FindByIdAsync(Guid id) => Task.FromResult(Users.FirstOrDefault(u => u.Id == id));
+        public Task<HdUserDto> GetUserDetailAsyncByUserId(Guid userId) => FindByIdAsync(userId);
         public async Task<HdUserDto> GetAsync(Guid id) => await FindByIdAsync(id) ?? throw new Volo.Abp.Domain.Entities.EntityNotFoundException(typeof(HdUserDto), id);
 
         public async Task<ClaimsPrincipal> FindPrincipalAsync(Guid userId)

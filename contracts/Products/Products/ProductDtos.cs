@@ -26,9 +26,16 @@ public class CreateProductDto
 public class ProductSkuDto : EntityDto<Guid>
 {
     public Guid ProductId { get; set; }
+    public string ProductName { get; set; }
     public Guid RoomId { get; set; }
+    public string RoomName { get; set; }
     public Guid? ShelfId { get; set; }
-    public int Num { get; set; }
+    public string ShelfName { get; set; }
+    public decimal Num { get; set; }
+    public DateTime? ProductionInDate { get; set; }
+    public DateTime? ProductionDate { get; set; }
+    /// <summary>The asset codes of the pieces held, comma-separated.</summary>
+    public string AssetCodes { get; set; }
 }
 
 public class ProductWithStockDto
