@@ -385,6 +385,7 @@ public partial class InStoreAppService
                     TenantId = CurrentTenant.Id,
                     ProductId = item.ProductId,
                     ProductCode = item.ProductName,
+                    ProductName = item.ProductName, // mended: the new SKU had no product name (outbound lines and ledger rows copy it)
                     FactoryId = item.FactoryId,
                     SupplierId = item.SupplierId,
                     TatolMoeny = item.TotalPrice,
