@@ -14,9 +14,6 @@ public class StoreRoomWarning : FullAuditedAggregateRoot<Guid>, IMultiTenant
     /// <summary>How many are in the room now.</summary>
     public decimal CurrentNum { get; set; }
     public string ProductCode { get; set; }
-    /// <summary>The warning limits; -1: none.</summary>
-    public decimal MaxLimit { get; set; }
-    public decimal MinLimit { get; set; }
     public int? DefaultProductionDay { get; set; }
     public string PackageSpec { get; set; }
     public string Unit { get; set; }
@@ -25,4 +22,10 @@ public class StoreRoomWarning : FullAuditedAggregateRoot<Guid>, IMultiTenant
     protected StoreRoomWarning() { }
 
     public StoreRoomWarning(Guid id) : base(id) { }
+
+    /// <summary>How many are promised to request forms not yet issued.</summary>
+    public decimal LockNum { get; set; }
+    /// <summary>The warning limits; -1: none.</summary>
+    public decimal MaxLimit { get; set; }
+    public decimal MinLimit { get; set; }
 }

@@ -1,20 +1,17 @@
 using AutoMapper.Internal.Mappers;
 using DataPipeline.Application.Contracts.OrgaizationUnits;
 using DataPipeline.Application.Contracts.Users;
-using Flowable.Shared;
 using Jalrinix.SparePart.Inventories;
 using Jalrinix.SparePart.Products.ProductSkus;
 using Jalrinix.SparePart.Products.Products;
 using Jalrinix.SparePart.RequestProductForms;
 using Jalrinix.SparePart.RequestProductForms.Dtos;
-using Jalrinix.SparePart.RequestProductForms.UseCases;
 using Jalrinix.SparePart.SparePartOperateRecords;
 using Jalrinix.SparePart.Store;
 using Jalrinix.SparePart.StoreFroms;
 using Jalrinix.SparePart.StoreRoomAreas;
 using Jalrinix.SparePart.StoreRooms;
 using Jalrinix.SparePart.StoreRoomWarnings;
-using Jalrinix.Utility;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -34,7 +31,6 @@ using Volo.Abp.Domain.Entities;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Json;
 using Volo.Abp.ObjectMapping;
-using Volo.Abp.Specifications;
 using Volo.Abp.Users;
 using static System.Collections.Specialized.BitVector32;
 
@@ -248,7 +244,8 @@ namespace Jalrinix.SparePart.StoreForms
                     {
                         throw new UserFriendlyException($"不允许更改当前库存记录的产品：ProductSkuId={productSku.Id},ProductId={item.ProductId},CurrentProductId={productSku.ProductId}。");
                     }
-                    productSku.Num = item.Num;
+                    // mended (dropped): "productSku.Num = item.Num;" stood here, so NumBefore below took the new count
+                    // instead of the one held before; the count is set further down
                 }
                 else
                 {
@@ -369,7 +366,8 @@ namespace Jalrinix.SparePart.StoreForms
                 //生成操作记录
                 if (changeNum != 0)
                 {
-                    var operateType = (changeNum > 0) ? InventoryOperateTypeEnum.CheckPlus : InventoryOperateTypeEnum.CheckMinus;
+                    // mended: changeNum is the stock before less the count, so a positive change is a shortage (it was booked as a gain)
+                    var operateType = (changeNum > 0) ? InventoryOperateTypeEnum.CheckMinus : InventoryOperateTypeEnum.CheckPlus;
 
                     var inventory = new InventoryEntity(GuidGenerator.Create())
                     {

@@ -80,6 +80,9 @@ public class ProductSkuDto : EntityDto<Guid>
     public string ShelfName { get; set; }
     public decimal Num { get; set; }
     public DateTime? ProductionInDate { get; set; }
+    public DateTime? ProductionDate { get; set; }
+    /// <summary>The asset codes of the pieces held, comma-separated.</summary>
+    public string AssetCodes { get; set; }
 }
 
 /// <summary>A product with its stock (see the product list with stock).</summary>

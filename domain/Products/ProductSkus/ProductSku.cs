@@ -1,4 +1,6 @@
 using System;
+using Jalrinix.SparePart.StoreRoomWarnings;
+using SparePart.Core;
 using Volo.Abp.Domain.Entities.Auditing;
 using Volo.Abp.MultiTenancy;
 
@@ -22,7 +24,26 @@ public class ProductSku : FullAuditedAggregateRoot<Guid>, IMultiTenant
     /// <summary>The day the stock expires (made on, plus the warranty).</summary>
     public DateTime? ProductionInDate { get; set; }
 
-    protected ProductSku() { }
+    public ProductSku() { }
 
     public ProductSku(Guid id) : base(id) { }
+
+    public string ProductCode { get; set; }
+    public DateTime? ProductionDate { get; set; }
+    public decimal? Warranty { get; set; }
+    public WarrantyTypeEnum? WarrantyType { get; set; }
+    /// <summary>The asset codes of the pieces held, comma-separated.</summary>
+    public string AssetCodes { get; set; }
+    /// <summary>The value of the stock put in when the SKU was made.</summary>
+    public decimal? TatolMoeny { get; set; }
+    public DateTime? LatestPurchasingDate { get; set; }
+    public decimal? LatestPurchasingPrice { get; set; }
+    /// <summary>The product's stock row of the room, if any.</summary>
+    public StoreRoomWarning StoreRoomWarning { get; set; }
+
+    /// <summary>Adds to the stock held (a negative number takes from it).</summary>
+    public void AddNum(decimal num)
+    {
+        Num += num;
+    }
 }
