@@ -8,6 +8,10 @@ namespace Jalrinix.SparePart.StoreFroms;
 /// </summary>
 public static class StoreFormTypeEnum
 {
+    /// <summary>Goods put in.</summary>
+    public const StoreFormOperateTypeEnum In = StoreFormOperateTypeEnum.In;
+    /// <summary>Goods taken out.</summary>
+    public const StoreFormOperateTypeEnum Out = StoreFormOperateTypeEnum.Out;
     /// <summary>Spare parts issued.</summary>
     public const StoreFormOperateTypeEnum 备件出库 = StoreFormOperateTypeEnum.Out;
     /// <summary>Parts issued to production.</summary>

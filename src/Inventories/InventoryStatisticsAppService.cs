@@ -1,9 +1,5 @@
 using AutoMapper.Configuration;
-using Jalrinix.SparePart.Customers;
 using Jalrinix.SparePart.Inventories.Dtos;
-using Jalrinix.SparePart.MRPInventories.Dtos;
-using Jalrinix.SparePart.MRPInventories;
-using Jalrinix.SparePart.ProductRequests;
 using Jalrinix.SparePart.Products.ProductCategories;
 using Jalrinix.SparePart.Products.Products;
 using Jalrinix.SparePart.Products;

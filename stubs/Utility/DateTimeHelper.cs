@@ -1,10 +1,10 @@
 // Stand-in for Jalrinix.Utility's DateTimeHelper (Jalrinix.Utility.Date), the maker's date library: the members the
-// program calls. The start and end of the period ("Day", "Month" or "Year") that holds a time.
+// program calls, as extension methods of DateTime as there. The start and end of the period ("Day", "Month" or "Year") that holds a time.
 namespace Jalrinix.Utility.Date
 {
     public static class DateTimeHelper
     {
-        public static DateTime GetTimeStartByType(DateTime time, string type) => type switch
+        public static DateTime GetTimeStartByType(this DateTime time, string type) => type switch
         {
             "Day" => time.Date,
             "Month" => new DateTime(time.Year, time.Month, 1, 0, 0, 0, time.Kind),
@@ -13,12 +13,19 @@ namespace Jalrinix.Utility.Date
         };
 
         /// <summary>The last tick of the period.</summary>
-        public static DateTime GetTimeEndByType(DateTime time, string type) => type switch
+        public static DateTime GetTimeEndByType(this DateTime time, string type) => type switch
         {
             "Day" => GetTimeStartByType(time, type).AddDays(1).AddTicks(-1),
             "Month" => GetTimeStartByType(time, type).AddMonths(1).AddTicks(-1),
             "Year" => GetTimeStartByType(time, type).AddYears(1).AddTicks(-1),
             _ => throw new ArgumentException($"Unknown period type: {type}", nameof(type))
         };
+
+        /// <summary>The week (Monday to Sunday) that holds a time: its first day and the first day of the next week.</summary>
+        public static DateTime[] GetCurrentWeeks(DateTime time)
+        {
+            var monday = time.Date.AddDays(-(((int)time.DayOfWeek + 6) % 7));
+            return new[] { monday, monday.AddDays(7) };
+        }
     }
 }

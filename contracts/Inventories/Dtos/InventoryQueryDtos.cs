@@ -95,3 +95,13 @@ public class ProductRoomWarningDto
     public decimal LockNum { get; set; }
     public bool IsOverLock { get; set; }
 }
+
+/// <summary>Stock put in, taken out and counted in one room in one call: each list that has lines makes its form.</summary>
+public class ProductInventoryInOutInput
+{
+    public Guid RoomId { get; set; }
+    public Guid? OperatorId { get; set; }
+    public List<Jalrinix.SparePart.Store.InStoreFormItemDto> InItems { get; set; }
+    public List<Jalrinix.SparePart.Store.OutStoreFormItemDto> OutItems { get; set; }
+    public List<Jalrinix.SparePart.Store.CreateCheckStoreFormItemDto> CheckItems { get; set; }
+}
