@@ -19,6 +19,10 @@ public class InventoryEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
     public Guid? OperatorId { get; set; }
     public string OperatorName { get; set; }
     public DateTime OperationTime { get; set; }
+    /// <summary>The room of the entry, where the form that made it names one.</summary>
+    public Guid? RoomId { get; set; }
+    /// <summary>A label of the entry's direction (in or out), where one is given.</summary>
+    public string InventoryInOut { get; set; }
 
     protected InventoryEntity() { }
 

@@ -16,6 +16,8 @@ namespace Extension.DataManager
         /// <summary>The parent's code, "" at the root.</summary>
         public string ParentCode { get; set; }
         public string Name { get; set; }
+        /// <summary>The row's name as the inventory queries read it.</summary>
+        public string DataName => Name;
         public string Value { get; set; }
         public bool Editable { get; set; }
         public bool IsDefault { get; set; }

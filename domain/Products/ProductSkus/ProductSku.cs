@@ -21,6 +21,8 @@ public class ProductSku : FullAuditedAggregateRoot<Guid>, IMultiTenant
     /// <summary>The shelf (store room area) that holds the stock.</summary>
     public Guid? ShelfId { get; set; }
     public decimal Num { get; set; }
+    /// <summary>The unit price of the batch.</summary>
+    public decimal Price { get; set; }
     /// <summary>The day the stock expires (made on, plus the warranty).</summary>
     public DateTime? ProductionInDate { get; set; }
 
