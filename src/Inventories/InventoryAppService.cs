@@ -303,7 +303,8 @@ public class InventoryAppService : ApplicationService, IInventoryAppService
         var requestLockRoomProducts = (await _requestFormItemRepository.GetQueryableAsync())
             .Where(s => (s.MaterialRequisitionsFormStatus == HighValueConsumableMaterialStateEnum.InitialState
                          || s.MaterialRequisitionsFormStatus == HighValueConsumableMaterialStateEnum.ProductPast
-                         || s.MaterialRequisitionsFormStatus == HighValueConsumableMaterialStateEnum.SendStorage)).GroupBy(g => new { g.ProductId, g.RoomId })
+                         // Mended: grouped in memory (AsEnumerable), as SQLite cannot run the nested grouping (no APPLY).
+                         || s.MaterialRequisitionsFormStatus == HighValueConsumableMaterialStateEnum.SendStorage)).AsEnumerable().GroupBy(g => new { g.ProductId, g.RoomId })
             .Select(g => new
             {
                 RoomId = g.Key.RoomId,
@@ -619,7 +620,8 @@ public class InventoryAppService : ApplicationService, IInventoryAppService
         var requestLockRoomProducts = (await _requestFormItemRepository.GetQueryableAsync())
             .Where(s => (s.MaterialRequisitionsFormStatus == HighValueConsumableMaterialStateEnum.InitialState
                          || s.MaterialRequisitionsFormStatus == HighValueConsumableMaterialStateEnum.SendStorage))
-            .GroupBy(g => new { g.ProductId, g.RoomId }).Select(g => new
+            // Mended: grouped in memory (AsEnumerable), as SQLite cannot run the nested grouping (no APPLY).
+            .AsEnumerable().GroupBy(g => new { g.ProductId, g.RoomId }).Select(g => new
             {
                 RoomId = g.Key.RoomId,
                 ProductId = g.Key.ProductId,
