@@ -180,4 +180,150 @@ public class InventoryTests : IClassFixture<SparePartFactory>
         Assert.Equal(HttpStatusCode.Forbidden, unknown.StatusCode);
         Assert.Contains("no-such-room", await unknown.Content.ReadAsStringAsync());
     }
+
+    // ---- the rules they rest on ----
+
+    private static readonly DateTime Day = new(2001, 3, 2, 10, 0, 0);
+
+    private async Task LedgerAsync(Guid productId, params (InventoryOperateTypeEnum type, decimal num, DateTime time, string batch)[] rows)
+        => await _factory.RunAsync(async sp =>
+        {
+            foreach (var r in rows)
+                await Get<IRepository<InventoryEntity, Guid>>(sp).InsertAsync(new InventoryEntity(Guid.NewGuid())
+                    { ProductId = productId, OperateType = r.type, Num = r.num, OperationTime = r.time, CreationTime = r.time, Batch = r.batch });
+        });
+
+    private async Task FormAsync(StoreFormOperateTypeEnum type, DateTime time, string batch, params (Guid room, Guid? shelf, Guid product, decimal num)[] lines)
+        => await _factory.RunAsync(async sp =>
+        {
+            var form = new StoreFormEntity { FormType = type, OperationTime = time, Batch = batch };
+            foreach (var l in lines)
+                form.StoreFormItems.Add(new StoreFormItemEntity { FormId = form.Id, RoomId = l.room, ShelfId = l.shelf, ProductId = l.product, Num = l.num });
+            await Get<IRepository<StoreFormEntity, Guid>>(sp).InsertAsync(form);
+        });
+
+    [Fact]
+    public async Task Ledger_list_pages_from_one_filters_whole_days_and_sorts_only_by_known_fields()
+    {
+        var w = await SeedAsync(forms: false);
+        await LedgerAsync(w.P1, Enumerable.Range(1, 5).Select(d => (InventoryOperateTypeEnum.InStore, (decimal)d, new DateTime(2001, 1, d, 18, 0, 0), "")).ToArray());
+
+        // SkipCount is a page number: page 2 of 2 rows is the 3rd and 4th newest.
+        var page = await Inventory(s => s.GetProductInventoryInOutAsync(new QueryProductInventoryInOutDto { ProductId = w.P1, SkipCount = 2, MaxResultCount = 2 }));
+        Assert.Equal(new[] { 3m, 2m }, page.Items.Select(i => i.SkuNum));
+        Assert.Equal(new DateTime(2001, 1, 3), page.Items[0].OperationTime);
+
+        async Task<decimal[]> ListAsync(string sorting, DateTime? start = null, DateTime? end = null) =>
+            (await Inventory(s => s.GetInventoryListAsync(new QueryInventoryDto { ProeuctId = w.P1, Sorting = sorting, StartDate = start, EndDate = end })))
+            .Items.Select(i => i.Num).ToArray();
+        Assert.Equal(new[] { 1m, 2m, 3m, 4m, 5m }, await ListAsync("num asc"));
+        foreach (var bad in new[] { "Num UP", "Num DESC,", "Num DESC extra" })
+            Assert.Equal(new[] { 5m, 4m, 3m, 2m, 1m }, await ListAsync(bad));
+        // The start day counts from midnight and the end day to its last moment.
+        Assert.Equal(new[] { 4m, 3m, 2m }, await ListAsync(null, new DateTime(2001, 1, 2, 23, 0, 0), new DateTime(2001, 1, 4)));
+    }
+
+    [Fact]
+    public async Task Room_statistics_sum_the_rooms_lines_and_each_area_with_its_sub_areas()
+    {
+        var w = await SeedAsync(forms: false);
+        var child = await _factory.RunAsync(async sp =>
+        {
+            var areas = Get<IRepository<StoreRoomArea, Guid>>(sp);
+            await areas.InsertAsync(new StoreRoomArea(Guid.NewGuid()) { RoomId = w.Room1, AreaName = "T", AreaCode = "T", LevelCode = "002" });
+            var c = await areas.InsertAsync(new StoreRoomArea(Guid.NewGuid()) { RoomId = w.Room1, AreaName = "S1", AreaCode = "S1", LevelCode = "001001" });
+            var sku = new Products.ProductSkus.ProductSku(Guid.NewGuid()) { ProductId = w.P1, RoomId = w.Room1, ShelfId = c.Id, Num = 4 };
+            await Get<IRepository<Products.ProductSkus.ProductSku, Guid>>(sp).InsertAsync(sku);
+            return c.Id;
+        });
+        var tShelf = await _factory.RunAsync(async sp => (await Get<IRepository<StoreRoomArea, Guid>>(sp).GetAsync(a => a.RoomId == w.Room1 && a.AreaCode == "T")).Id);
+        await FormAsync(StoreFormOperateTypeEnum.In, Day, "", (w.Room1, child, w.P1, 5), (w.Room1, tShelf, w.P2, 2), (w.Room2, w.Shelf2, w.P1, 7));
+        await FormAsync(StoreFormOperateTypeEnum.Out, Day, "", (w.Room1, w.Shelf1, w.P1, 1));
+        await FormAsync(StoreFormOperateTypeEnum.In, Day.AddMonths(-2), "", (w.Room1, w.Shelf1, w.P1, 100));
+
+        var rows = (await Statistics(s => s.GetRoomStatisticsAsync(new GetStoreRoomStatisticsRequestDto
+            { StoreRoomCode = w.Code1, Begin = new DateTime(2001, 3, 1), End = new DateTime(2001, 3, 31) }))).Items;
+        Assert.Null(rows[0].StoreRoomAreaCode);
+        var byArea = rows.ToDictionary(r => r.StoreRoomAreaCode ?? "room", r => (r.InFormCount, r.OutFormCount, r.CurrentStock));
+        Assert.Equal((7m, 1m, 4m), byArea["room"]);
+        Assert.Equal((5m, 1m, 4m), byArea["S"]);
+        Assert.Equal((5m, 0m, 4m), byArea["S1"]);
+        Assert.Equal((2m, 0m, 0m), byArea["T"]);
+        Assert.Equal(100, rows[0].TotalStock);
+
+        // Days run from the start's day while the raw span lasts: 1¾ days give rows for the 1st and the 2nd.
+        var days = (await Statistics(s => s.GetStoreRoomInAndOutStoreStatisticsAsync(new GetStoreRoomInAndOutStoreStatisticsRequestDto
+            { RoomId = w.Room1, Start = new DateTime(2001, 3, 1, 15, 0, 0), End = new DateTime(2001, 3, 3, 9, 0, 0) }))).Items;
+        Assert.Equal(new[] { (1, 0m, 0m), (2, 7m, 1m) }, days.Select(d => (d.Date.Day, d.InStoreNum, d.OutStoreNum)));
+        Assert.Equal("room " + w.Code1, days[0].RoomName);
+    }
+
+    [Fact]
+    public async Task Day_statistics_give_every_type_one_entry_a_day_and_filter_rooms_by_form_batch()
+    {
+        var w = await SeedAsync(forms: false);
+        var d1 = new DateTime(2001, 5, 1, 10, 0, 0);
+        await LedgerAsync(w.P1, (InventoryOperateTypeEnum.InStore, 4, d1, "B1"), (InventoryOperateTypeEnum.InStore, 2, d1.AddDays(2), "B2"),
+            (InventoryOperateTypeEnum.出库, 1, d1.AddDays(2), "B1"));
+        await FormAsync(StoreFormOperateTypeEnum.In, d1, "B1", (w.Room1, w.Shelf1, w.P1, 4));
+        var types = new List<InventoryOperateTypeEnum> { InventoryOperateTypeEnum.InStore, InventoryOperateTypeEnum.出库 };
+        Task<InventorySDto> DaysAsync(Guid? room) => Statistics(s => s.GetDayStatisticsAsync(new InventoryDayRequestDto
+            { OperateTypes = types, ProductId = w.P1, RoomId = room, Begin = d1, End = d1.AddDays(2) }));
+
+        var all = await DaysAsync(null);
+        Assert.Equal(new[] { 4m, 0m, 2m }, all.S1[InventoryOperateTypeEnum.InStore].Select(x => x.Count));
+        Assert.Equal(new[] { 0m, 0m, 1m }, all.S1[InventoryOperateTypeEnum.出库].Select(x => x.Count));
+        Assert.Equal(new[] { "当前周", "上周" }, all.S2[InventoryOperateTypeEnum.InStore].Select(x => x.Remark));
+
+        var room = await DaysAsync(w.Room1);
+        Assert.Equal(new[] { 4m, 0m, 0m }, room.S1[InventoryOperateTypeEnum.InStore].Select(x => x.Count));
+        Assert.Equal(1m, room.S1[InventoryOperateTypeEnum.出库][2].Count);
+
+        types = new();
+        await Assert.ThrowsAsync<Volo.Abp.UserFriendlyException>(() => DaysAsync(null));
+    }
+
+    [Fact]
+    public async Task Monthly_room_stock_is_the_months_last_snapshot_summed_over_rooms()
+    {
+        var w = await SeedAsync(forms: false);
+        await _factory.RunAsync(async sp =>
+        {
+            var repo = Get<IStoreRoomStockStatisticsRepository>(sp);
+            foreach (var (room, day, stock) in new[] { (w.Room1, 3, 5m), (w.Room1, 20, 8m), (w.Room2, 10, 3m) })
+                await repo.InsertAsync(new StoreRoomStockStatistics(Guid.NewGuid(), room, "r", new DateTime(1999, 2, day), stock, null));
+        });
+        Task<IReadOnlyList<StoreRoomStockMonthStatisticsDto>> MonthsAsync(Guid? room) => Statistics(async s => (await s.GetRoomStockAsync(
+            new StoreRoomStockMonthStatisticsRequestDto { RoomId = room, Start = new DateTime(1999, 1, 15), End = new DateTime(1999, 3, 3) })).Items);
+
+        Assert.Equal(new[] { 0m, 8m, 0m }, (await MonthsAsync(w.Room1)).Select(m => m.Stock));
+        var sum = await MonthsAsync(null);
+        Assert.Equal(new[] { 0m, 11m, 0m }, sum.Select(m => m.Stock));
+        Assert.Equal(new DateTime(1999, 2, 1), sum[1].Date);
+        Assert.All(sum, m => Assert.Equal(Guid.Empty, m.RoomId));
+    }
+
+    [Fact]
+    public async Task Room_flags_treat_minus_one_as_no_limit_and_low_stock_rooms_can_be_dropped()
+    {
+        var w = await SeedAsync(forms: false);
+        await _factory.RunAsync(async sp =>
+        {
+            var repo = Get<IRepository<StoreRoomWarnings.StoreRoomWarning, Guid>>(sp);
+            foreach (var (product, room, current, min, max) in new[] { (w.P1, w.Room1, 30m, -1m, 50m), (w.P1, w.Room2, 5m, 10m, -1m), (w.P2, w.Room1, 0m, 0m, -1m), (w.P2, w.Room2, 50m, 0m, 50m) })
+                await repo.InsertAsync(new StoreRoomWarnings.StoreRoomWarning(Guid.NewGuid()) { ProductId = product, RoomId = room, CurrentNum = current, MinLimit = min, MaxLimit = max });
+        });
+        async Task<Dictionary<(Guid, Guid), StoreRoomWarningDto>> FlagsAsync(bool dropLow) =>
+            (await Inventory(s => s.GetProductListWithRoomAndSkuAsync(new QueryProductWithInventoryDto { ProductName = w.Tag, IsFilterLowStockData = dropLow }))).Items
+            .SelectMany(p => p.RoomWarnings).ToDictionary(r => (r.ProductId, r.RoomId!.Value));
+
+        var flags = await FlagsAsync(false);
+        var (a, b, c, d) = (flags[(w.P1, w.Room1)], flags[(w.P1, w.Room2)], flags[(w.P2, w.Room1)], flags[(w.P2, w.Room2)]);
+        Assert.True(a.IsNormal && !a.IsOverMax && !a.IsOverMin);
+        Assert.True(!b.IsNormal && b.IsOverMin && !b.IsOverMax);
+        Assert.True(c.IsNormal && c.TotalAvaliableNum == 0);
+        Assert.True(d.IsNormal && d.IsOverMax);
+
+        Assert.DoesNotContain((w.P2, w.Room1), (await FlagsAsync(true)).Keys);
+    }
 }
