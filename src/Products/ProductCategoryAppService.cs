@@ -300,18 +300,17 @@ namespace Jalrinix.SparePart.Products
                     //新Code
                     string newCode = parentCode + (i + 1).ToString().PadLeft(_levelCodeLength, '0');
                     category.Code = newCode;
-                    // Each category is saved before its descendants are queried, and the
-                    // descendants are found by their unchanged old prefix. A later sibling can
-                    // take an earlier sibling's old code, so this per-item save-then-query order
-                    // decides which subtree a prefix query returns.
-                    _categoryRepository.UpdateAsync(category, true).Wait();
+                    // Nothing is saved before the unit of work ends, so the prefix query below
+                    // still sees the stored old codes: a later sibling that takes an earlier
+                    // sibling's old code does not pick up that sibling's moved subtree.
+                    _categoryRepository.UpdateAsync(category).Wait();
                     //下级的Code也要一并修改
                     var childCategoryList = _categoryRepository.GetQueryableAsync().Result.Where(c => c.Code.StartsWith(oldCode) && c.Code.Length > oldCode.Length).ToList();
                     childCategoryList.ForEach(c => {
                         c.Code = newCode + c.Code.Substring(oldCode.Length);
                         c.ParentCode = newCode + c.ParentCode.Substring(oldCode.Length);
                     });
-                    _categoryRepository.UpdateManyAsync(childCategoryList, true).Wait();
+                    _categoryRepository.UpdateManyAsync(childCategoryList).Wait();
                 }
             }
         }
@@ -327,7 +326,7 @@ namespace Jalrinix.SparePart.Products
             {
                 var category = _categoryRepository.GetAsync(input.CategoryId).Result;
                 //需要移动的类别以及同级其他类别，同时按照先后顺序排好序的列表
-                var categoryList = _categoryRepository.GetQueryableAsync().Result.Where(c => c.ParentCode == category.ParentCode).ToList();
+                var categoryList = _categoryRepository.GetQueryableAsync().Result.Where(c => c.ParentCode == category.ParentCode).OrderBy(c => c.Code).ToList();
                 //获取需要移动的类别在所有同级类别列表中的索引号
                 int index = categoryList.FindIndex(c => c.Id == category.Id);
                 //先从列表中移除，然后再根据移动方向将这个类别插入到相应位置

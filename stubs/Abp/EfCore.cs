@@ -38,6 +38,11 @@ namespace Volo.Abp.EntityFrameworkCore
             foreach (var entityType in modelBuilder.Model.GetEntityTypes().ToList())
             {
                 if (entityType.BaseType != null) continue;
+                // As ABP's ConfigureValueGenerated: a Guid key is given by the program (IGuidGenerator), never by the
+                // database, so an entity with its key already set that is reached through a navigation is added.
+                if (typeof(IEntity<Guid>).IsAssignableFrom(entityType.ClrType) && entityType.FindProperty("Id") is { } idProperty
+                    && idProperty.PropertyInfo?.IsDefined(typeof(System.ComponentModel.DataAnnotations.Schema.DatabaseGeneratedAttribute), true) != true)
+                    modelBuilder.Entity(entityType.ClrType).Property("Id").ValueGeneratedNever();
                 typeof(AbpDbContext<TDbContext>).GetMethod(nameof(ConfigureFilters), BindingFlags.Instance | BindingFlags.NonPublic)!
                     .MakeGenericMethod(entityType.ClrType).Invoke(this, new object[] { modelBuilder });
             }
@@ -200,14 +205,27 @@ namespace Volo.Abp.EntityFrameworkCore
         public virtual async Task<TEntity> GetAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = true, CancellationToken cancellationToken = default)
             => await FindAsync(predicate, includeDetails, cancellationToken) ?? throw new EntityNotFoundException(typeof(TEntity));
 
+        /// <summary>As ABP's repositories: an entity with an empty Guid key gets one from the IGuidGenerator when inserted.</summary>
+        protected virtual void CheckAndSetId(TEntity entity)
+        {
+            if (entity is not IEntity<Guid> { Id: var id } || id != Guid.Empty || typeof(TEntity).GetProperty("Id") is not { } idProperty) return;
+            // The DbContext (AbpDbContext) carries the application's services.
+            var services = DbContext.GetType().GetProperty("ServiceProvider")?.GetValue(DbContext) as IServiceProvider;
+            var generator = services?.GetService<Volo.Abp.Guids.IGuidGenerator>() ?? Volo.Abp.Guids.SequentialGuidGenerator.Instance;
+            idProperty.SetValue(entity, generator.Create());
+        }
+
         public virtual async Task<TEntity> InsertAsync(TEntity entity, bool autoSave = false, CancellationToken cancellationToken = default)
         {
+            CheckAndSetId(entity);
             var saved = (await DbSet.AddAsync(entity, cancellationToken)).Entity;
             await SaveIfAsync(autoSave, cancellationToken);
             return saved;
         }
         public virtual async Task InsertManyAsync(IEnumerable<TEntity> entities, bool autoSave = false, CancellationToken cancellationToken = default)
         {
+            entities = entities.ToList();
+            foreach (var entity in entities) CheckAndSetId(entity);
             await DbSet.AddRangeAsync(entities, cancellationToken);
             await SaveIfAsync(autoSave, cancellationToken);
         }
