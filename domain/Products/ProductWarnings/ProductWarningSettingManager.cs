@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Domain.Services;
 
 namespace Jalrinix.SparePart.Products.ProductWarnings;
@@ -15,7 +16,7 @@ public class ProductWarningSettingManager : DomainService, IProductWarningSettin
 
     public async Task<ProductWarningSetting> CreateOrUpdateAsync(Guid productId, decimal maxLimit, decimal minLimit, Guid? roomId)
     {
-        var setting = await _repository.FindAsync(x => x.ProductId == productId && x.RoomId == roomId, includeDetails: false);
+        var setting = await _repository.FirstOrDefaultAsync(x => x.ProductId == productId && x.RoomId == roomId);
         if (setting == null)
         {
             return await _repository.InsertAsync(new ProductWarningSetting(GuidGenerator.Create(), productId, roomId, maxLimit, minLimit, CurrentTenant.Id));
