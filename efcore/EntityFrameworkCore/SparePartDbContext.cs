@@ -80,6 +80,10 @@ public class SparePartDbContext : AbpDbContext<SparePartDbContext>
 
     protected override void OnModelCreating(ModelBuilder builder)
     {
+        builder.Entity<ProductWarningSetting>(b =>
+        {
+            b.HasOne(x => x.Product).WithMany(x => x.WarningSettings).HasForeignKey(x => x.ProductId);
+        });
         builder.Entity<ProductTag>(b =>
         {
             b.HasKey(x => new { x.ProductId, x.TagId });
