@@ -8,8 +8,14 @@ namespace Jalrinix.SparePart.ApplyProductPlans;
 public class ApplyProductPlanItem : FullAuditedEntity<long>, IMultiTenant
 {
     public Guid? TenantId { get; set; }
+    /// <summary>The plan the line belongs to.</summary>
+    public Guid RequestProductFormId { get; set; }
+    public Guid ProductId { get; set; }
+    public Guid ProductSkuId { get; set; }
+    public string ProductName { get; set; }
+    public decimal Num { get; set; }
 
-    protected ApplyProductPlanItem() { }
+    public ApplyProductPlanItem() { }
 
     public ApplyProductPlanItem(long id) : base(id) { }
 }

@@ -8,6 +8,10 @@ namespace Jalrinix.SparePart.Purchase;
 public class PurchaseApplayBusiness : FullAuditedEntity<Guid>, IMultiTenant
 {
     public Guid? TenantId { get; set; }
+    /// <summary>The application it belongs to.</summary>
+    public Guid ApplayId { get; set; }
+    public string BusinessNo { get; set; }
+    public string BusinessName { get; set; }
 
     protected PurchaseApplayBusiness() { }
 

@@ -8,6 +8,14 @@ namespace Jalrinix.SparePart.Purchase;
 public class PurchaseApplayItem : FullAuditedEntity<Guid>, IMultiTenant
 {
     public Guid? TenantId { get; set; }
+    /// <summary>The application the line belongs to.</summary>
+    public Guid ApplayId { get; set; }
+    public Guid ProductId { get; set; }
+    public string ProductCode { get; set; }
+    public string ProductName { get; set; }
+    public decimal Num { get; set; }
+    public decimal Price { get; set; }
+    public string Remark { get; set; }
 
     protected PurchaseApplayItem() { }
 

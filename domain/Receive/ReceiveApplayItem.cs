@@ -8,6 +8,13 @@ namespace Jalrinix.SparePart.Receive;
 public class ReceiveApplayItem : FullAuditedEntity<Guid>, IMultiTenant
 {
     public Guid? TenantId { get; set; }
+    /// <summary>The record the line belongs to.</summary>
+    public Guid ApplayId { get; set; }
+    public Guid ProductId { get; set; }
+    public string ProductCode { get; set; }
+    public string ProductName { get; set; }
+    public decimal ApplayNumber { get; set; }
+    public string Remark { get; set; }
 
     protected ReceiveApplayItem() { }
 

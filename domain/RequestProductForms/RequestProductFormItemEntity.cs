@@ -8,8 +8,17 @@ namespace Jalrinix.SparePart.RequestProductForms;
 public class RequestProductFormItemEntity : FullAuditedEntity<long>, IMultiTenant
 {
     public Guid? TenantId { get; set; }
+    public Guid RequestProductFormId { get; set; }
+    public Guid ProductId { get; set; }
+    /// <summary>Empty until the parts are taken out of a given SKU.</summary>
+    public Guid ProductSkuId { get; set; }
+    public string ProductCode { get; set; }
+    public string ProductName { get; set; }
+    public string ProductSpec { get; set; }
+    public int Num { get; set; }
+    public string Remark { get; set; }
 
-    protected RequestProductFormItemEntity() { }
+    public RequestProductFormItemEntity() { }
 
     public RequestProductFormItemEntity(long id) : base(id) { }
 }

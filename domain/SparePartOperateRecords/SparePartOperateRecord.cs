@@ -1,4 +1,5 @@
 using System;
+using SparePart.Core;
 using Volo.Abp.Domain.Entities.Auditing;
 using Volo.Abp.MultiTenancy;
 
@@ -8,6 +9,14 @@ namespace Jalrinix.SparePart.SparePartOperateRecords;
 public class SparePartOperateRecord : FullAuditedAggregateRoot<Guid>, IMultiTenant
 {
     public Guid? TenantId { get; set; }
+    public Guid ProductId { get; set; }
+    public string ProductName { get; set; }
+    public InventoryOperateTypeEnum InventoryOperateType { get; set; }
+    public decimal Count { get; set; }
+    public string Remark { get; set; }
+    /// <summary>The user who did it.</summary>
+    public Guid? Operator { get; set; }
+    public string OperateName { get; set; }
 
     protected SparePartOperateRecord() { }
 

@@ -13,6 +13,8 @@ public class StoreRoomWarning : FullAuditedAggregateRoot<Guid>, IMultiTenant
     public string ProductName { get; set; }
     /// <summary>How many are in the room now.</summary>
     public decimal CurrentNum { get; set; }
+    /// <summary>How many of <see cref="CurrentNum"/> are promised to open requisitions.</summary>
+    public decimal LockNum { get; set; }
 
     protected StoreRoomWarning() { }
 

@@ -104,6 +104,30 @@ public class SparePartDbContext : AbpDbContext<SparePartDbContext>
         builder.Entity<StoreFormItemEntity>(b => b.Property(x => x.Id).ValueGeneratedOnAdd());
         builder.Entity<RequestProductFormItemEntity>(b => b.Property(x => x.Id).ValueGeneratedOnAdd());
         builder.Entity<ApplyProductPlanItem>(b => b.Property(x => x.Id).ValueGeneratedOnAdd());
+        // The lines of the request forms, plans, purchase applications and receive-apply records are part of them:
+        // always read with them.
+        builder.Entity<RequestProductFormEntity>(b =>
+        {
+            b.HasMany(x => x.RequestProductFormItems).WithOne().HasForeignKey(x => x.RequestProductFormId).OnDelete(DeleteBehavior.Cascade);
+            b.Navigation(x => x.RequestProductFormItems).AutoInclude();
+        });
+        builder.Entity<ApplyProductPlan>(b =>
+        {
+            b.HasMany(x => x.RequestProductFormItems).WithOne().HasForeignKey(x => x.RequestProductFormId).OnDelete(DeleteBehavior.Cascade);
+            b.Navigation(x => x.RequestProductFormItems).AutoInclude();
+        });
+        builder.Entity<PurchaseApplay>(b =>
+        {
+            b.HasMany(x => x.Items).WithOne().HasForeignKey(x => x.ApplayId).OnDelete(DeleteBehavior.Cascade);
+            b.HasMany(x => x.Orders).WithOne().HasForeignKey(x => x.ApplayId).OnDelete(DeleteBehavior.Cascade);
+            b.Navigation(x => x.Items).AutoInclude();
+            b.Navigation(x => x.Orders).AutoInclude();
+        });
+        builder.Entity<ReceiveApplay>(b =>
+        {
+            b.HasMany(x => x.Items).WithOne().HasForeignKey(x => x.ApplayId).OnDelete(DeleteBehavior.Cascade);
+            b.Navigation(x => x.Items).AutoInclude();
+        });
         base.OnModelCreating(builder);
     }
 }

@@ -1,5 +1,4 @@
 using Jalrinix.AbpFlowable.Dtos;
-using Jalrinix.Coder.Application.Contracts.Coder;
 using Jalrinix.SparePart.AbpFlowable;
 using Jalrinix.SparePart.ApplyProductPlans;
 using Jalrinix.SparePart.Products;

@@ -1,11 +1,5 @@
 using AutoMapper.Internal.Mappers;
-using Jalrinix.AbpExtensions.Core.FileBase.Application;
-using Jalrinix.SparePart.FilesInfo;
-using Jalrinix.SparePart.MaterialReceiveApplays;
-using Jalrinix.SparePart.MaterialRecords;
 using Jalrinix.SparePart.Receive.Dtos;
-using Jalrinix.SparePart.StoreHouses;
-using Jalrinix.SparePart.Warehouse;
 using Jalrinix.Utility;
 using Microsoft.AspNetCore.Authorization;
 using System;

@@ -5,7 +5,6 @@ using Jalrinix.SparePart.RequestProductForms.AbpFlowable;
 using Jalrinix.SparePart.SparePartOperateRecords;
 using Jalrinix.SparePart.StoreRooms;
 using Jalrinix.SparePart.WorkFlows;
-using Jalrinix.Utility.Extensions;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

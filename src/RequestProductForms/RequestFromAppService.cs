@@ -1,7 +1,6 @@
 using DataPipeline.Application.Contracts.Users;
 using Jalrinix.AbpFlowable.Dtos;
 using Jalrinix.SparePart.AbpFlowable;
-using Jalrinix.SparePart.Common.Enums;
 using Jalrinix.SparePart.Products;
 using Jalrinix.SparePart.Products.Products;
 using Jalrinix.SparePart.Purchase.Dtos;

@@ -300,6 +300,17 @@ namespace Volo.Abp.Application.Services
 
         protected virtual async Task<IQueryable<TEntity>> CreateFilteredQueryAsync(TGetListInput input) => await ReadOnlyRepository.GetQueryableAsync();
 
+        protected virtual Task<TEntity> GetEntityByIdAsync(TKey id) => Repository.GetAsync(id);
+        protected virtual Task CheckCreatePolicyAsync() => CheckPolicyAsync(CreatePolicyName);
+        protected virtual Task CheckUpdatePolicyAsync() => CheckPolicyAsync(UpdatePolicyName);
+
+        /// <summary>Sets the entity's tenant to the current one, when there is one and the entity has a settable TenantId.</summary>
+        protected virtual void TryToSetTenantId(TEntity entity)
+        {
+            if (entity is IMultiTenant && CurrentTenant.Id.HasValue && entity.GetType().GetProperty("TenantId") is { CanWrite: true } tenantProp)
+                tenantProp.SetValue(entity, CurrentTenant.Id);
+        }
+
         protected virtual IQueryable<TEntity> ApplySorting(IQueryable<TEntity> query, TGetListInput input)
         {
             if (input is ISortedResultRequest sorted && !string.IsNullOrWhiteSpace(sorted.Sorting)) return query.OrderBy(sorted.Sorting);

@@ -120,11 +120,30 @@ namespace Volo.Abp.Domain.Entities
     [Serializable]
     public abstract class AggregateRoot : Entity, IAggregateRoot { }
 
-    [Serializable]
-    public abstract class BasicAggregateRoot<TKey> : Entity<TKey>, IAggregateRoot<TKey>
+    /// <summary>An entity that queues events; the DbContext publishes them when it saves the entity.</summary>
+    public interface IGeneratesDomainEvents
     {
+        IEnumerable<object> GetLocalEvents();
+        IEnumerable<object> GetDistributedEvents();
+        void ClearLocalEvents();
+        void ClearDistributedEvents();
+    }
+
+    [Serializable]
+    public abstract class BasicAggregateRoot<TKey> : Entity<TKey>, IAggregateRoot<TKey>, IGeneratesDomainEvents
+    {
+        private readonly List<object> _localEvents = new();
+        private readonly List<object> _distributedEvents = new();
         protected BasicAggregateRoot() { }
         protected BasicAggregateRoot(TKey id) : base(id) { }
+        public virtual IEnumerable<object> GetLocalEvents() => _localEvents.ToList();
+        public virtual IEnumerable<object> GetDistributedEvents() => _distributedEvents.ToList();
+        public virtual void ClearLocalEvents() => _localEvents.Clear();
+        public virtual void ClearDistributedEvents() => _distributedEvents.Clear();
+        /// <summary>Queues an event for the local event bus, published when the entity is next saved.</summary>
+        protected virtual void AddLocalEvent(object eventData) => _localEvents.Add(eventData);
+        /// <summary>Queues an event for the distributed event bus, published when the entity is next saved.</summary>
+        protected virtual void AddDistributedEvent(object eventData) => _distributedEvents.Add(eventData);
     }
 
     [Serializable]

@@ -68,17 +68,50 @@ namespace Volo.Abp.EntityFrameworkCore
         public override async Task<int> SaveChangesAsync(bool acceptAllChangesOnSuccess, CancellationToken cancellationToken = default)
         {
             var events = ApplyConcepts();
+            var domainEvents = TakeDomainEvents();
             var result = await base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken);
             await PublishAsync(events);
+            await PublishDomainEventsAsync(domainEvents);
             return result;
         }
 
         public override int SaveChanges(bool acceptAllChangesOnSuccess)
         {
             var events = ApplyConcepts();
+            var domainEvents = TakeDomainEvents();
             var result = base.SaveChanges(acceptAllChangesOnSuccess);
             PublishAsync(events).GetAwaiter().GetResult();
+            PublishDomainEventsAsync(domainEvents).GetAwaiter().GetResult();
             return result;
+        }
+
+        /// <summary>The events the tracked aggregates queued (AddLocalEvent/AddDistributedEvent), taken off them.</summary>
+        private (List<object> local, List<object> distributed) TakeDomainEvents()
+        {
+            var local = new List<object>();
+            var distributed = new List<object>();
+            foreach (var entity in ChangeTracker.Entries().Select(e => e.Entity).OfType<IGeneratesDomainEvents>().ToList())
+            {
+                local.AddRange(entity.GetLocalEvents());
+                distributed.AddRange(entity.GetDistributedEvents());
+                entity.ClearLocalEvents();
+                entity.ClearDistributedEvents();
+            }
+            return (local, distributed);
+        }
+
+        private async Task PublishDomainEventsAsync((List<object> local, List<object> distributed) events)
+        {
+            if (events.local.Count > 0)
+            {
+                var bus = ServiceProvider.GetRequiredService<ILocalEventBus>();
+                foreach (var e in events.local) await bus.PublishAsync(e.GetType(), e);
+            }
+            if (events.distributed.Count > 0)
+            {
+                var bus = ServiceProvider.GetRequiredService<Volo.Abp.EventBus.Distributed.IDistributedEventBus>();
+                foreach (var e in events.distributed) await bus.PublishAsync(e.GetType(), e);
+            }
         }
 
         private List<object> ApplyConcepts()

@@ -17,6 +17,9 @@ namespace DataPipeline.Application.Contracts.Users
         public string Email { get; set; }
         public string PhoneNumber { get; set; }
         public List<Guid> OrganizationUnitIds { get; set; } = new();
+
+        /// <summary>Surname and name, as the service shows a user; the user name when both are empty.</summary>
+        public string GetFullName() => $"{Surname}{Name}".Trim() is { Length: > 0 } n ? n : UserName;
     }
 
     public interface IHdUserAppService

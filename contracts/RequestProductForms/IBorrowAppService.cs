@@ -1,0 +1,16 @@
+using System;
+using System.Threading.Tasks;
+using Jalrinix.SparePart.RequestProductForms.Dtos;
+using Jalrinix.SparePart.WorkFlows;
+using Volo.Abp.Application.Dtos;
+using Volo.Abp.Application.Services;
+
+namespace Jalrinix.SparePart.RequestProductForms;
+
+public interface IBorrowAppService : IApplicationService
+{
+    Task<Guid> BorrowRequestFormAddAsync(CreateRequestFormDto input);
+    Task WorkflowCallback(WFCallbackDto input);
+    Task<RequestFormDto> GetRequestFormAsync(Guid requestFormId);
+    Task<PagedResultDto<RequestFormDto>> GetRequestFormListAsync(QueryRequestFormDto param);
+}

@@ -1,0 +1,8 @@
+using System;
+using Volo.Abp.Domain.Repositories;
+
+namespace Jalrinix.SparePart.Purchase;
+
+public interface IPurchaseApplayItemRepository : IRepository<PurchaseApplayItem, Guid>
+{
+}

@@ -1,0 +1,8 @@
+using System;
+using Volo.Abp.Domain.Repositories;
+
+namespace Jalrinix.SparePart.Receive;
+
+public interface IReceiveApplayItemRepository : IRepository<ReceiveApplayItem, Guid>
+{
+}
