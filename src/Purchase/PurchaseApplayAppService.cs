@@ -230,7 +230,9 @@ namespace Jalrinix.SparePart.Purchase
                 entity.Status = PurchaseApplayEnum.已审批;
                 await _purchaseApplayRepository.UpdateAsync(entity, autoSave: true);
 
-                var purchaseBudget = await _purchaseBudgetRepository.FindAsync(s => s.DepartmentId == entity.DepartmentId);
+                // Mended: only the department's current budget (Status 1); once a new budget retired the old one, the
+                // department has two and a lookup by department alone failed.
+                var purchaseBudget = await _purchaseBudgetRepository.FindAsync(s => s.DepartmentId == entity.DepartmentId && s.Status == 1);
                 if (purchaseBudget != null)
                 {
                     if (purchaseBudget.UsedAmount + entity.TotalAmount <= purchaseBudget.BudgetAmount)
