@@ -13,10 +13,13 @@ public class StoreRoomWarning : FullAuditedAggregateRoot<Guid>, IMultiTenant
     public string ProductName { get; set; }
     /// <summary>How many are in the room now.</summary>
     public decimal CurrentNum { get; set; }
-    /// <summary>How many of <see cref="CurrentNum"/> are promised to open requisitions.</summary>
-    public decimal LockNum { get; set; }
 
     protected StoreRoomWarning() { }
 
     public StoreRoomWarning(Guid id) : base(id) { }
+
+    /// <summary>How many are promised to request forms not yet issued.</summary>
+    public decimal LockNum { get; set; }
+    public decimal MaxLimit { get; set; }
+    public decimal MinLimit { get; set; }
 }

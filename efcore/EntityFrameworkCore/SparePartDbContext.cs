@@ -128,6 +128,19 @@ public class SparePartDbContext : AbpDbContext<SparePartDbContext>
             b.HasMany(x => x.Items).WithOne().HasForeignKey(x => x.ApplayId).OnDelete(DeleteBehavior.Cascade);
             b.Navigation(x => x.Items).AutoInclude();
         });
+        // The lines of store forms and amendments are part of them: always loaded with them (as
+        // ABP's repositories load an aggregate's details), and so are a room's administrators.
+        builder.Entity<StoreFormEntity>(b =>
+        {
+            b.HasMany(x => x.StoreFormItems).WithOne(x => x.StoreForm).HasForeignKey(x => x.FormId);
+            b.Navigation(x => x.StoreFormItems).AutoInclude();
+        });
+        builder.Entity<AmendForm>(b =>
+        {
+            b.HasMany(x => x.Items).WithOne().HasForeignKey(x => x.FormId);
+            b.Navigation(x => x.Items).AutoInclude();
+        });
+        builder.Entity<StoreRoom>(b => b.Navigation(x => x.StoreRoomAdministrators).AutoInclude());
         base.OnModelCreating(builder);
     }
 }

@@ -300,14 +300,14 @@ namespace Volo.Abp.Application.Services
 
         protected virtual async Task<IQueryable<TEntity>> CreateFilteredQueryAsync(TGetListInput input) => await ReadOnlyRepository.GetQueryableAsync();
 
-        protected virtual Task<TEntity> GetEntityByIdAsync(TKey id) => Repository.GetAsync(id);
         protected virtual Task CheckCreatePolicyAsync() => CheckPolicyAsync(CreatePolicyName);
         protected virtual Task CheckUpdatePolicyAsync() => CheckPolicyAsync(UpdatePolicyName);
+        protected virtual Task<TEntity> GetEntityByIdAsync(TKey id) => Repository.GetAsync(id);
 
-        /// <summary>Sets the entity's tenant to the current one, when there is one and the entity has a settable TenantId.</summary>
+        /// <summary>Sets a new multi-tenant entity's tenant to the current one, when there is a current tenant.</summary>
         protected virtual void TryToSetTenantId(TEntity entity)
         {
-            if (entity is IMultiTenant && CurrentTenant.Id.HasValue && entity.GetType().GetProperty("TenantId") is { CanWrite: true } tenantProp)
+            if (entity is IMultiTenant && CurrentTenant.Id.HasValue && typeof(TEntity).GetProperty("TenantId") is { CanWrite: true } tenantProp)
                 tenantProp.SetValue(entity, CurrentTenant.Id);
         }
 

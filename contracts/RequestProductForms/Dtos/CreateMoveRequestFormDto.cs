@@ -23,7 +23,7 @@ public class CreateMoveRequestFormDto
 public class MoveOutStoreItemDto
 {
     public Guid ProductSkuId { get; set; }
-    public int Num { get; set; }
+    public decimal Num { get; set; }
 }
 
 public class MoveInStoreItemDto
@@ -32,5 +32,5 @@ public class MoveInStoreItemDto
     /// <summary>The shelf in the target room.</summary>
     public Guid? RoomAreaId { get; set; }
     public DateTime? ProductionDate { get; set; }
-    public int Num { get; set; }
+    public decimal Num { get; set; }
 }
