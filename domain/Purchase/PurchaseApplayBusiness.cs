@@ -13,7 +13,8 @@ public class PurchaseApplayBusiness : FullAuditedEntity<Guid>, IMultiTenant
     public string BusinessNo { get; set; }
     public string BusinessName { get; set; }
 
-    protected PurchaseApplayBusiness() { }
+    /// <summary>A new line (as the object mapper makes it from its DTO) with an id of its own, so that the lines of one record differ before they are saved.</summary>
+    protected PurchaseApplayBusiness() : this(Guid.NewGuid()) { }
 
     public PurchaseApplayBusiness(Guid id) : base(id) { }
 }

@@ -17,7 +17,8 @@ public class PurchaseApplayItem : FullAuditedEntity<Guid>, IMultiTenant
     public decimal Price { get; set; }
     public string Remark { get; set; }
 
-    protected PurchaseApplayItem() { }
+    /// <summary>A new line (as the object mapper makes it from its DTO) with an id of its own, so that the lines of one record differ before they are saved.</summary>
+    protected PurchaseApplayItem() : this(Guid.NewGuid()) { }
 
     public PurchaseApplayItem(Guid id) : base(id) { }
 }

@@ -16,7 +16,8 @@ public class ReceiveApplayItem : FullAuditedEntity<Guid>, IMultiTenant
     public decimal ApplayNumber { get; set; }
     public string Remark { get; set; }
 
-    protected ReceiveApplayItem() { }
+    /// <summary>A new line (as the object mapper makes it from its DTO) with an id of its own, so that the lines of one record differ before they are saved.</summary>
+    protected ReceiveApplayItem() : this(Guid.NewGuid()) { }
 
     public ReceiveApplayItem(Guid id) : base(id) { }
 }
