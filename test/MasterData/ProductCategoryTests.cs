@@ -69,7 +69,7 @@ public class ProductCategoryTests : IClassFixture<SparePartFactory>
             var shelf = await areas.CreateAsync(new CreateStoreAreaDto { RoomId = room.Id, AreaCode = "S1", AreaName = "S1" });
             await areas.CreateAsync(new CreateStoreAreaDto { RoomId = room.Id, AreaCode = "S2", AreaName = "S2" });
             var product = await sp.GetRequiredService<IRepository<StoreProductEntity, Guid>>().InsertAsync(new StoreProductEntity(Guid.NewGuid()) { ProductName = "SAE 90", CategoryId = oil.Id });
-            await sp.GetRequiredService<IRepository<StoreFormItemEntity, long>>().InsertAsync(new StoreFormItemEntity(0) { ProductId = product.Id, RoomId = room.Id, ShelfId = shelf.Id });
+            await sp.GetRequiredService<IRepository<StoreFormEntity, Guid>>().InsertAsync(new StoreFormEntity { StoreFormItems = [new StoreFormItemEntity(0) { ProductId = product.Id, RoomId = room.Id, ShelfId = shelf.Id }] });
         });
 
         var found = Assert.Single((await Categories(s => s.GetCategoriesInStoreAsync(code))).Items);
