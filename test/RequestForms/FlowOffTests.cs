@@ -44,3 +44,42 @@ public class FlowOffTests : IClassFixture<SparePartFactory>
         Assert.Equal((ApplyProductPlanStateEnum.Audit, null), (plan.State, plan.WorkflowTemplateInstanceId));
     }
 }
+
+/// <summary>The host telling the other systems of taken requisitions and approved purchases (CommonSettings:IsPublish_*).</summary>
+public class PublishingSparePartFactory : FlowableSparePartFactory
+{
+    protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder)
+    {
+        base.ConfigureWebHost(builder);
+        builder.UseSetting("CommonSettings:IsPublish_ReceiveApplay", "true");
+        builder.UseSetting("CommonSettings:IsPublish_PurchaseApplay", "true");
+    }
+}
+
+public class PublishingTests : IClassFixture<PublishingSparePartFactory>
+{
+    private readonly PublishingSparePartFactory _factory;
+    public PublishingTests(PublishingSparePartFactory factory) { _factory = factory; }
+
+    [Fact]
+    public async Task Approved_requisitions_and_purchases_are_told_to_the_other_systems_when_saved()
+    {
+        var stock = await _factory.RunAsync(sp => Stock.SeedAsync(sp));
+        var requisition = await _factory.RunAsync(sp => sp.GetRequiredService<RequestFromAppService>().RequestFormAddAsync(new CreateRequestFormDto
+        {
+            ProcessDefinitionKey = "requisition", RoomId = stock.RoomId, AuditOrganizationUnitId = Guid.NewGuid(),
+            Items = [new() { ProductId = stock.P1, Num = 2 }, new() { ProductId = stock.P2, Num = 1 }]
+        }));
+        var purchase = await _factory.RunAsync(sp => sp.GetRequiredService<IPurchaseApplayAppService>().CreateAsync(new CreateUpdatePurchaseApplayDto
+        {
+            ApplayName = "P", Status = PurchaseApplayEnum.待审批, TotalAmount = 50, Items = [new() { ProductName = "Filter", Num = 1 }, new() { ProductName = "Belt", Num = 1 }]
+        }));
+        await _factory.RunAsync(sp => sp.GetRequiredService<RequestFromAppService>().WorkflowCallback(new() { BusinessId = requisition.ToString() }));
+        await _factory.RunAsync(sp => sp.GetRequiredService<IPurchaseApplayAppService>().WorkflowCallback(new() { BusinessId = purchase.Id.ToString() }));
+
+        var published = _factory.Services.GetRequiredService<Volo.Abp.EventBus.Distributed.DistributedEventBus>().PublishedEvents.ToList();
+        var form = Assert.Single(published.OfType<RequestProductFormEto>(), x => x.Id == requisition);
+        Assert.Equal(("Room", 2), (form.RoomName, form.Items.Count));
+        Assert.Equal(("WangLi", 50m), published.OfType<PurchaseApplayEto>().Where(x => x.Id == purchase.Id).Select(x => (x.CreatorName, x.TotalAmount)).Single());
+    }
+}
