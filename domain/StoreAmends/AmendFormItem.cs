@@ -23,7 +23,8 @@ public class AmendFormItem : FullAuditedEntity<Guid>, IMultiTenant
     public decimal BiasNum { get; set; }
     public decimal AfterNum { get; set; }
 
-    protected AmendFormItem() { }
+    /// <summary>A new line with a key of its own (lines are mapped from the input, with no key).</summary>
+    protected AmendFormItem() : base(Guid.NewGuid()) { }
 
     public AmendFormItem(Guid id) : base(id) { }
 }
