@@ -9,6 +9,8 @@ public enum StoreFormOperateTypeEnum
     Out = 2,
     /// <summary>Stock-taking: the counted quantities replace the stock.</summary>
     CheckStore = 3,
+    /// <summary>Parts moved between rooms (a move's out form, and its in form).</summary>
+    StoreMove = 4,
     /// <summary>Faulty parts put back in.</summary>
     Fault = 5,
     /// <summary>Unused parts flowing back in.</summary>

@@ -41,4 +41,33 @@ public class RequestProductFormEntity : FullAuditedAggregateRoot<Guid>, IMultiTe
     protected RequestProductFormEntity() { }
 
     public RequestProductFormEntity(Guid id) : base(id) { }
+
+    /// <summary>Tells the other systems (distributed event, sent when the form is saved) that the form was taken.</summary>
+    public void PublishDistributedEventData(string roomCode, string roomName)
+    {
+        AddDistributedEvent(new RequestProductFormEto
+        {
+            Id = Id,
+            TenantId = TenantId,
+            Code = Code,
+            Title = Title,
+            RequestUserId = RequestUserId,
+            RequestUserName = RequestUserName,
+            RequestOrganizationUnitId = RequestOrganizationUnitId,
+            RequestOrganizationUnitName = RequestOrganizationUnitName,
+            RoomCode = roomCode,
+            RoomName = roomName,
+            BusinessType = BusinessType,
+            BusinessNo = BusinessNo,
+            BusinessName = BusinessName,
+            PlanUseTime = PlanUseTime,
+            Items = RequestProductFormItems.ConvertAll(i => new RequestProductFormEto.Item
+            {
+                ProductId = i.ProductId,
+                ProductCode = i.ProductCode,
+                ProductName = i.ProductName,
+                Num = i.Num
+            })
+        });
+    }
 }
