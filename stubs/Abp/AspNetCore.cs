@@ -161,13 +161,14 @@ namespace Volo.Abp.AspNetCore.Mvc
         public static string Kebab(string s) => Regex.Replace(s, "(?<=[a-z0-9])([A-Z])|(?<=[A-Z])([A-Z][a-z])", "-$1$2").ToLowerInvariant();
     }
 
-    /// <summary>Each call runs in one unit of work, saved when the action ends without an error.</summary>
+    /// <summary>Each call runs in one unit of work, saved (and committed) when the action ends without an error.</summary>
     public class UnitOfWorkActionFilter : IAsyncActionFilter
     {
         public async Task OnActionExecutionAsync(ActionExecutingContext context, ActionExecutionDelegate next)
         {
             var manager = context.HttpContext.RequestServices.GetRequiredService<IUnitOfWorkManager>();
-            using var uow = manager.Begin(context.HttpContext.RequestServices);
+            // As ABP: a call other than GET runs in a transaction, so a refusal undoes what it had saved.
+            using var uow = manager.Begin(context.HttpContext.RequestServices, isTransactional: !HttpMethods.IsGet(context.HttpContext.Request.Method));
             var executed = await next();
             if (executed.Exception == null || executed.ExceptionHandled) await uow.CompleteAsync();
         }

@@ -70,8 +70,11 @@ namespace Volo.Abp.EntityFrameworkCore
             var events = ApplyConcepts();
             var domainEvents = TakeDomainEvents();
             var result = await base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken);
-            await PublishAsync(events);
-            await PublishDomainEventsAsync(domainEvents);
+            await AfterUnitOfWorkAsync(async () =>
+            {
+                await PublishAsync(events);
+                await PublishDomainEventsAsync(domainEvents);
+            });
             return result;
         }
 
@@ -80,9 +83,24 @@ namespace Volo.Abp.EntityFrameworkCore
             var events = ApplyConcepts();
             var domainEvents = TakeDomainEvents();
             var result = base.SaveChanges(acceptAllChangesOnSuccess);
-            PublishAsync(events).GetAwaiter().GetResult();
-            PublishDomainEventsAsync(domainEvents).GetAwaiter().GetResult();
+            AfterUnitOfWorkAsync(async () =>
+            {
+                await PublishAsync(events);
+                await PublishDomainEventsAsync(domainEvents);
+            }).GetAwaiter().GetResult();
             return result;
+        }
+
+        /// <summary>
+        /// The events of a save are published when the current unit of work has completed (and its transaction is
+        /// committed), as ABP publishes them with the unit of work; with no unit of work, at once.
+        /// </summary>
+        private Task AfterUnitOfWorkAsync(Func<Task> publish)
+        {
+            var uow = ServiceProvider.GetService<IUnitOfWorkManager>()?.Current;
+            if (uow == null || uow.IsCompleted) return publish();
+            uow.OnCompleted(publish);
+            return Task.CompletedTask;
         }
 
         /// <summary>The events the tracked aggregates queued (AddLocalEvent/AddDistributedEvent), taken off them.</summary>

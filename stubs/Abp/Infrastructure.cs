@@ -264,7 +264,10 @@ namespace Volo.Abp.BackgroundJobs
         Task<string> EnqueueAsync<TArgs>(TArgs args, BackgroundJobPriority priority = BackgroundJobPriority.Normal, TimeSpan? delay = null);
     }
 
-    /// <summary>Runs each job at once, in-process, in its own scope and unit of work; a failing job is logged.</summary>
+    /// <summary>
+    /// Runs each job in-process, in its own scope and unit of work, once the unit of work that queued it has completed
+    /// (at once when there is none); a failing job is logged.
+    /// </summary>
     public class InProcessBackgroundJobManager : IBackgroundJobManager, ISingletonDependency
     {
         private readonly IServiceScopeFactory _scopeFactory;
@@ -279,6 +282,15 @@ namespace Volo.Abp.BackgroundJobs
         public async Task<string> EnqueueAsync<TArgs>(TArgs args, BackgroundJobPriority priority = BackgroundJobPriority.Normal, TimeSpan? delay = null)
         {
             var id = Guid.NewGuid().ToString();
+            // As a stored job runs once the unit of work that queued it is committed, so does this one.
+            var current = _unitOfWorkManager.Current;
+            if (current != null && !current.IsCompleted) current.OnCompleted(() => RunAsync(args));
+            else await RunAsync(args);
+            return id;
+        }
+
+        private async Task RunAsync<TArgs>(TArgs args)
+        {
             using var scope = _scopeFactory.CreateScope();
             var jobs = scope.ServiceProvider.GetRequiredService<JobTypes>().For(typeof(TArgs)).ToList();
             if (jobs.Count == 0) throw new AbpException($"No background job for {typeof(TArgs).FullName}");
@@ -294,7 +306,6 @@ namespace Volo.Abp.BackgroundJobs
             {
                 _logger.LogError(ex, "Background job {Job} failed", jobs[0].Name);
             }
-            return id;
         }
     }
 
