@@ -15,7 +15,6 @@ public class SparePartEntityFrameworkCoreModule : AbpModule
     {
         var services = context.Services;
         services.AddAbpDbContext<SparePartDbContext>((serviceProvider, options) =>
-            options.UseSqlite(serviceProvider.GetRequiredService<IConfiguration>().GetConnectionString("Default"))
-                .ReplaceService<Microsoft.EntityFrameworkCore.Migrations.IMigrationsSqlGenerator, SparePartSqliteMigrationsSqlGenerator>());
+            options.UseSqlite(serviceProvider.GetRequiredService<IConfiguration>().GetConnectionString("Default")));
     }
 }

@@ -1,3 +1,4 @@
+using Jalrinix.SparePart.Products.Products;
 using Extension.DataManager;
 using Jalrinix.SparePart.Factories;
 using Jalrinix.SparePart.Products.ProductSkus;
@@ -85,8 +86,12 @@ public class StoreRoomTests : IClassFixture<SparePartFactory>
         var code = NewCode();
         await Rooms(s => s.CreateAsync(new CreateStoreDto { RoomCode = code, RoomName = "Full" }));
         var room = (await Rooms(s => s.GetAllListAsync())).Single(x => x.RoomCode == code);
-        var warning = await _factory.RunAsync(sp => sp.GetRequiredService<IRepository<StoreRoomWarning, Guid>>()
-            .InsertAsync(new StoreRoomWarning(Guid.NewGuid()) { RoomId = room.Id, ProductId = Guid.NewGuid(), CurrentNum = 1 }));
+        var warning = await _factory.RunAsync(async sp =>
+        {
+            var product = await sp.GetRequiredService<IRepository<StoreProductEntity, Guid>>().InsertAsync(new StoreProductEntity(Guid.NewGuid()) { ProductName = "Held" });
+            return await sp.GetRequiredService<IRepository<StoreRoomWarning, Guid>>()
+                .InsertAsync(new StoreRoomWarning(Guid.NewGuid()) { RoomId = room.Id, ProductId = product.Id, CurrentNum = 1 });
+        });
 
         await Assert.ThrowsAsync<UserFriendlyException>(() => Rooms(s => s.DeleteAsync(room.Id)));
 
