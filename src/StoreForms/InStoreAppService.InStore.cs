@@ -158,14 +158,14 @@ public partial class InStoreAppService
             var sameItems = (from a in input.Items
                              from b in allExistFormItems
                              where a.ProductId == b.ProductId && a.ShelfId == b.ShelfId && a.ProductionDate == b.ProductionDate && a.Num > 0
-                             select a).ToList();
+                             select a).Distinct().ToList(); // mended: a line matching two earlier lines was listed, and merged, twice
 
-            // 入库产品数量加上入库记录中的产品数量
+            // 入库产品数量加上入库记录中的产品数量（mended: the newest earlier line already holds the day's total, so it alone is added）
             foreach (var item in sameItems)
             {
                 item.Num += allExistFormItems.Where(
                         i => i.ProductId == item.ProductId && i.ShelfId == item.ShelfId && i.ProductionDate == item.ProductionDate)
-                    .Sum(i => i.Num);
+                    .MaxBy(i => i.Id).Num;
             }
 
             // 扣库存
@@ -358,9 +358,9 @@ public partial class InStoreAppService
                 TenantId = CurrentTenant.Id,
                 ProductId = item.ProductId,
                 ProductName = item.ProductName,
-                Count = item.Num,
+                Count = inNums[storeFormItems.IndexOf(item)], // mended: the record told the merged total
                 InventoryOperateType = InventoryOperateTypeEnum.InStore,
-                Remark = $"{item.ProductName}备件新入库{storeRoom.RoomName}仓库{item.Num}{item.Unit}," +
+                Remark = $"{item.ProductName}备件新入库{storeRoom.RoomName}仓库{inNums[storeFormItems.IndexOf(item)]}{item.Unit}," +
                          $"本仓库余量{addWarning.CurrentNum}",
                 Operator = newStoreForm.OperatorId,
                 OperateName = newStoreForm.OperatorName
@@ -384,7 +384,7 @@ public partial class InStoreAppService
                 {
                     TenantId = CurrentTenant.Id,
                     ProductId = item.ProductId,
-                    ProductCode = item.ProductName,
+                    ProductCode = allProducts.First(p => p.Id == item.ProductId).ProductCode, // mended: was the product's name
                     ProductName = item.ProductName, // mended: the new SKU had no product name (outbound lines and ledger rows copy it)
                     FactoryId = item.FactoryId,
                     SupplierId = item.SupplierId,
@@ -400,6 +400,7 @@ public partial class InStoreAppService
                 };
 
                 await _productSkuRepository.InsertAsync(addSku);
+                item.ProductSkuId = addSku.Id; // mended: inbound lines named no SKU
             }
             else
             {
@@ -415,6 +416,7 @@ public partial class InStoreAppService
                 }
 
                 updatePs.AddNum(inNums[storeFormItems.IndexOf(item)]); // mended: was the merged total
+                item.ProductSkuId = updatePs.Id;
             }
         }
 

@@ -252,7 +252,8 @@ public class StoreFormAppService : SparePartAppService, IStoreFormAppService
             var queryable = await _storeFormRepository.WithDetailsAsync();
 
             var monthStorForms = await AsyncExecuter.ToListAsync(
-                queryable.Where(x => x.OperationTime >= thisMonthStart && x.OperationTime <= thisMonthEnd)
+                queryable.WhereIf(input.RoomId != null, x => x.StoreFormItems.Any(i => i.RoomId == input.RoomId!.Value)) // mended: the room was ignored
+                .Where(x => x.OperationTime >= thisMonthStart && x.OperationTime <= thisMonthEnd)
             );
 
             // The bucket is dated by its month start. Classification uses the entity's
@@ -261,9 +262,9 @@ public class StoreFormAppService : SparePartAppService, IStoreFormAppService
             {
                 Date = thisMonthStart,
                 InStore = monthStorForms.Where(x => x.IsInStore()).SelectMany(x => x.StoreFormItems)
-                .Sum(x => x.Num),
+                .WhereIf(input.RoomId != null, x => x.RoomId == input.RoomId!.Value).Sum(x => x.Num),
                 OutStore = monthStorForms.Where(x => x.IsOutStore()).SelectMany(x => x.StoreFormItems)
-                .Sum(x => x.Num),
+                .WhereIf(input.RoomId != null, x => x.RoomId == input.RoomId!.Value).Sum(x => x.Num),
                 RoomId = input.RoomId
             };
 

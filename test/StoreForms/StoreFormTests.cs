@@ -109,7 +109,9 @@ public class StoreFormTests : IClassFixture<SparePartFactory>
 
         var (sku1, sku2) = await SkusAsync(s);
         Assert.Equal((5m, s.Shelf1, new DateTime(2028, 1, 10)), (sku1.Num, sku1.ShelfId.Value, sku1.ProductionInDate.Value));
-        Assert.Equal(20m, sku2.Num);
+        Assert.Equal((20m, s.Code1, s.Code2), (sku2.Num, sku1.ProductCode, sku2.ProductCode));
+        var saved = await _factory.RunAsync(sp => Repo<StoreFormEntity>(sp).GetAsync(id));
+        Assert.Equal(new Guid?[] { sku1.Id, sku2.Id }.Order(), saved.StoreFormItems.Select(i => i.ProductSkuId).Order());
         Assert.Equal(new[] { 5m, 20m }, (await ListAsync<StoreRoomWarning>(x => x.RoomId == s.Room)).OrderBy(x => x.CurrentNum).Select(x => x.CurrentNum));
         var ledger = await ListAsync<InventoryEntity>(x => x.ProductId == s.P1 || x.ProductId == s.P2);
         Assert.Equal(new[] { 5m, 20m }, ledger.Where(x => x.OperateType == InventoryOperateTypeEnum.InStore).Select(x => x.Num).Order());
@@ -224,17 +226,20 @@ public class StoreFormTests : IClassFixture<SparePartFactory>
         Assert.Equal(13, months.Count);
         Assert.Equal(new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1), months[^1].Date);
         Assert.True(months[^1].InStore >= 25 && months[^1].OutStore >= 3 && months[0].InStore == 0);
+        var roomMonth = (await _admin.GetFromJsonAsync<ListResultDto<StoreFormDateStatisticsDto>>($"api/app/store-form/store-form-month-statistics?roomId={s.Room}")).Items;
+        Assert.Equal((25m, 3m), (roomMonth[^1].InStore, roomMonth[^1].OutStore));
     }
 
     [Fact]
     public async Task Amendments_move_sku_quantities_by_their_bias_and_are_updated_read_listed_and_deleted()
     {
         var s = await SeedAsync();
-        await InStoreAsync(s);
+        var inId = await InStoreAsync(s);
         var (sku1, sku2) = await SkusAsync(s);
+        Task<T> Amend<T>(Func<IAmendFormAppService, Task<T>> act) => _factory.RunAsync(sp => act(sp.GetRequiredService<IAmendFormAppService>()));
+
         var outId = await PostAsync<Guid>("api/app/out-store/out-store", new { roomId = s.Room, items = new[] { new { productSkuId = sku1.Id, num = 2 }, new { productSkuId = sku2.Id, num = 3 } } });
         CreateUpdateAmendFormDto Input(decimal bias1) => new() { InOutFormId = outId, Items = { new() { ProductId = s.P1, BiasNum = bias1 }, new() { ProductId = s.P2, BiasNum = 2 } } };
-        Task<T> Amend<T>(Func<IAmendFormAppService, Task<T>> act) => _factory.RunAsync(sp => act(sp.GetRequiredService<IAmendFormAppService>()));
 
         var refused = await Assert.ThrowsAsync<UserFriendlyException>(() => Amend(x => x.CreateAsync(Input(4))));
         Assert.Contains("Sku库存单元数量不足", refused.Message);
@@ -255,6 +260,10 @@ public class StoreFormTests : IClassFixture<SparePartFactory>
         Assert.Equal(amend.Id, Assert.Single((await Amend(x => x.GetListAsync(new GetAmendFormDto { InOutFormId = outId }))).Items).Id);
         await Amend(async x => { await x.DeleteAsync(amend.Id); return true; });
         await Assert.ThrowsAsync<EntityNotFoundException>(() => Amend(x => x.GetAsync(amend.Id)));
+
+        // An inbound form is amended as scrap, through the SKUs its lines name.
+        var scrap = await Amend(x => x.CreateAsync(new CreateUpdateAmendFormDto { InOutFormId = inId, Items = { new() { ProductId = s.P2, BiasNum = 1 } } }));
+        Assert.Equal((StoreAmendTypeEnum.报废, sku2.Id), (scrap.AmendType, scrap.Items.Single().ProductSkuId.Value));
     }
 
     [Fact]
@@ -279,6 +288,11 @@ public class StoreFormTests : IClassFixture<SparePartFactory>
         var third = await PostAsync<Guid>("api/app/in-store/in-store", new { roomId = s.Room, operatorId = s.Operator, items = new[] { new { productId = s.P2, shelfId = s.Shelf1, num = 1 } } });
         var lines = (await _factory.RunAsync(sp => Repo<StoreFormEntity>(sp).GetAsync(third))).StoreFormItems;
         Assert.Equal(new[] { 1m, 5m, 7m, 20m }, lines.Select(x => x.Num).Order());
+
+        // A line matching both earlier P1 lines is merged once, onto the day's total.
+        var fourth = await PostAsync<Guid>("api/app/in-store/in-store", new { roomId = s.Room, operatorId = s.Operator, items = new[] { new { productId = s.P1, shelfId = s.Shelf1, num = 1, productionDate = "2026-01-10" } } });
+        Assert.Equal(8m, (await _factory.RunAsync(sp => Repo<StoreFormEntity>(sp).GetAsync(fourth))).StoreFormItems.Single(x => x.ProductId == s.P1).Num);
+        Assert.Equal(new[] { 1m, 2m, 5m }, (await ListAsync<SparePartOperateRecords.SparePartOperateRecord>(x => x.ProductId == s.P1)).Select(x => x.Count).Order());
     }
 
     [Fact]
