@@ -12,7 +12,7 @@ public class ProductWarningRepository : EfCoreRepository<SparePartDbContext, Pro
     }
 }
 
-/// <summary>The warning settings; with details, each is read with its product.</summary>
+/// <summary>The warning settings; with details, each is read with its product and the product's tags.</summary>
 public class ProductWarningSettingRepository : EfCoreRepository<SparePartDbContext, ProductWarningSetting, Guid>, IProductWarningSettingRepository
 {
     public ProductWarningSettingRepository(IDbContextProvider<SparePartDbContext> dbContextProvider) : base(dbContextProvider)
@@ -21,6 +21,6 @@ public class ProductWarningSettingRepository : EfCoreRepository<SparePartDbConte
 
     public override async Task<IQueryable<ProductWarningSetting>> WithDetailsAsync(params Expression<Func<ProductWarningSetting, object>>[] propertySelectors)
         => propertySelectors == null || propertySelectors.Length == 0
-            ? (await GetQueryableAsync()).Include(x => x.Product)
+            ? (await GetQueryableAsync()).Include(x => x.Product).ThenInclude(x => x.Tags).ThenInclude(x => x.Tag)
             : await base.WithDetailsAsync(propertySelectors);
 }

@@ -83,6 +83,7 @@ public class ProductWarningAndStockJobTests : IClassFixture<SparePartFactory>
         Assert.Equal((ProductWarningLevel.High, 60m), (warning.Level, warning.Stock));
 
         await SetStockAsync(pump.Id, 10);
+        await SkuAsync(_factory, pump.Id, roomB, 60); // room B's stock is not weighed against room A's limits
         await RunWarningJobAsync(pump.Id);
         Assert.Empty(await WarningsAsync(pump.Id));
 
