@@ -23,6 +23,8 @@ public class RequestProductFormItemEntity : FullAuditedEntity<long>, IMultiTenan
     public HighValueConsumableMaterialStateEnum MaterialRequisitionsFormStatus { get; set; }
     /// <summary>The quantity the director approved.</summary>
     public int QuantityRequisitionDirectorLead { get; set; }
+    /// <summary>The form of the line.</summary>
+    public RequestProductFormEntity RequestProductFormEntity { get; set; }
 
     public RequestProductFormItemEntity() { }
 

@@ -110,7 +110,7 @@ public class SparePartDbContext : AbpDbContext<SparePartDbContext>
         // always read with them.
         builder.Entity<RequestProductFormEntity>(b =>
         {
-            b.HasMany(x => x.RequestProductFormItems).WithOne().HasForeignKey(x => x.RequestProductFormId).OnDelete(DeleteBehavior.Cascade);
+            b.HasMany(x => x.RequestProductFormItems).WithOne(x => x.RequestProductFormEntity).HasForeignKey(x => x.RequestProductFormId).OnDelete(DeleteBehavior.Cascade);
             b.Navigation(x => x.RequestProductFormItems).AutoInclude();
         });
         builder.Entity<ApplyProductPlan>(b =>

@@ -592,76 +592,94 @@ public class InventoryAppService : ApplicationService, IInventoryAppService
         return true;
     }
 
+    // GetProductWarningListAsync, moved here from src/Store/InventoryAppService.cs (another version of this class, kept out of the build) in place of an unfinished draft.
     /// <summary>
-    /// 查询药品的库存预警信息列表
+    /// 库存预警列表
     /// </summary>
-    /// <param name="param"></param>
-    /// <returns></returns>
-    public async Task<PagedResultDto<ProductRoomWarningDto>> GetProductWarningListAsync(QueryProductWarningDto param)
+    public async Task<PagedResultDto<ProductRoomWarningDto>> GetProductWarningListAsync(
+        QueryProductWarningDto param)
     {
-        var query = (await _productRepository.GetQueryableAsync()).Select(x => new ProductRoomWarningDto()
+        if (param.Sorting.IsNullOrWhiteSpace())
         {
-            RoomWarning = x.StoreRoomWarnings.Select(w => new StoreRoomWarningDto()
-            {
-                RoomId = w.RoomId,
-            }).Where(w => w.RoomId == param.RoomId)
-        });
-
-        // DefaultIfEmpty makes this a left join, so a product without a warning for the room still
-        // yields a row, with RoomId null.
-        var skuAndRestockQuery = from q in query
-            from sa in q.RoomWarning.DefaultIfEmpty()
-            select new
-            {
-                q,
-                sa.RoomId
-            };
-
-        var requestLockRoomProducts = (await _requestFormItemRepository.GetQueryableAsync())
-            .Where(s => (s.MaterialRequisitionsFormStatus == HighValueConsumableMaterialStateEnum.InitialState
-                         || s.MaterialRequisitionsFormStatus == HighValueConsumableMaterialStateEnum.SendStorage))
-            // Mended: grouped in memory (AsEnumerable), as SQLite cannot run the nested grouping (no APPLY).
-            .AsEnumerable().GroupBy(g => new { g.ProductId, g.RoomId }).Select(g => new
-            {
-                RoomId = g.Key.RoomId,
-                ProductId = g.Key.ProductId,
-                Count = g.Sum(x => x.QuantityRequisitionDirectorLead),
-                CheckRoomStatus = g.GroupBy(w => new { w.RoomId, w.MaterialRequisitionsFormStatus })
-                    .Select(w => new { RoomId = w.Key.RoomId, Status = w.Key.MaterialRequisitionsFormStatus }).ToList()
-            }).ToList();
-
-        var list = skuAndRestockQuery.Select(s => new ProductRoomWarningDto
-        {
-        }).ToList();
-
-        foreach (var product in list)
-        {
-            // The lock check uses the room from the query, not the product's own room.
-            if (requestLockRoomProducts.Exists(s => s.RoomId == param.RoomId && s.ProductId == product.ProductId))
-            {
-                decimal lockNum = 0;
-
-                var currNum = product.SKUList.Where(s => s.ProductId == product.ProductId).Sum(s => s.Num);
-                product.CurrentNum = currNum;
-                product.LockNum = lockNum - currNum;
-                product.IsOverLock = product.LockNum > currNum;
-
-
-                // LockNum always ends as 0 in both branches. IsOverLock is computed before this
-                // reset.
-                product.LockNum = 0;
-            }
-            else
-            {
-                product.LockNum = 0;
-                product.IsOverLock = false;
-            }
+            param.Sorting = "BuyNum DESC"; // 默认按采购量倒序
         }
+                    
+        // 1. 查询商品列表
+        var productList = ObjectMapper.Map<List<StoreProductEntity>, List<ProductDto>>(
+            await _productRepository.ToListAsync());
+    
+        // 2. 提前计算所有商品的待出库量（减少循环内查询）
+        var needListDict = (await _requestFormItemRepository.GetQueryableAsync())
+            .Where(i => i.RequestProductFormEntity.FormType == RequestFormTypeEnum.领用 &&
+                        i.RequestProductFormEntity.State == RequestProductFormStateEnum.WaitOutConfirm)
+            .GroupBy(i => i.ProductId)
+            .Select(g => new { ProductId = g.Key, Count = g.Sum(i => i.Num) })
+            .ToDictionary(k => k.ProductId, v => v.Count);
 
-        // The total is the size of the unpaged in-memory list.
-        var totalCount = list.Count;
+        // 3. 提前查询所有库存预警记录
+        var roomId = param.RoomId;
+        // Loads every warning record, for all rooms, in one query. TotalNum needs all rooms
+        // even when a room filter is set.
+        var roomWarningList = await _storeRoomWarningRepository.ToListAsync();
+    
+        // 4. 构建库存预警DTO列表
+        var result = productList.Select(p =>
+        {
+            // 查找当前库房-商品的预警记录
+            StoreRoomWarning? roomWarning =null;
+            
+            // A room warning record is looked up only when a room filter is set. Without a
+            // filter it stays null and the product-level values are used.
+            if (roomId.HasValue)
+              roomWarning=  roomWarningList.FirstOrDefault(w => 
+                 w.ProductId == p.Id && w.RoomId == roomId.Value);
 
-        return new PagedResultDto<ProductRoomWarningDto>(totalCount, list);
+            var dto = new ProductRoomWarningDto
+            {
+                ProductId = p.Id,
+                ProductName = p.ProductName,
+                MaxLimit = roomId.HasValue ? roomWarning?.MaxLimit ?? 0 : p.MaxLimit,
+                MinLimit =roomId.HasValue ? roomWarning?.MinLimit ?? 0 : p.MinLimit,
+                TotalNum =  roomWarningList.Where(w => w.ProductId == p.Id).Sum(w => (int)w.CurrentNum),
+            };
+            // With a room filter, CurrentNum is that room's stock, or 0 when the product has
+            // no warning record there. Without a room filter it falls back to TotalNum across
+            // all rooms.
+            dto.CurrentNum = roomId.HasValue ? roomWarning?.CurrentNum ?? 0 : (decimal)dto.TotalNum;
+            // Pending issue quantity for the product across all rooms. It is 0 when no
+            // outbound application form includes the product.
+            dto.NeedNum = needListDict.GetOrDefault(p.Id); // 待领取数量
+            // Balance can go negative when pending issues are larger than the stock counted
+            // here. With a room filter, room stock is compared against pending issues from
+            // every room.
+            dto.BalanceNum = dto.CurrentNum - dto.NeedNum; // 实际余量
+            // 计算采购量： 保证在最低预警上面即可
+            var buyNum = dto.CurrentNum - (dto.MaxLimit > dto.MinLimit ? dto.MaxLimit : dto.MinLimit) - dto.NeedNum;
+            // A positive difference means stock already covers the limit plus the pending
+            // issues, so nothing needs buying. Otherwise the shortfall is flipped to a
+            // positive quantity. BuyNum is therefore never negative.
+            dto.BuyNum = buyNum > 0 ? 0 : -buyNum;
+                           
+            return dto;
+        }).ToList();
+        
+        // Sorting uses a dynamic LINQ string, so it accepts computed fields such as BuyNum
+        // that only exist on the DTO.
+        result = result
+            .AsQueryable()
+            .OrderBy(param.Sorting)
+            .ToList();
+
+        // 分页处理（基于内存数据）
+        var totalCount = result.Count();
+        // Paging happens after the in-memory sort, so totalCount is the full number of
+        // products.
+        var pagedResult = result
+            .Skip(param.SkipCount)
+            .Take(param.MaxResultCount)
+            .ToList();
+
+        return new PagedResultDto<ProductRoomWarningDto>(totalCount, pagedResult);
     }
     #endregion 各科室库存明细
 }

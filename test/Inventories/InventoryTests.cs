@@ -4,6 +4,7 @@ using System.Text.Json;
 using Jalrinix.SparePart.Inventories;
 using Jalrinix.SparePart.Inventories.Dtos;
 using Jalrinix.SparePart.Products.Products;
+using Jalrinix.SparePart.RequestProductForms;
 using Jalrinix.SparePart.Store;
 using Jalrinix.SparePart.Store.InventoryInOut;
 using Jalrinix.SparePart.StoreFroms;
@@ -12,6 +13,7 @@ using Jalrinix.SparePart.StoreRooms;
 using Jalrinix.SparePart.StoreRoomStockStatisticEntitys;
 using Microsoft.Extensions.DependencyInjection;
 using SparePart.Core;
+using Volo.Abp.Application.Dtos;
 using Volo.Abp.Domain.Repositories;
 
 namespace Jalrinix.SparePart.Inventories;
@@ -144,11 +146,27 @@ public class InventoryTests : IClassFixture<SparePartFactory>
         Assert.True(room1.IsOverMin);
         Assert.False(room1.IsOverMax);
         Assert.False(room1.IsNormal);
+    }
 
-        // One row per product, with or without a warning row of the room.
-        var list = await Inventory(s => s.GetProductWarningListAsync(new QueryProductWarningDto { RoomId = w.Room1 }));
-        Assert.Equal(list.Items.Count, list.TotalCount);
-        Assert.True(list.TotalCount >= 2);
+    [Fact]
+    public async Task Warning_list_shows_the_limits_stock_pending_issue_and_quantity_to_buy_of_each_product()
+    {
+        var w = await SeedAsync();
+        await Inventory(s => s.SetStoreRoomWarningAsync(new SetStoreRoomWarningDto { ProductId = w.P1, RoomId = w.Room1, MinLimit = 8, MaxLimit = 10 }));
+        // Requisitions of P1 ×2: one approved and waiting to be taken out (pending), one taken already.
+        await _factory.RunAsync(async sp =>
+        {
+            foreach (var state in new[] { RequestProductFormStateEnum.WaitOutConfirm, RequestProductFormStateEnum.已领用 })
+                await Get<IRepository<RequestProductFormEntity, Guid>>(sp).InsertAsync(new RequestProductFormEntity(Guid.NewGuid())
+                    { FormType = RequestFormTypeEnum.领用, State = state, RequestProductFormItems = { new() { ProductId = w.P1, Num = 2 } } });
+        });
+
+        var list = await _factory.ClientFor(SparePartFactory.AdminId)
+            .GetFromJsonAsync<PagedResultDto<ProductRoomWarningDto>>($"api/app/inventory/product-warning-list?RoomId={w.Room1}&MaxResultCount=1000");
+        var (p1, p2) = (list.Items.Single(r => r.ProductId == w.P1), list.Items.Single(r => r.ProductId == w.P2));
+        Assert.Equal((8m, 10m, 7m, 12, 2m, 5m, 5m), (p1.MinLimit, p1.MaxLimit, p1.CurrentNum, p1.TotalNum, p1.NeedNum, p1.BalanceNum, p1.BuyNum));
+        Assert.Equal((4m, 0m, 0m), (p2.CurrentNum, p2.NeedNum, p2.BuyNum));
+        Assert.Equal(list.Items.Select(r => r.BuyNum).OrderByDescending(n => n), list.Items.Select(r => r.BuyNum));
     }
 
     [Fact]

@@ -80,7 +80,8 @@ public class QueryInventoryDto : PagedAndSortedResultRequestDto
     public Guid? ProeuctId { get; set; }
 }
 
-public class QueryProductWarningDto
+/// <summary>The stock warning list: a room (else every room's stock and the products' own limits); paged and sorted.</summary>
+public class QueryProductWarningDto : PagedAndSortedResultRequestDto
 {
     public Guid? RoomId { get; set; }
 }
@@ -94,6 +95,17 @@ public class ProductRoomWarningDto
     public decimal CurrentNum { get; set; }
     public decimal LockNum { get; set; }
     public bool IsOverLock { get; set; }
+    public string ProductName { get; set; }
+    public decimal MaxLimit { get; set; }
+    public decimal MinLimit { get; set; }
+    /// <summary>The stock of every room.</summary>
+    public int TotalNum { get; set; }
+    /// <summary>Pending issue: the counts of approved requisitions waiting to be taken out.</summary>
+    public decimal NeedNum { get; set; }
+    /// <summary>The stock less the pending issue.</summary>
+    public decimal BalanceNum { get; set; }
+    /// <summary>The quantity to buy to reach the higher limit after the pending issue.</summary>
+    public decimal BuyNum { get; set; }
 }
 
 /// <summary>Stock put in, taken out and counted in one room in one call: each list that has lines makes its form.</summary>
