@@ -144,6 +144,7 @@ public class ReceiveApplayAppService : CrudAppService<ReceiveApplay,
             // One empty item list throws here and stops the whole batch before anything is
             // inserted.
             var entity = await MapToEntityAsync(d);
+            entity.ApplayNo = d.ApplayNo;
 
             entitys.Add(entity);
         }

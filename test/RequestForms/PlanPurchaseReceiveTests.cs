@@ -155,6 +155,7 @@ public class PlanPurchaseReceiveTests : IClassFixture<FlowableSparePartFactory>
         var listed = await Call<IReceiveApplayAppService, Volo.Abp.Application.Dtos.PagedResultDto<ReceiveApplayDto>>(s => s.GetListAsync(new GetReceiveApplayDto { KeyWords = name, MaxResultCount = 10 }));
         Assert.Equal(new[] { ("WO-1", 1), ("WO-2", 2), ("WO-3", 2) }, listed.Items.Select(x => (x.BusinessNo, x.Items.Count)).Order());
         Assert.All(listed.Items, x => Assert.Equal(0, x.Status));
+        Assert.Equal(new[] { "_1", "_2" }, listed.Items.Where(x => x.BusinessNo != "WO-1").Select(x => x.ApplayNo[^2..]).Order());
         Assert.Equal("WangLi", listed.Items.Single(x => x.BusinessNo == "WO-1").CreatorName);
     }
 
