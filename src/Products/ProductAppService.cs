@@ -756,8 +756,8 @@ namespace Jalrinix.SparePart.Products
 
         public async Task CodeMarkAsync(CodeMarkRequestDto input)
         {
-            // One label event is published per item; each product must exist, or GetAsync throws
-            // and the events not yet published for later items are not sent.
+            // One label event is published per item, sent once the unit of work completes; each
+            // product must exist, or GetAsync throws and no label event is sent.
             foreach (var item in input.CodeMarkItems)
             {
                 var product = await _productRepository.GetAsync(item.ProductId);

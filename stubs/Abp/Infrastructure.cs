@@ -169,7 +169,10 @@ namespace Volo.Abp.EventBus
         Task PublishAsync(Type eventType, object eventData, bool onUnitOfWorkComplete = true);
     }
 
-    /// <summary>Delivers an event in-process to the registered handlers of its type or of a base type, each in its own scope and unit of work.</summary>
+    /// <summary>
+    /// Delivers an event in-process to the registered handlers of its type or of a base type, each in its own scope and unit of work,
+    /// once the current unit of work has completed (at once when there is none or onUnitOfWorkComplete is false).
+    /// </summary>
     public abstract class InProcessEventBus : IEventBus
     {
         private readonly IServiceScopeFactory _scopeFactory;
@@ -185,6 +188,8 @@ namespace Volo.Abp.EventBus
 
         public virtual async Task PublishAsync(Type eventType, object eventData, bool onUnitOfWorkComplete = true)
         {
+            var current = _unitOfWorkManager.Current;
+            if (onUnitOfWorkComplete && current != null && !current.IsCompleted) { current.OnCompleted(() => PublishAsync(eventType, eventData, false)); return; }
             PublishedEvents.Enqueue(eventData);
             foreach (var (handlerType, handledType) in _registry.Find(_handlerInterface, eventType))
             {
@@ -231,7 +236,7 @@ namespace Volo.Abp.EventBus.Distributed
     {
         Task PublishAsync<TEvent>(TEvent eventData, bool onUnitOfWorkComplete = true, bool useOutbox = true) where TEvent : class;
     }
-    /// <summary>Stands in for a message broker: events are delivered in-process to the distributed handlers.</summary>
+    /// <summary>Stands in for a message broker with no outbox (so useOutbox changes nothing): events are delivered in-process to the distributed handlers.</summary>
     public class DistributedEventBus : InProcessEventBus, IDistributedEventBus, ISingletonDependency
     {
         public DistributedEventBus(IServiceScopeFactory scopeFactory, IUnitOfWorkManager uowManager, HandlerRegistry registry)

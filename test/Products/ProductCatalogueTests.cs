@@ -94,9 +94,10 @@ public class ProductCatalogueTests : IClassFixture<SparePartFactory>
         Assert.Equal(new[] { (pump.ProductCode, 2), (bolt.ProductCode, 5) }, events.Select(x => (x.ProductCode, x.Num)));
         Assert.Equal(category.CategoryName, events[0].CategoryName);
 
-        // An unknown product answers 404.
-        input.CodeMarkItems = new() { new() { ProductId = Guid.NewGuid(), Num = 1 } };
+        // An unknown product answers 404, and the items before it get no label.
+        input.CodeMarkItems = new() { new() { ProductId = pump.Id, Num = 1 }, new() { ProductId = Guid.NewGuid(), Num = 1 } };
         await ErrorAsync(await _client.PostAsJsonAsync("api/app/product/code-mark", input), 404);
+        Assert.Single(bus.PublishedEvents.OfType<CodeMarkEto>(), x => x.ProductId == pump.Id);
     }
 
     [Fact]
