@@ -19,6 +19,8 @@ public class SparePartFactory : WebApplicationFactory<Program>
 {
     public static readonly Guid AdminId = Guid.Parse("3f2b8c1e-0000-4000-8000-000000000001");
     public static readonly Guid KeeperId = Guid.Parse("3f2b8c1e-0000-4000-8000-000000000002");
+    /// <summary>The settings' one user in a tenant.</summary>
+    public static readonly Guid TenantUserId = Guid.Parse("3f2b8c1e-0000-4000-8000-000000000004");
 
     private readonly SqliteConnection _keepAlive;
     private readonly string _connectionString = $"Data Source=file:sparepart-{Guid.NewGuid():N}?mode=memory&cache=shared";

@@ -92,6 +92,16 @@ public class RequisitionTests : IClassFixture<FlowableSparePartFactory>
     }
 
     [Fact]
+    public async Task The_tenant_user_lists_the_requisitions_it_makes_over_http()
+    {
+        var stock = await _factory.RunAsync(sp => Stock.SeedAsync(sp), SparePartFactory.TenantUserId);
+        var client = _factory.ClientFor(SparePartFactory.TenantUserId);
+        var id = await (await client.PostAsJsonAsync("api/app/request-from/request-form-add", Request(stock, 1, 1))).Content.ReadFromJsonAsync<Guid>();
+        var listed = await client.GetFromJsonAsync<Volo.Abp.Application.Dtos.PagedResultDto<RequestFormDto>>($"api/app/request-from/request-form-list?RoomId={stock.RoomId}");
+        Assert.Equal(id, Assert.Single(listed.Items).Id);
+    }
+
+    [Fact]
     public async Task Batch_requisitions_lock_the_stock_taken_and_the_dock_callback_numbers_a_form()
     {
         var stock = await _factory.RunAsync(sp => Stock.SeedAsync(sp));
