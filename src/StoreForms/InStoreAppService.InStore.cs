@@ -328,6 +328,7 @@ public partial class InStoreAppService
         var addOperateRecordList = new List<SparePartOperateRecord>();
         foreach (var item in storeFormItems)
         {
+            var inNum = inNums[storeFormItems.IndexOf(item)]; // the quantity put in now
             // 备品备件库
             var changeLog = new InventoryEntity(GuidGenerator.Create())
             {
@@ -335,7 +336,7 @@ public partial class InStoreAppService
                 Batch = newStoreForm.Batch,
                 IsAccounOf = false,
                 OperateType = InventoryOperateTypeEnum.InStore,
-                Num = inNums[storeFormItems.IndexOf(item)], // mended: was the merged total
+                Num = inNum, // mended: was the merged total
                 ProductId = item.ProductId,
                 ProductName = item.ProductName,
                 OperatorId = newStoreForm.OperatorId,
@@ -351,16 +352,16 @@ public partial class InStoreAppService
             }
             // mended: a product without a row in this room got none (the remark below then threw), and the row's count did not grow
             if (addWarning == null) addWarningList.Add(addWarning = new StoreRoomWarning(GuidGenerator.Create()) { TenantId = CurrentTenant.Id, RoomId = item.RoomId, ProductId = item.ProductId, ProductName = item.ProductName });
-            addWarning.CurrentNum += inNums[storeFormItems.IndexOf(item)];
+            addWarning.CurrentNum += inNum;
 
             var operateRecord = new SparePartOperateRecord(GuidGenerator.Create())
             {
                 TenantId = CurrentTenant.Id,
                 ProductId = item.ProductId,
                 ProductName = item.ProductName,
-                Count = inNums[storeFormItems.IndexOf(item)], // mended: the record told the merged total
+                Count = inNum, // mended: the record told the merged total
                 InventoryOperateType = InventoryOperateTypeEnum.InStore,
-                Remark = $"{item.ProductName}备件新入库{storeRoom.RoomName}仓库{inNums[storeFormItems.IndexOf(item)]}{item.Unit}," +
+                Remark = $"{item.ProductName}备件新入库{storeRoom.RoomName}仓库{inNum}{item.Unit}," +
                          $"本仓库余量{addWarning.CurrentNum}",
                 Operator = newStoreForm.OperatorId,
                 OperateName = newStoreForm.OperatorName
