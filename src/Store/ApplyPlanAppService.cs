@@ -82,7 +82,8 @@ public class ApplyPlanAppService : SparePartAppService, IApplyPlanAppService
             input.RequestUserId = CurrentUser.Id.Value;
         }
 
-        var user = await _hdUserAppService.FindByIdAsync(input.RequestUserId.Value);
+        var user = await _hdUserAppService.FindByIdAsync(input.RequestUserId.Value)
+            ?? throw new UserFriendlyException($"申请人不存在[RequestUserId:{input.RequestUserId}]！");
         var entity = new ApplyProductPlan(GuidGenerator.Create())
         {
             RequestUserId = input.RequestUserId,
@@ -107,7 +108,8 @@ public class ApplyPlanAppService : SparePartAppService, IApplyPlanAppService
             TenantId = CurrentTenant.Id,
             ProductId = i.ProductId,
             ProductSkuId = Guid.Empty,
-            ProductName = allProducts.FirstOrDefault(p => p.Id == i.ProductId).ProductName,
+            ProductName = (allProducts.FirstOrDefault(p => p.Id == i.ProductId)
+                ?? throw new UserFriendlyException($"产品不存在[ProductId:{i.ProductId}]！")).ProductName,
             Num = i.Num
         }).ToList();
 
@@ -160,13 +162,15 @@ public class ApplyPlanAppService : SparePartAppService, IApplyPlanAppService
 
         var entity = await _applyPlanRepository.GetAsync(id);
 
-        if (input.State == ApplyProductPlanStateEnum.待审批 && entity.State != ApplyProductPlanStateEnum.草稿)
+        if (entity.State == ApplyProductPlanStateEnum.待审批 || entity.State == ApplyProductPlanStateEnum.已审批
+            || (input.State == ApplyProductPlanStateEnum.待审批 && entity.State != ApplyProductPlanStateEnum.草稿))
         {
 
             throw new UserFriendlyException("当前状态不能编辑！");
         }
 
-        var user = await _hdUserAppService.FindByIdAsync(input.RequestUserId.Value);
+        var user = await _hdUserAppService.FindByIdAsync(input.RequestUserId.Value)
+            ?? throw new UserFriendlyException($"申请人不存在[RequestUserId:{input.RequestUserId}]！");
         entity.RequestUserId = input.RequestUserId;
         entity.RequestUserName = user.Surname + user.Name;
         entity.TenantId = CurrentTenant.Id;
@@ -190,7 +194,8 @@ public class ApplyPlanAppService : SparePartAppService, IApplyPlanAppService
             TenantId = CurrentTenant.Id,
             ProductId = i.ProductId,
             ProductSkuId = Guid.Empty,
-            ProductName = allProducts.FirstOrDefault(p => p.Id == i.ProductId).ProductName,
+            ProductName = (allProducts.FirstOrDefault(p => p.Id == i.ProductId)
+                ?? throw new UserFriendlyException($"产品不存在[ProductId:{i.ProductId}]！")).ProductName,
             Num = i.Num
         }).ToList();
         var oldItems = (await _applyPlanItemRepository.GetQueryableAsync()).Where(p => p.RequestProductFormId == entity.Id).ToList();
@@ -357,9 +362,9 @@ public class ApplyPlanAppService : SparePartAppService, IApplyPlanAppService
         if (Options.IsFlowableRequired && !entity.WorkflowTemplateInstanceId.IsNullOrEmpty())
         {
             await LazyServiceProvider.LazyGetRequiredService<ApplyPlanFlowableHelper>().StopAsync(entity.WorkflowTemplateInstanceId, input.Remark);
-            entity.State = ApplyProductPlanStateEnum.撤回;
-            entity.CancelRemark = input.Remark;
-            await _applyPlanRepository.UpdateAsync(entity, true);
         }
+        entity.State = ApplyProductPlanStateEnum.撤回;
+        entity.CancelRemark = input.Remark;
+        await _applyPlanRepository.UpdateAsync(entity, true);
     }
 }

@@ -64,7 +64,8 @@ namespace Jalrinix.SparePart.Store
             {
                 input.RequestUserId = CurrentUser.Id;
             }
-            var user = await _hdUserAppService.FindByIdAsync(input.RequestUserId!.Value);
+            var user = await _hdUserAppService.FindByIdAsync(input.RequestUserId!.Value)
+                ?? throw new UserFriendlyException(L["申请人不存在！"], null, null, null, LogLevel.Warning);
             if (input.Items == null || input.Items.Count == 0)
             {
                 throw new UserFriendlyException(L["请至少选择一个借用的备件！"], null, null, null, LogLevel.Warning);
@@ -97,7 +98,8 @@ namespace Jalrinix.SparePart.Store
                 TenantId = CurrentTenant.Id,
                 ProductId = i.ProductId,
                 ProductSkuId = Guid.Empty,
-                ProductName = allProducts.FirstOrDefault(p => p.Id == i.ProductId)!.ProductName,
+                ProductName = (allProducts.FirstOrDefault(p => p.Id == i.ProductId)
+                    ?? throw new UserFriendlyException(L["借用的备件不存在！"], null, null, null, LogLevel.Warning)).ProductName,
                 Num = i.Num,
             }).ToList();
 

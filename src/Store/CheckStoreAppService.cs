@@ -120,7 +120,7 @@ namespace Jalrinix.SparePart.Store
         {
             #region 数据验证
             // 盘点单验证
-            if (input.Items?.Count < 1)
+            if (input.Items == null || input.Items.Count < 1)
             {
                 throw new UserFriendlyException("无盘点的备品备件明细数据！");
             }
@@ -141,7 +141,8 @@ namespace Jalrinix.SparePart.Store
             {
                 input.OperatorId = CurrentUser.Id;
             }
-            var user = await _hdUserAppService.FindByIdAsync(input.OperatorId.Value);
+            var user = await _hdUserAppService.FindByIdAsync(input.OperatorId.Value)
+                ?? throw new UserFriendlyException($"操作人不存在[OperatorId:{input.OperatorId}]！");
             //盘点任务
             int orderByCount;
             using (_dataFilter.Disable<ISoftDelete>())
@@ -320,7 +321,8 @@ namespace Jalrinix.SparePart.Store
                 //说明：盘点无实物的增盈(CheckProfit)，盘点无实物的减亏(CheckLos)
                 if (changeNum != 0)
                 {
-                    InventoryOperateTypeEnum opType = changeNum > 0 ? InventoryOperateTypeEnum.CheckProfit : InventoryOperateTypeEnum.CheckLos;
+                    // changeNum 为盘点前数量减盘点后数量：大于0为盘亏，小于0为盘盈
+                    InventoryOperateTypeEnum opType = changeNum > 0 ? InventoryOperateTypeEnum.CheckLos : InventoryOperateTypeEnum.CheckProfit;
                     // 产品
                     InventoryEntity inOperateRecord = new InventoryEntity(GuidGenerator.Create())
                     {
@@ -387,7 +389,7 @@ namespace Jalrinix.SparePart.Store
             {
                 var theProduct = allProductList.FirstOrDefault(p => p.Id == item.ProductId);
                 var itemDto = ObjectMapper.Map<StoreFormItemEntity, StoreFormItemDto>(item);
-                itemDto.RoomName = room.RoomName;
+                itemDto.RoomName = room?.RoomName;
                 itemDto.ShelfName = allShelfList.FirstOrDefault(s => s.Id == itemDto.ShelfId)?.AreaName;
                 // 备品备件信息
                 itemDto.ProductCode = theProduct?.ProductCode;

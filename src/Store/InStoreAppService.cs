@@ -114,7 +114,7 @@ public class InStoreAppService : SparePartAppService, IInStoreAppService
             var product = allProductList.FirstOrDefault(p => p.Id == item.ProductId);
 
             var itemDto = ObjectMapper.Map<StoreFormItemEntity, StoreFormItemDto>(item);
-            itemDto.RoomName = room.RoomName;
+            itemDto.RoomName = room?.RoomName;
             itemDto.ShelfName = allShelfList.FirstOrDefault(s => s.Id == itemDto.ShelfId)?.AreaName;
             itemDto.ProductCode = product?.ProductCode;
             itemDto.CategoryId = product?.CategoryId;
@@ -252,7 +252,6 @@ public class InStoreAppService : SparePartAppService, IInStoreAppService
     /// <param name="input"></param>
     /// <returns></returns>
     /// <exception cref="Exception"></exception>
-    [AllowAnonymous]
     public async Task InStoreFromWmsAsync(ImportInStoreFormDto input)
     {
         if (input.Items == null || input.Items.Count == 0)

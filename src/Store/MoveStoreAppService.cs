@@ -81,7 +81,8 @@ public class MoveStoreAppService : ApplicationService, IMoveStoreAppService
         if (!input.RequestUserId.HasValue)
             input.RequestUserId = CurrentUser.Id;
 
-        var user = await _hdUserAppService.FindByIdAsync(input.RequestUserId.Value);
+        var user = await _hdUserAppService.FindByIdAsync(input.RequestUserId.Value)
+                   ?? throw new UserFriendlyException($"申请人不存在[RequestUserId:{input.RequestUserId}]");
         var room = await _storeRoomRepository.FindAsync(input.RoomId);
         if (room is null)
             throw new UserFriendlyException($"仓库不存在[RoomId:{input.RoomId}]");
@@ -119,7 +120,8 @@ public class MoveStoreAppService : ApplicationService, IMoveStoreAppService
             TenantId = CurrentTenant.Id,
             ProductId = i.ProductId,
             ProductSkuId = Guid.Empty,
-            ProductName = allProducts.FirstOrDefault(p => p.Id == i.ProductId).ProductName,
+            ProductName = (allProducts.FirstOrDefault(p => p.Id == i.ProductId)
+                           ?? throw new UserFriendlyException($"产品不存在[ProductId:{i.ProductId}]")).ProductName,
             Num = i.Num
         }).ToList();
 

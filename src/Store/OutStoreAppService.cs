@@ -134,7 +134,8 @@ public class OutStoreAppService : SparePartAppService,IOutStoreAppService
             }
 
             input.OperatorId ??= CurrentUser.Id;
-            var user = await _hdUserAppService.FindByIdAsync(input.OperatorId!.Value);
+            var user = await _hdUserAppService.FindByIdAsync(input.OperatorId!.Value)
+                       ?? throw new UserFriendlyException($"操作人不存在[OperatorId:{input.OperatorId}]！");
 
             int count = 0;
             using (_dataFilter.Disable<ISoftDelete>())

@@ -140,7 +140,6 @@ namespace Jalrinix.SparePart.Store
         /// 初始化库房的测试数据
         /// </summary>
         /// <returns></returns>
-        [AllowAnonymous]
         public async Task<bool> InitStoreTestDataAsync(Guid? tenant = null)
         {
             using (CurrentTenant.Change(tenant))
@@ -149,7 +148,7 @@ namespace Jalrinix.SparePart.Store
                 if (count == 0)
                 {
                     List<StoreRoom> storeRoomInfos = new List<StoreRoom>();
-                    storeRoomInfos.Add(new StoreRoom(Guid.Parse("e4b313c9-d439-8863-f58d-39fd73349b5b"))
+                    storeRoomInfos.Add(new StoreRoom(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
                         RoomName = "A01仓库",
@@ -158,7 +157,7 @@ namespace Jalrinix.SparePart.Store
                         MaxLimit = "100",
                         IsUse = true
                     });
-                    storeRoomInfos.Add(new StoreRoom(Guid.Parse("7eece88b-c835-6ade-f97c-39fd73349b6a"))
+                    storeRoomInfos.Add(new StoreRoom(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
                         RoomName = "A02仓库",
@@ -174,7 +173,7 @@ namespace Jalrinix.SparePart.Store
                 {
                     List<DataDictionary> categorys = new List<DataDictionary>();
 
-                    categorys.Add(new DataDictionary(Guid.Parse("8852cfd0-8791-11ec-50b8-39fd73349b79"))
+                    categorys.Add(new DataDictionary(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
                         CategoryCode = "s",
@@ -183,7 +182,7 @@ namespace Jalrinix.SparePart.Store
                         Name = "油品",
                         Value = "油品"
                     });
-                    categorys.Add(new DataDictionary(Guid.Parse("b846bee3-a0af-9a74-b4fb-39fd73349b89"))
+                    categorys.Add(new DataDictionary(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
                         CategoryCode = "s",
@@ -192,7 +191,7 @@ namespace Jalrinix.SparePart.Store
                         Name = "辅材",
                         Value = "辅材"
                     });
-                    categorys.Add(new DataDictionary(Guid.Parse("9b2d0f52-6074-f8a0-9877-39fd73349b98"))
+                    categorys.Add(new DataDictionary(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
                         CategoryCode = "s",
@@ -201,7 +200,7 @@ namespace Jalrinix.SparePart.Store
                         Name = "五金",
                         Value = "五金"
                     });
-                    categorys.Add(new DataDictionary(Guid.Parse("fa32eed1-d1cd-abc8-7844-39fd73349ba7"))
+                    categorys.Add(new DataDictionary(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
                         CategoryCode = "s",
@@ -210,7 +209,7 @@ namespace Jalrinix.SparePart.Store
                         Name = "润滑油",
                         Value = "润滑油"
                     });
-                    categorys.Add(new DataDictionary(Guid.Parse("cc78cebf-f702-913e-300c-39fd73349bb6"))
+                    categorys.Add(new DataDictionary(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
                         CategoryCode = "s",
@@ -226,12 +225,12 @@ namespace Jalrinix.SparePart.Store
                 if (count == 0)
                 {
                     var factorys = new List<FactoryEntity>();
-                    factorys.Add(new FactoryEntity(Guid.Parse("5bad422f-c218-8404-7b1f-39fd73349bc6"))
+                    factorys.Add(new FactoryEntity(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
                         FactoryName = "联想"
                     });
-                    factorys.Add(new FactoryEntity(Guid.Parse("15f43cca-958a-3bf8-1010-39fd73349bd5"))
+                    factorys.Add(new FactoryEntity(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
                         FactoryName = "DELL"
@@ -243,13 +242,13 @@ namespace Jalrinix.SparePart.Store
                 if (count == 0)
                 {
                     var suppliers = new List<Supplier>();
-                    suppliers.Add(new Supplier(Guid.Parse("8c2e9a91-a7c1-0ee5-9e5b-39fd73349be6"))
+                    suppliers.Add(new Supplier(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
                         SupplierName = "成都戴尔总代理",
                         SupplierAddress = "成都"
                     });
-                    suppliers.Add(new Supplier(Guid.Parse("a2cbcfbc-96bd-39ea-0c1c-39fd73349bf6"))
+                    suppliers.Add(new Supplier(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
                         SupplierName = "成都联想直营店",
@@ -264,9 +263,9 @@ namespace Jalrinix.SparePart.Store
                 {
                     var productUnits = new List<ProductUnitList>();
 
-                    productUnits.Add(new ProductUnitList(Guid.Parse("d69b4d75-ea2a-4ddb-47c9-39fd73349c05"), CurrentTenant.Id, "件"));
-                    productUnits.Add(new ProductUnitList(Guid.Parse("fb26dedb-762c-81a3-4c98-39fd73349c15"), CurrentTenant.Id, "个"));
-                    productUnits.Add(new ProductUnitList(Guid.Parse("8e3facdb-2edf-fd16-41ed-39fd73349c24"), CurrentTenant.Id, "卷"));
+                    productUnits.Add(new ProductUnitList(GuidGenerator.Create(), CurrentTenant.Id, "件"));
+                    productUnits.Add(new ProductUnitList(GuidGenerator.Create(), CurrentTenant.Id, "个"));
+                    productUnits.Add(new ProductUnitList(GuidGenerator.Create(), CurrentTenant.Id, "卷"));
                     await _productUnitListRepository.InsertManyAsync(productUnits);
                 }
                 await CurrentUnitOfWork.SaveChangesAsync();

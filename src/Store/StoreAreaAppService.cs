@@ -203,6 +203,11 @@ public class StoreAreaAppService : SparePartAppService, IStoreAreaAppService
         {
             throw new UserFriendlyException(L["移动的仓位不在同一仓库。"]);
         }
+
+        if (toArea != null && toArea.LevelCode.StartsWith(area.LevelCode))
+        {
+            throw new UserFriendlyException(L["不能移动到自身或其子仓位下。"]);
+        }
        
         //止境移动
         if (area.LevelCode.Substring(0,area.LevelCode.Length - 3) == (toArea?.LevelCode??"")){
