@@ -43,11 +43,11 @@ public class SparePartApplicationModule : AbpModule
         });
     }
 
-    public override void OnApplicationInitialization(ApplicationInitializationContext context)
+    public override async Task OnApplicationInitializationAsync(ApplicationInitializationContext context)
     {
         // Both workers start when the application initializes and keep running with it.
-        context.AddBackgroundWorkerAsync<ProductDeviceCheckWorker>();
+        await context.AddBackgroundWorkerAsync<ProductDeviceCheckWorker>();
 
-        context.AddBackgroundWorkerAsync<StoreRoomStockWorker>();
+        await context.AddBackgroundWorkerAsync<StoreRoomStockWorker>();
     }
 }

@@ -139,8 +139,8 @@ namespace Jalrinix.SparePart.StoreAmends
                 if (formItem is not null)
                 {
                     // The header room is overwritten for every matched item, so the form ends up
-                    // with the room of the last matched item; the warning updates later filter on
-                    // this single room.
+                    // with the room of the last matched item; the warning updates later go by each
+                    // item's own room.
                     entity.RoomId = formItem.RoomId;
                     item.RoomId = formItem.RoomId;
                     item.ShelfId = formItem.ShelfId;
@@ -272,8 +272,9 @@ namespace Jalrinix.SparePart.StoreAmends
 
                 if (sku is not null)
                 {
-                    sku.Num -= item.BiasNum;
-                    // Stock may not go below zero. Example: Num 2 and BiasNum 5 would give -3 and
+                    // The reversed quantity goes back into stock.
+                    sku.Num += item.BiasNum;
+                    // Stock may not go below zero. Example: Num 2 and BiasNum -5 would give -3 and
                     // abort the request, after the form lines have already been sent to the
                     // repository.
                     if (sku.Num < 0)
@@ -291,7 +292,7 @@ namespace Jalrinix.SparePart.StoreAmends
             foreach (var item in entity.Items)
             {
                 // One ledger row is written per item, carrying the positive BiasNum; the 盘点冲红
-                // operate type is what marks it as a reduction.
+                // operate type is what marks it as a reversal.
                 inventoryEntities.Add(new InventoryEntity(GuidGenerator.Create())
                 {
                     TenantId = CurrentTenant.Id,
@@ -311,21 +312,21 @@ namespace Jalrinix.SparePart.StoreAmends
 
             // The warning query runs while the loop below enumerates it, and its results are
             // tracked, so the changed counts are saved by the update call.
-            var warns = (await _storeRoomWarningRepository.GetQueryableAsync()).Where(x => x.RoomId == entity.RoomId && productIds.Contains(x.ProductId));
+            var roomIds = entity.Items.Select(x => x.RoomId).ToArray();
+            var warns = (await _storeRoomWarningRepository.GetQueryableAsync()).Where(x => roomIds.Contains(x.RoomId) && productIds.Contains(x.ProductId));
             foreach (var warn in warns)
             {
-                // Every warning row comes from a product in productIds, so an item is always found
-                // here; several items with the same product all use the first one's BiasNum.
-                var item = entity.Items.FirstOrDefault(x => x.ProductId == warn.ProductId);
-                warn.CurrentNum -= item.BiasNum;
+                // Each warning row takes back the BiasNum of every item of its product and room, as
+                // the skus did.
+                warn.CurrentNum += entity.Items.Where(x => x.ProductId == warn.ProductId && x.RoomId == warn.RoomId).Sum(x => x.BiasNum);
             }
 
             await _storeRoomWarningRepository.UpdateManyAsync(warns);
         }
 
         /// <summary>
-        /// Mirror of inStoreAsync for 报废: the same BiasNum is added back to the sku and to the
-        /// warning counts instead of subtracted.
+        /// Counterpart of inStoreAsync for 报废: the same BiasNum is added back to the sku and to
+        /// the warning counts.
         /// </summary>
         private async Task outStoreAsync(AmendForm entity)
         {
@@ -348,9 +349,11 @@ namespace Jalrinix.SparePart.StoreAmends
             var skuList = new List<ProductSku>();
             foreach (var item in entity.Items)
             {
-                // Here a sku id is required: a null ProductSkuId throws InvalidOperationException,
-                // and an unknown id is reported to the user.
-                var sku = await _productSkuRepository.FindAsync(item.ProductSkuId.Value);
+                // Without a sku id the sku is located as in inStoreAsync; a sku not found is
+                // reported to the user.
+                var sku = item.ProductSkuId.HasValue
+                    ? await _productSkuRepository.FindAsync(item.ProductSkuId.Value)
+                    : await _productSkuRepository.FindAsync(x => x.ProductId == item.ProductId && x.RoomId == item.RoomId && x.ShelfId == item.ShelfId && x.ProductionDate == item.ProductionDate);
                 if (sku is null)
                 {
                     throw new UserFriendlyException($"不存在该库存记录[ProductSkuId:{item.ProductSkuId}]。");
@@ -384,13 +387,13 @@ namespace Jalrinix.SparePart.StoreAmends
 
             await _inventoryEntityRepository.InsertManyAsync(inventoryEntities);
 
-            var warns = (await _storeRoomWarningRepository.GetQueryableAsync()).Where(x => x.RoomId == entity.RoomId && productIds.Contains(x.ProductId));
+            var roomIds = entity.Items.Select(x => x.RoomId).ToArray();
+            var warns = (await _storeRoomWarningRepository.GetQueryableAsync()).Where(x => roomIds.Contains(x.RoomId) && productIds.Contains(x.ProductId));
             foreach (var warn in warns)
             {
-                var item = entity.Items.FirstOrDefault(x => x.ProductId == warn.ProductId);
-                // Warning counts rise by the same BiasNum the sku gained, which keeps the two in
-                // step for this room.
-                warn.CurrentNum += item.BiasNum;
+                // Warning counts rise by the same BiasNum the skus gained, which keeps the two in
+                // step for each room.
+                warn.CurrentNum += entity.Items.Where(x => x.ProductId == warn.ProductId && x.RoomId == warn.RoomId).Sum(x => x.BiasNum);
             }
 
             await _storeRoomWarningRepository.UpdateManyAsync(warns);

@@ -176,7 +176,7 @@ namespace Jalrinix.SparePart.StoreForms
         public async Task<Guid> CheckStoreAsync(CreateCheckStoreFormDto input)
         {
             #region --数据验证--
-            if (input.Items?.Count < 1)
+            if (input.Items == null || input.Items.Count < 1)
             {
                 throw new UserFriendlyException("无盘点的备品备件明细数据！");
             }

@@ -122,7 +122,7 @@ public partial class InStoreAppService
             OperatorId = input.OperatorId ?? currentUser?.Id,
             OperatorName = input.OperatorName ?? currentUser?.Name,
             OperationTime = input.OperationTime ?? Clock.Now,
-            UserId = CurrentUser.Id, // mended: GetId() threw for the anonymous WMS inbound (InStoreFromWmsAsync)
+            UserId = CurrentUser.Id, // mended: GetId() threw for a caller without a signed-in user
             FormBusinessType = input.FormBusinessType,
             StockCheckFormId = input.StockCheckFormId,
             IsFinished = input.IsFinished,

@@ -221,7 +221,6 @@ namespace Jalrinix.SparePart.StoreForms
             return new PagedResultDto<StoreFormDto>(totalCount, listDto);
         }
 
-        [AllowAnonymous]
         public async Task InStoreFromWmsAsync(ImportInStoreFormDto input)
         {
             if (input.Items == null || input.Items.Count == 0)

@@ -193,6 +193,7 @@ namespace Jalrinix.SparePart.StoreForms
         public async Task<ProductSkuDto> GetProductSkuByAssetCodeAsync(string assetCode)
         {
             var sku = await (await _productSkuRepository.GetQueryableAsync()).Where(x => x.AssetCodes.Contains(assetCode)).FirstOrDefaultAsync();
+            if (sku == null) return null;
             var room = await _storeRoomRepository.FindAsync(sku.RoomId);
             var allShelfList = await _storeRoomAreaRepository.GetListAsync();
             var productSkuDto = ObjectMapper.Map<ProductSku, ProductSkuDto>(sku);

@@ -166,7 +166,6 @@ namespace Jalrinix.SparePart.StoreRooms
         /// <summary>
         /// 初始化仓管数据
         /// </summary>
-        [AllowAnonymous]
         public async Task<bool> InitStoreTestDataAsync(Guid? tenant=null)
         {
             using (CurrentTenant.Change(tenant))
@@ -177,7 +176,7 @@ namespace Jalrinix.SparePart.StoreRooms
                 if (storeCount == 0)
                 {
                     List<StoreRoom> sList = new List<StoreRoom>();
-                    sList.Add(new StoreRoom(Guid.Parse("e4b313c9-d439-8863-f58d-39fd73349b5b"))
+                    sList.Add(new StoreRoom(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
                         RoomName = "A01仓库",
@@ -186,7 +185,7 @@ namespace Jalrinix.SparePart.StoreRooms
                         MaxLimit = "100",
                         IsUse = true
                     });
-                    sList.Add(new StoreRoom(Guid.Parse("7eece88b-c835-6ade-f97c-39fd73349b6a"))
+                    sList.Add(new StoreRoom(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
                         RoomName = "A02仓库",
@@ -209,7 +208,7 @@ namespace Jalrinix.SparePart.StoreRooms
                 {
                     List<DataDictionary> categoryList = new List<DataDictionary>();
                     
-                    categoryList.Add(new DataDictionary(Guid.Parse("8852cfd0-8791-11ec-50b8-39fd73349b79"))
+                    categoryList.Add(new DataDictionary(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
                         CategoryCode = "s",
@@ -219,7 +218,7 @@ namespace Jalrinix.SparePart.StoreRooms
                         Value = "油品",
                     });
                     
-                    categoryList.Add(new DataDictionary(Guid.Parse("b846bee3-a0af-9a74-b4fb-39fd73349b89"))
+                    categoryList.Add(new DataDictionary(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
                         CategoryCode = "s",
@@ -229,7 +228,7 @@ namespace Jalrinix.SparePart.StoreRooms
                         Value = "辅材",
                     });
                     
-                    categoryList.Add(new DataDictionary(Guid.Parse("9b2d0f52-6074-f8a0-9877-39fd73349b98"))
+                    categoryList.Add(new DataDictionary(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
                         CategoryCode = "s",
@@ -239,7 +238,7 @@ namespace Jalrinix.SparePart.StoreRooms
                         Value = "五金",
                     });
                     
-                    categoryList.Add(new DataDictionary(Guid.Parse("fa32eed1-d1cd-abc8-7844-39fd73349ba7"))
+                    categoryList.Add(new DataDictionary(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
                         CategoryCode = "s",
@@ -249,7 +248,7 @@ namespace Jalrinix.SparePart.StoreRooms
                         Value = "润滑油",
                     });
                     
-                    categoryList.Add(new DataDictionary(Guid.Parse("cc78cebf-f702-913e-300c-39fd73349bb6"))
+                    categoryList.Add(new DataDictionary(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
                         CategoryCode = "s",
@@ -272,10 +271,10 @@ namespace Jalrinix.SparePart.StoreRooms
                 {
                     List<FactoryEntity> factoryList = new List<FactoryEntity>();
                     
-                    factoryList.Add(new FactoryEntity(Guid.Parse("5bad422f-c218-8404-7b1f-39fd73349bc6"))
+                    factoryList.Add(new FactoryEntity(GuidGenerator.Create())
                     {TenantId = CurrentTenant.Id, FactoryName = "联想"});
                     
-                    factoryList.Add(new FactoryEntity(Guid.Parse("15f43cca-958a-3bf8-1010-39fd73349bd5"))
+                    factoryList.Add(new FactoryEntity(GuidGenerator.Create())
                     {TenantId = CurrentTenant.Id, FactoryName = "DELL"});
                     
                     await _factoryRepository.InsertManyAsync(factoryList);
@@ -291,10 +290,10 @@ namespace Jalrinix.SparePart.StoreRooms
                 {
                     List<Supplier> supplierList = new List<Supplier>();
                     
-                    supplierList.Add(new Supplier(Guid.Parse("8c2e9a91-a7c1-0ee5-9e5b-39fd73349be6"))
+                    supplierList.Add(new Supplier(GuidGenerator.Create())
                     {TenantId = CurrentTenant.Id, SupplierName = "成都戴尔总代理", SupplierAddress = "成都"});
                     
-                    supplierList.Add(new Supplier(Guid.Parse("a2cbcfbc-96bd-39ea-0c1c-39fd73349bf6"))
+                    supplierList.Add(new Supplier(GuidGenerator.Create())
                     {TenantId = CurrentTenant.Id, SupplierName = "成都联想直营店", SupplierAddress = "成都"});
                     
                     await _supplierRepository.InsertManyAsync(supplierList);
@@ -310,13 +309,13 @@ namespace Jalrinix.SparePart.StoreRooms
                 {
                     List<ProductUnitList> unitList = new List<ProductUnitList>();
                     
-                    unitList.Add(new ProductUnitList(Guid.Parse("d69b4d75-ea2a-4ddb-47c9-39fd73349c05"),
+                    unitList.Add(new ProductUnitList(GuidGenerator.Create(),
                         CurrentTenant.Id, "件"));
                     
-                    unitList.Add(new ProductUnitList(Guid.Parse("fb26dedb-762c-81a3-4c98-39fd73349c15"),
+                    unitList.Add(new ProductUnitList(GuidGenerator.Create(),
                         CurrentTenant.Id, "个"));
                     
-                    unitList.Add(new ProductUnitList(Guid.Parse("8e3facdb-2edf-fd16-41ed-39fd73349c24"),
+                    unitList.Add(new ProductUnitList(GuidGenerator.Create(),
                         CurrentTenant.Id, "卷"));
 
                     await _productUnitListRepository.InsertManyAsync(unitList);

@@ -248,6 +248,11 @@ namespace Jalrinix.SparePart.StoreRooms
             {
                 throw new UserFriendlyException(L["移动的仓位不在同一仓库。"]);
             }
+            // An area cannot go under itself or one of its own descendants.
+            if (toArea != null && toArea.LevelCode.StartsWith(area.LevelCode))
+            {
+                throw new UserFriendlyException(L["不能移动到自身或其子仓位下。"]);
+            }
 
             // If the area already sits under the target parent, or at the root when no target is
             // given, nothing changes.

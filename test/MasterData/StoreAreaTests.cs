@@ -105,6 +105,7 @@ public class StoreAreaTests : IClassFixture<SparePartFactory>
         var elsewhere = await AddAsync(other, "X");
 
         await Assert.ThrowsAsync<UserFriendlyException>(() => Areas(s => s.MoveAreaAsync(new MoveAreaDto { AreaId = a.Id, ToAreaId = elsewhere.Id })));
+        await Assert.ThrowsAsync<UserFriendlyException>(() => Areas(s => s.MoveAreaAsync(new MoveAreaDto { AreaId = a.Id, ToAreaId = a.Id })));
         await Assert.ThrowsAsync<UserFriendlyException>(() => Areas(s => s.ReOrderAreaAsync(new ReOrderAreaDto { RoomId = room, AreaIds = [b.Id, a.Id] })));
         Assert.Equal(new Dictionary<string, string> { ["A"] = "001", ["B"] = "002", ["C"] = "003" }, await TreeAsync(room));
     }

@@ -11,6 +11,7 @@ using Jalrinix.SparePart.Units;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp;
 using Volo.Abp.Domain.Repositories;
+using Volo.Abp.MultiTenancy;
 
 namespace Jalrinix.SparePart.MasterData;
 
@@ -65,6 +66,10 @@ public class StoreRoomTests : IClassFixture<SparePartFactory>
             await sp.GetRequiredService<IRepository<ProductUnitList, Guid>>().CountAsync(),
         });
         Assert.Equal(new[] { 2, 5, 2, 2, 3 }, counts);
+
+        // A tenant is seeded after the host, with rows of its own.
+        Assert.True(await factory.RunAsync(sp => sp.GetRequiredService<IStoreAppService>().InitStoreTestDataAsync(sp.GetRequiredService<ICurrentTenant>().Id), SparePartFactory.TenantUserId));
+        Assert.Equal(2, await factory.RunAsync(sp => sp.GetRequiredService<IRepository<StoreRoom, Guid>>().CountAsync(), SparePartFactory.TenantUserId));
     }
 
     [Fact]

@@ -124,11 +124,13 @@ public class StoreFormTests : IClassFixture<SparePartFactory>
         var page = await _admin.GetFromJsonAsync<PagedResultDto<StoreFormDto>>($"api/app/in-store/in-store-form-list?roomId={s.Room}&keyword={s.Code2}");
         Assert.Equal(id, Assert.Single(page.Items).Id);
 
-        await PostAsync<object>("api/app/in-store/in-store-from-wms", new
+        var wms = new
         {
             roomCode = s.RoomCode,
             items = new object[] { new { productCode = s.Code1, shelfCode = "S1" + s.K, num = 3, productionDate = "2026-01-10" }, new { productCode = s.Code2, shelfCode = "S2" + s.K, num = 4 } }
-        }, _factory.ClientFor(null));
+        };
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _factory.ClientFor(null).PostAsJsonAsync("api/app/in-store/in-store-from-wms", wms)).StatusCode);
+        await PostAsync<object>("api/app/in-store/in-store-from-wms", wms);
         Assert.Equal((8m, 24m), (await SkuNumAsync(s.P1), await SkuNumAsync(s.P2)));
     }
 
@@ -143,6 +145,7 @@ public class StoreFormTests : IClassFixture<SparePartFactory>
         var list = await _admin.GetFromJsonAsync<List<ProductSkuDto>>($"api/app/out-store/product-sku-list-by-product-id?productId={s.P2}&roomId={s.Room}");
         Assert.Equal((sku2.Id, "S2"), (Assert.Single(list).Id, list[0].ShelfName));
         Assert.Equal(sku2.Id, (await _admin.GetFromJsonAsync<ProductSkuDto>("api/app/out-store/product-sku-by-asset-code?assetCode=A2")).Id);
+        Assert.Equal(HttpStatusCode.NoContent, (await _admin.GetAsync("api/app/out-store/product-sku-by-asset-code?assetCode=N" + s.K)).StatusCode);
         Assert.Contains("超过库存单元的数量", await RefusedAsync("api/app/out-store/out-store", new { roomId = s.Room, items = new[] { new { productSkuId = sku1.Id, num = 6 } } }));
 
         var id = await PostAsync<Guid>("api/app/out-store/out-store", new
@@ -241,15 +244,15 @@ public class StoreFormTests : IClassFixture<SparePartFactory>
         var outId = await PostAsync<Guid>("api/app/out-store/out-store", new { roomId = s.Room, items = new[] { new { productSkuId = sku1.Id, num = 2 }, new { productSkuId = sku2.Id, num = 3 } } });
         CreateUpdateAmendFormDto Input(decimal bias1) => new() { InOutFormId = outId, Items = { new() { ProductId = s.P1, BiasNum = bias1 }, new() { ProductId = s.P2, BiasNum = 2 } } };
 
-        var refused = await Assert.ThrowsAsync<UserFriendlyException>(() => Amend(x => x.CreateAsync(Input(4))));
+        var refused = await Assert.ThrowsAsync<UserFriendlyException>(() => Amend(x => x.CreateAsync(Input(-4))));
         Assert.Contains("Sku库存单元数量不足", refused.Message);
         Assert.Equal((3m, 17m), (await SkuNumAsync(s.P1), await SkuNumAsync(s.P2)));
 
         var amend = await Amend(x => x.CreateAsync(Input(1)));
         Assert.Equal((StoreAmendTypeEnum.冲红, s.Room, 2), (amend.AmendType, amend.RoomId, amend.Items.Count));
         Assert.Equal((2m, 1m, 1m), amend.Items.Where(i => i.ProductId == s.P1).Select(i => (i.BeforeNum, i.BiasNum, i.AfterNum)).Single());
-        Assert.Equal((2m, 15m), (await SkuNumAsync(s.P1), await SkuNumAsync(s.P2)));
-        Assert.Equal(new[] { 2m, 15m }, (await ListAsync<StoreRoomWarning>(x => x.RoomId == s.Room)).Select(x => x.CurrentNum).Order());
+        Assert.Equal((4m, 19m), (await SkuNumAsync(s.P1), await SkuNumAsync(s.P2)));
+        Assert.Equal(new[] { 4m, 19m }, (await ListAsync<StoreRoomWarning>(x => x.RoomId == s.Room)).Select(x => x.CurrentNum).Order());
         var outForm = await _admin.GetFromJsonAsync<StoreFormDto>($"api/app/out-store/out-store-form?outStoreFormId={outId}");
         Assert.Equal(new[] { 1m, 1m }, outForm.StoreFormItems.Select(i => i.RealNum));
         Assert.Equal(2, (await ListAsync<InventoryEntity>(x => (x.ProductId == s.P1 || x.ProductId == s.P2) && x.OperateType == InventoryOperateTypeEnum.盘点冲红)).Count);
@@ -264,6 +267,20 @@ public class StoreFormTests : IClassFixture<SparePartFactory>
         // An inbound form is amended as scrap, through the SKUs its lines name.
         var scrap = await Amend(x => x.CreateAsync(new CreateUpdateAmendFormDto { InOutFormId = inId, Items = { new() { ProductId = s.P2, BiasNum = 1 } } }));
         Assert.Equal((StoreAmendTypeEnum.报废, sku2.Id), (scrap.AmendType, scrap.Items.Single().ProductSkuId.Value));
+    }
+
+    [Fact]
+    public async Task An_amendment_of_a_form_with_lines_in_two_rooms_changes_the_warnings_of_both()
+    {
+        var s = await SeedAsync();
+        var other = (await ListAsync<StoreRoomArea>(x => x.Id == s.OtherShelf)).Single().RoomId;
+        await PostAsync<Guid>("api/app/in-store/in-store", new { roomId = s.Room, operatorId = s.Operator, items = new[] { new { productId = s.P1, shelfId = s.Shelf1, num = 5 } } });
+        // The same operator's form of the day takes the earlier line over, so its lines lie in both rooms.
+        var inId = await PostAsync<Guid>("api/app/in-store/in-store", new { roomId = other, operatorId = s.Operator, items = new[] { new { productId = s.P2, shelfId = s.OtherShelf, num = 4 } } });
+
+        await _factory.RunAsync(sp => sp.GetRequiredService<IAmendFormAppService>().CreateAsync(new CreateUpdateAmendFormDto { InOutFormId = inId, Items = { new() { ProductId = s.P1, BiasNum = 1 }, new() { ProductId = s.P2, BiasNum = 1 } } }));
+        Assert.Equal((6m, 5m), (await SkuNumAsync(s.P1), await SkuNumAsync(s.P2)));
+        Assert.Equal((6m, 5m), ((await ListAsync<StoreRoomWarning>(x => x.ProductId == s.P1)).Single().CurrentNum, (await ListAsync<StoreRoomWarning>(x => x.ProductId == s.P2)).Single().CurrentNum));
     }
 
     [Fact]
