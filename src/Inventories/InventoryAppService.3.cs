@@ -85,9 +85,9 @@ namespace Jalrinix.SparePart.Inventories
 
             foreach (var item in skusInputDtos)
             {
-                // Existing lots are looked up by the ProductId carried on the input item, while
-                // new lots are tied to the saved product's Id.
-                var existSkus = _productSkuRepository.Where(c => c.ProductId == item.ProductId);
+                // Existing lots are looked up by the Id carried on the input item, as in the update
+                // path, while new lots are tied to the saved product's Id.
+                var existSkus = _productSkuRepository.Where(c => c.Id == item.Id);
 
                 if (existSkus != null && existSkus.Any())
                 {
@@ -175,6 +175,7 @@ namespace Jalrinix.SparePart.Inventories
                 else
                 {
                     var dbitem = this.ObjectMapper.Map<SkuInputDto, ProductSku>(item);
+                    dbitem.ProductId = productId;
                     var entity = await _productSkuRepository.InsertAsync(dbitem, true);
                     result.Skus = combinSkuIParams(entity, item);
                    

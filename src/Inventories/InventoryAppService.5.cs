@@ -51,7 +51,7 @@ public partial class InventoryAppService:ApplicationService,IInventoryAppService
         var queryable = (await storeProductRepository.GetQueryableAsync()).Where(x => x.IsPublish)
             .ResultWhere(param.Filter, properyKeys, "#")
             .OrderByIf(properyKeys.Contains(setting.property), setting.property, setting.isAsc);
-        long totalCount = queryable.IgnoreQueryFilters().LongCount();
+        long totalCount = queryable.LongCount();
         // A MaxResultCount of zero or less returns every matching row without paging.
         var queryResult = param.MaxResultCount>0? queryable.PageBy(param.SkipCount, param.MaxResultCount).ToList():queryable.ToList();
         List<Guid>? guids = new List<Guid>();
@@ -115,7 +115,7 @@ public partial class InventoryAppService:ApplicationService,IInventoryAppService
             if (stockWarnings.IsNotNullOrEmpty())
             {
                 item.IsWarning = stockWarnings.Where(y => y.ProductSkuId == item.ProductSkuId)
-                    .Any(x => item.Qty >= x.FloorQty || item.Qty <= x.LimitQty);
+                    .Any(x => item.Qty < x.FloorQty || item.Qty > x.LimitQty);
             }
 
             if (receipt.IsNotNullOrEmpty())

@@ -96,13 +96,13 @@ namespace Jalrinix.SparePart.Inventories
             if (param.CheckState == CheckStateEnum.有近期作业单)
             {
                 var checkProductIds = (await _storeFormItemRepository.GetQueryableAsync()).Where(i => i.CreationTime > DateTime.Now.Date.AddDays(-5)).Where(c => c.StoreForm.FormType == StoreFormTypeEnum.作业单).Select(i => i.ProductId);
-                query = query.Where(p => !checkProductIds.Contains(p.Id));
+                query = query.Where(p => checkProductIds.Contains(p.Id));
             }
             else
             if (param.CheckState == CheckStateEnum.无近期作业单)
             {
                 var checkProductIds = (await _storeFormItemRepository.GetQueryableAsync()).Where(i => i.CreationTime > DateTime.Now.Date.AddDays(-5)).Where(c => c.StoreForm.FormType == StoreFormTypeEnum.作业单).Select(i => i.ProductId);
-                query = query.Where(p => checkProductIds.Contains(p.Id));
+                query = query.Where(p => !checkProductIds.Contains(p.Id));
             }
 
 

@@ -62,7 +62,8 @@ namespace Jalrinix.SparePart.Inventories
             });
             // This is a left join of each product/sku row to its detail-row count, then to its
             // latest price. Skus with no item rows still appear, with a null Count and a null
-            // price.
+            // price. The rows are read once, untracked, so the loop below can query by room and
+            // its room name and area reach the list without being saved to the products.
             var db = petails.GroupJoin(counts, product => product.Sku.Id, sku => sku.ProductSkuId, (product, sku) => new
             {
                 product = product,
@@ -79,7 +80,7 @@ namespace Jalrinix.SparePart.Inventories
             {
                 x.product,
                 product1 = y
-            });
+            }).AsNoTracking().ToList();
 
             var names = await _storeRoomRepository.GetQueryableAsync();
             var areas =await _storeRoomAreaRepository.GetQueryableAsync();
@@ -111,14 +112,14 @@ namespace Jalrinix.SparePart.Inventories
                 StandardAndSpec = r.product.product.StandardAndSpec,
                 CenterizePrice = r.product1 == null ? 0 : (decimal)r.product1.Price,
                 MaterialQuality = r.product.product.MaterialQuality,
-                Name = r.product.Sku.SkuName,
-                StockCount = r.product.Count.Count,
-                ProductSkuId = r.product.Sku.Id,
+                Name = r.product.Sku?.SkuName,
+                StockCount = r.product.Count?.Count ?? 0,
+                ProductSkuId = r.product.Sku?.Id ?? default,
                 ProductId = r.product.product.Id,
                 StoreId=r.product.product.OrgId,
                 StoreName = r.product.product.OrgName,
-                MinCount = r.product.Sku.MinCount,
-                ProductInstallationLocationNo= r.product.Sku.ProductInstallationLocationNo,
+                MinCount = r.product.Sku?.MinCount ?? default,
+                ProductInstallationLocationNo= r.product.Sku?.ProductInstallationLocationNo,
                 Unit=r.product.product.Unit,
                 StoreRoomAreaIds= r.product.product.StoreRoomAreaIds,
                 Status= r.product.product.Status,
@@ -129,7 +130,7 @@ namespace Jalrinix.SparePart.Inventories
             });
             // The total comes from the full query, not from the page, so it stays consistent
             // across pages.
-            var page = list.Page(param.Page, param.Limit).ToList();
+            var page = list.AsQueryable().Page(param.Page, param.Limit).ToList();
             return new PagedResultDto<ProductInventoryDto>(list.Count(), page);
         }
         
@@ -165,7 +166,7 @@ namespace Jalrinix.SparePart.Inventories
             // still includes them.
             var totalCount = await products.CountAsync();
             // Page is 1-based. Page 1 skips nothing.
-            var productPage = await products.Skip((param.Page-1)*param.Limit).Take(param.Limit).ToListAsync();
+            var productPage = await products.OrderBy(r => r.Id).Skip((param.Page-1)*param.Limit).Take(param.Limit).ToListAsync();
 
 
             var skus = await _productSkuRepository.GetQueryableAsync();
@@ -208,6 +209,7 @@ namespace Jalrinix.SparePart.Inventories
                     ProductCode = item.ProductCode,
                     Name = item.Name,
                     Unit = item.Unit,
+                    StandardAndSpec = item.StandardAndSpec,
                     Sku = skus.Where(r => r.ProductId == item.Id)
                     .WhereIf(!string.IsNullOrEmpty(param.SkuName), r => r.SkuName.Contains(param.SkuName))
                     .ToList(),

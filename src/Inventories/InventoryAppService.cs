@@ -149,28 +149,28 @@ public class InventoryAppService : ApplicationService, IInventoryAppService
     public async Task<PagedResultDto<ProductInventoryInOutDto>> GetProductInventoryInOutAsync(QueryProductInventoryInOutDto param)
     {
         // 构造查询条件
-        var queryInStoreCount = (await _inventoryEntityRepository.GetQueryableAsync()).Where(s => s.ProductId == param.ProductId && s.RoomId == param.RoomId).Where(s => s.Num >= 0);
-        var queryOutStoreCount = (await _inventoryEntityRepository.GetQueryableAsync()).Where(s => s.ProductId == param.ProductId && s.RoomId == param.RoomId).Where(s => s.Num < 0);
-        var queryCheckStoreCount = (await _inventoryEntityRepository.GetQueryableAsync()).Where(s => s.ProductId == param.ProductId && s.RoomId == param.RoomId);
+        var queryInStoreCount = (await _inventoryEntityRepository.GetQueryableAsync()).Where(s => s.ProductId == param.ProductId && s.RoomId == param.RoomId).Where(s => s.OperateType == InventoryOperateTypeEnum.InStore);
+        var queryOutStoreCount = (await _inventoryEntityRepository.GetQueryableAsync()).Where(s => s.ProductId == param.ProductId && s.RoomId == param.RoomId).Where(s => s.OperateType == InventoryOperateTypeEnum.出库);
+        var queryCheckStoreCount = (await _inventoryEntityRepository.GetQueryableAsync()).Where(s => s.ProductId == param.ProductId && s.RoomId == param.RoomId).Where(s => s.OperateType == InventoryOperateTypeEnum.CheckPlus || s.OperateType == InventoryOperateTypeEnum.CheckMinus);
 
-        var inStoreData = (await _inventoryEntityRepository.GetQueryableAsync()).Where(s => s.ProductId == param.ProductId && s.RoomId == param.RoomId).Where(s => s.Num >= 0);
-        var outStoreData = (await _inventoryEntityRepository.GetQueryableAsync()).Where(s => s.ProductId == param.ProductId && s.RoomId == param.RoomId).Where(s => s.Num < 0);
-        var checkStoreData = (await _inventoryEntityRepository.GetQueryableAsync()).Where(s => s.ProductId == param.ProductId && s.RoomId == param.RoomId);
+        var inStoreData = (await _inventoryEntityRepository.GetQueryableAsync()).Where(s => s.ProductId == param.ProductId && s.RoomId == param.RoomId).Where(s => s.OperateType == InventoryOperateTypeEnum.InStore);
+        var outStoreData = (await _inventoryEntityRepository.GetQueryableAsync()).Where(s => s.ProductId == param.ProductId && s.RoomId == param.RoomId).Where(s => s.OperateType == InventoryOperateTypeEnum.出库);
+        var checkStoreData = (await _inventoryEntityRepository.GetQueryableAsync()).Where(s => s.ProductId == param.ProductId && s.RoomId == param.RoomId).Where(s => s.OperateType == InventoryOperateTypeEnum.CheckPlus || s.OperateType == InventoryOperateTypeEnum.CheckMinus);
 
+        // 总数 (taken before paging, so each counts every record of its set)
+        long totalInCount = await AsyncExecuter.CountAsync(queryInStoreCount);
+        long totalOutCount = await AsyncExecuter.CountAsync(queryOutStoreCount);
+        long totalCheckCount = await AsyncExecuter.CountAsync(queryCheckStoreCount);
+        
         // 分页
         queryInStoreCount = queryInStoreCount.PageBy(Math.Max(param.SkipCountInStore ?? 0, 0), param.MaxResultCountInStore ?? 10);
         queryOutStoreCount = queryOutStoreCount.PageBy(Math.Max(param.SkipCountOutStore ?? 0, 0), param.MaxResultCountOutStore ?? 10);
         queryCheckStoreCount = queryCheckStoreCount.PageBy(Math.Max(param.SkipCountCheckStore ?? 0, 0), param.MaxResultCountCheckStore ?? 10);
         
-        // 总数
-        long totalInCount = await AsyncExecuter.CountAsync(queryInStoreCount);
-        long totalOutCount = await AsyncExecuter.CountAsync(queryOutStoreCount);
-        long totalCheckCount = await AsyncExecuter.CountAsync(queryCheckStoreCount);
-        
         var list = new List<ProductInventoryInOutDto>();
         var entity = await _productRepository.GetAsync(param.ProductId);
-        // Union returns distinct records, so a record matched by more than one of the three sets
-        // appears once. The result is ordered newest operation first.
+        // The three sets (stock-in, stock-out and stock-count entries) do not overlap, so the total
+        // is their sum. The result is ordered newest operation first.
         var query = inStoreData.Union(outStoreData).Union(checkStoreData).OrderByDescending(s => s.OperationTime);
         // SkipCount is treated here as a 1-based page number. For example, SkipCount 3 with
         // MaxResultCount 20 skips 40 rows and returns rows 41–60.
@@ -236,11 +236,11 @@ public class InventoryAppService : ApplicationService, IInventoryAppService
     /// <returns></returns>
     public async Task<int> GetInventoryNumByProductAsync(Guid productId, Guid? roomId)
     {
-        var query = (await _inventoryEntityRepository.GetQueryableAsync())
+        var query = (await _productSkuRepository.GetQueryableAsync())
             .WhereIf(roomId.HasValue, s => s.RoomId == roomId).Where(s => s.ProductId == productId);
         
-        // This counts inventory records, not the sum of their quantities.
-        var totalCount = await AsyncExecuter.CountAsync(query);
+        // The stock is the summed quantity of the product's batches (SKUs), in the room when one is given.
+        var totalCount = await AsyncExecuter.SumAsync(query, s => s.Num);
         
         return Convert.ToInt32(totalCount);
     }
@@ -299,7 +299,7 @@ public class InventoryAppService : ApplicationService, IInventoryAppService
         });
 
         // Requisition items in the three listed states are grouped per product and room and loaded
-        // into memory. They only decide which of the two flag branches a product takes.
+        // into memory. They decide which of the two flag branches a product takes, and give its lock quantity.
         var requestLockRoomProducts = (await _requestFormItemRepository.GetQueryableAsync())
             .Where(s => (s.MaterialRequisitionsFormStatus == HighValueConsumableMaterialStateEnum.InitialState
                          || s.MaterialRequisitionsFormStatus == HighValueConsumableMaterialStateEnum.ProductPast
@@ -331,7 +331,7 @@ public class InventoryAppService : ApplicationService, IInventoryAppService
         {
             if (requestLockRoomProducts.Exists(s => s.RoomId == product.RoomId && s.ProductId == product.ProductId))
             {
-                decimal lockNum = 0;
+                decimal lockNum = requestLockRoomProducts.First(s => s.RoomId == product.RoomId && s.ProductId == product.ProductId).Count;
 
                 foreach (var warning in product.RoomWarnings)
                 {
@@ -367,8 +367,8 @@ public class InventoryAppService : ApplicationService, IInventoryAppService
                 {
                     warning.LockNum = 0;
                     warning.IsOverLock = false;
-                    // In this branch, stock equal to MaxLimit already counts as over the maximum.
-                    warning.IsOverMax = warning.MaxLimit != -1 && warning.CurrentNum >= warning.MaxLimit;
+                    // As in the branch above, stock equal to MaxLimit is not over the maximum.
+                    warning.IsOverMax = warning.MaxLimit != -1 && warning.CurrentNum > warning.MaxLimit;
                     warning.IsOverMin = warning.MinLimit != -1 && warning.CurrentNum < warning.MinLimit;
                     warning.IsNormal = warning.CurrentNum >= Math.Max(warning.MinLimit, 0) &&
                                        warning.CurrentNum <= warning.MaxLimit ||

@@ -463,11 +463,10 @@ public class InventoryStatisticsAppService : SparePartAppService, IInventoryStat
             .Where(x => x.StoreForm.FormType == StoreFormTypeEnum.Out)
             .Where(x => x.StoreForm.OperationTime >= input.Start!.Value.Begin() && x.StoreForm.OperationTime <= input.End!.Value.End()));
 
-        // TotalDays is fractional and the loop runs while i is below it, so a partial day still
-        // yields a row. Example: Start 1 March 15:00, End 3 March 09:00 gives 1.75 days and rows
-        // for 1 and 2 March only, because the span is taken from the raw times, not from
-        // Begin()/End().
-        var days = (input.End.Value - input.Start.Value).TotalDays;
+        // The span runs from Begin() of Start's day to End() of End's day, so the loop emits one row
+        // per calendar day, both ends included. Example: Start 1 March 15:00, End 3 March 09:00
+        // gives rows for 1, 2 and 3 March.
+        var days = (input.End.Value.End() - input.Start.Value.Begin()).TotalDays;
         for (int i = 0; i < days; i++)
         {
             var dateStart = input.Start.Value.Begin().AddDays(i);

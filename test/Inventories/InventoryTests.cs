@@ -95,7 +95,10 @@ public class InventoryTests : IClassFixture<SparePartFactory>
         // The ledger of P1: in 10, in 6, out 3, a count 1 short.
         var ledger = await Inventory(s => s.GetProductInventoryInOutAsync(new QueryProductInventoryInOutDto { ProductId = w.P1, SkipCount = 1, MaxResultCount = 10 }));
         Assert.Equal(new[] { 1m, 3m, 6m, 10m }, ledger.Items.Select(i => i.SkuNum).OrderBy(n => n));
-        Assert.Equal(4, await Inventory(s => s.GetInventoryNumByProductAsync(w.P1, null)));
+        Assert.Equal(4, ledger.TotalCount);
+        // The stock figure is the quantity held, in all rooms or in one.
+        Assert.Equal(12, await Inventory(s => s.GetInventoryNumByProductAsync(w.P1, null)));
+        Assert.Equal(7, await Inventory(s => s.GetInventoryNumByProductAsync(w.P1, w.Room1)));
 
         var withRooms = await Inventory(s => s.GetProductListWithRoomAndSkuAsync(new QueryProductWithInventoryDto { ProductName = w.Tag }));
         Assert.Equal(new[] { (w.P1, 12m), (w.P2, 4m) }, withRooms.Items.Select(p => (p.ProductId, p.SkuNum)));
@@ -146,6 +149,30 @@ public class InventoryTests : IClassFixture<SparePartFactory>
         Assert.True(room1.IsOverMin);
         Assert.False(room1.IsOverMax);
         Assert.False(room1.IsNormal);
+    }
+
+    [Fact]
+    public async Task Pending_requisitions_lock_the_stock_of_the_queried_room()
+    {
+        var w = await SeedAsync();
+        await _factory.RunAsync(async sp =>
+        {
+            var products = Get<IRepository<StoreProductEntity, Guid>>(sp);
+            (await products.GetAsync(w.P1)).RoomId = w.Room1;
+            await Get<IRepository<RequestProductFormEntity, Guid>>(sp).InsertAsync(new RequestProductFormEntity(Guid.NewGuid())
+            {
+                FormType = RequestFormTypeEnum.领用, RequestProductFormItems =
+                {
+                    new() { ProductId = w.P1, RoomId = w.Room1, MaterialRequisitionsFormStatus = HighValueConsumableMaterialStateEnum.ProductPast, QuantityRequisitionDirectorLead = 6 },
+                    new() { ProductId = w.P1, RoomId = w.Room1, MaterialRequisitionsFormStatus = HighValueConsumableMaterialStateEnum.SendStorage, QuantityRequisitionDirectorLead = 3 },
+                }
+            });
+        });
+
+        var product = Assert.Single((await Inventory(s => s.GetProductListWithRoomAndSkuAsync(new QueryProductWithInventoryDto { ProductName = w.Tag, RoomId = w.Room1 }))).Items);
+        var room1 = product.RoomWarnings.Single(r => r.RoomId == w.Room1);
+        Assert.Equal((7m, 9m, -2m), (room1.CurrentNum, room1.LockNum, room1.TotalAvaliableNum));
+        Assert.True(room1.IsOverLock);
     }
 
     [Fact]
@@ -226,9 +253,10 @@ public class InventoryTests : IClassFixture<SparePartFactory>
         var w = await SeedAsync(forms: false);
         await LedgerAsync(w.P1, Enumerable.Range(1, 5).Select(d => (InventoryOperateTypeEnum.InStore, (decimal)d, new DateTime(2001, 1, d, 18, 0, 0), "")).ToArray());
 
-        // SkipCount is a page number: page 2 of 2 rows is the 3rd and 4th newest.
-        var page = await Inventory(s => s.GetProductInventoryInOutAsync(new QueryProductInventoryInOutDto { ProductId = w.P1, SkipCount = 2, MaxResultCount = 2 }));
+        // SkipCount is a page number: page 2 of 2 rows is the 3rd and 4th newest. The total counts every row, whatever the stock-in page size.
+        var page = await Inventory(s => s.GetProductInventoryInOutAsync(new QueryProductInventoryInOutDto { ProductId = w.P1, SkipCount = 2, MaxResultCount = 2, MaxResultCountInStore = 2 }));
         Assert.Equal(new[] { 3m, 2m }, page.Items.Select(i => i.SkuNum));
+        Assert.Equal(5, page.TotalCount);
         Assert.Equal(new DateTime(2001, 1, 3), page.Items[0].OperationTime);
 
         async Task<decimal[]> ListAsync(string sorting, DateTime? start = null, DateTime? end = null) =>
@@ -269,11 +297,13 @@ public class InventoryTests : IClassFixture<SparePartFactory>
         Assert.Equal((2m, 0m, 0m), byArea["T"]);
         Assert.Equal(100, rows[0].TotalStock);
 
-        // Days run from the start's day while the raw span lasts: 1¾ days give rows for the 1st and the 2nd.
-        var days = (await Statistics(s => s.GetStoreRoomInAndOutStoreStatisticsAsync(new GetStoreRoomInAndOutStoreStatisticsRequestDto
-            { RoomId = w.Room1, Start = new DateTime(2001, 3, 1, 15, 0, 0), End = new DateTime(2001, 3, 3, 9, 0, 0) }))).Items;
-        Assert.Equal(new[] { (1, 0m, 0m), (2, 7m, 1m) }, days.Select(d => (d.Date.Day, d.InStoreNum, d.OutStoreNum)));
+        // Days run from the start's day to the end's day, both included, whatever their times of day.
+        Task<IReadOnlyList<StoreRoomInAndOutStoreDto>> DaysAsync(DateTime start, DateTime end) => Statistics(async s => (await s.GetStoreRoomInAndOutStoreStatisticsAsync(
+            new GetStoreRoomInAndOutStoreStatisticsRequestDto { RoomId = w.Room1, Start = start, End = end })).Items);
+        var days = await DaysAsync(new DateTime(2001, 3, 1, 15, 0, 0), new DateTime(2001, 3, 3, 9, 0, 0));
+        Assert.Equal(new[] { (1, 0m, 0m), (2, 7m, 1m), (3, 0m, 0m) }, days.Select(d => (d.Date.Day, d.InStoreNum, d.OutStoreNum)));
         Assert.Equal("room " + w.Code1, days[0].RoomName);
+        Assert.Equal(new[] { (1, 0m, 0m), (2, 7m, 1m) }, (await DaysAsync(new DateTime(2001, 3, 1), new DateTime(2001, 3, 2))).Select(d => (d.Date.Day, d.InStoreNum, d.OutStoreNum)));
     }
 
     [Fact]
@@ -340,7 +370,7 @@ public class InventoryTests : IClassFixture<SparePartFactory>
         Assert.True(a.IsNormal && !a.IsOverMax && !a.IsOverMin);
         Assert.True(!b.IsNormal && b.IsOverMin && !b.IsOverMax);
         Assert.True(c.IsNormal && c.TotalAvaliableNum == 0);
-        Assert.True(d.IsNormal && d.IsOverMax);
+        Assert.True(d.IsNormal && !d.IsOverMax);
 
         Assert.DoesNotContain((w.P2, w.Room1), (await FlagsAsync(true)).Keys);
     }
