@@ -233,6 +233,11 @@ namespace Jalrinix.SparePart.Products
                
                 // Null or missing ToCategoryId moves the category to the root level.
                 string newParentCode = toCagegory?.Code ?? "";
+                // A category cannot go under itself or under one of its own descendants.
+                if (newParentCode.StartsWith(category.Code))
+                {
+                    throw new UserFriendlyException(L["不能将类别移动到其自身或其子类别下。"], null, null, null, LogLevel.Warning);
+                }
                 //获取当前层级最大的Code
                 var lastCategory = _categoryRepository.GetQueryableAsync().Result.Where(c => c.ParentCode == newParentCode).OrderByDescending(c => c.Code).FirstOrDefault();
                 int num = 1;

@@ -87,6 +87,18 @@ public class ProductCategoryTests : IClassFixture<SparePartFactory>
     }
 
     [Fact]
+    public async Task A_category_is_not_moved_under_itself_or_its_descendants()
+    {
+        var root = await AddAsync("Trees " + Guid.NewGuid().ToString("N")[..6]);
+        var branch = await AddAsync("Branch", root.CategoryCode);
+        var leaf = await AddAsync("Leaf", branch.CategoryCode);
+
+        await Assert.ThrowsAsync<UserFriendlyException>(() => Categories(s => s.MoveCategoryAsync(new MoveCategoryDto { CategoryId = branch.Id, ToCategoryId = leaf.Id })));
+        await Assert.ThrowsAsync<UserFriendlyException>(() => Categories(s => s.MoveCategoryAsync(new MoveCategoryDto { CategoryId = branch.Id, ToCategoryId = branch.Id })));
+        Assert.Equal(new Dictionary<string, string> { ["Branch"] = "001", ["Branch/Leaf"] = "001001" }, await TreeAsync(root));
+    }
+
+    [Fact]
     public async Task Reordering_siblings_keeps_each_subtree_with_its_category()
     {
         var root = await AddAsync("Parts " + Guid.NewGuid().ToString("N")[..6]);
@@ -113,6 +125,9 @@ public class ProductCategoryTests : IClassFixture<SparePartFactory>
         Assert.Equal(new Dictionary<string, string> { ["A"] = "001", ["B"] = "002" }, await TreeAsync(root));
         await Categories(s => s.MoveUpOrDownAsync(new MoveUpOrDownDto { CategoryId = b.Id, MoveType = MoveTypeEnum.MoveToFisrt }));
         Assert.Equal("001", (await TreeAsync(root))["B"]);
+        await AddAsync("C", root.CategoryCode); // siblings stored in another order than their codes'
+        await Categories(s => s.MoveUpOrDownAsync(new MoveUpOrDownDto { CategoryId = b.Id, MoveType = MoveTypeEnum.MoveDown }));
+        Assert.Equal(new Dictionary<string, string> { ["A"] = "001", ["B"] = "002", ["C"] = "003" }, await TreeAsync(root));
         await Assert.ThrowsAsync<UserFriendlyException>(() => Categories(s => s.MoveUpOrDownAsync(new MoveUpOrDownDto { CategoryId = a.Id, MoveType = (MoveTypeEnum)9 })));
     }
 

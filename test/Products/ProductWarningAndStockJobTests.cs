@@ -91,6 +91,21 @@ public class ProductWarningAndStockJobTests : IClassFixture<SparePartFactory>
         Assert.Equal(1, (await _client.GetFromJsonAsync<PagedResultDto<ProductWarningSettingDto>>($"api/app/product-warning-setting?ProductId={pump.Id}")).TotalCount);
     }
 
+    [Fact]
+    public async Task A_warning_setting_with_no_room_weighs_the_stock_of_every_room()
+    {
+        var category = await CategoryAsync(_factory);
+        var (roomA, roomB) = (await RoomAsync(_factory), await RoomAsync(_factory));
+        var pump = await ProductAsync(_client, category.Id, p => p.WarningSettings = new() { new() { MinLimit = 10 } });
+        await SkuAsync(_factory, pump.Id, roomA, 3);
+        await SkuAsync(_factory, pump.Id, roomB, 4);
+
+        await RunWarningJobAsync(pump.Id);
+        await RunWarningJobAsync(pump.Id);
+        var warning = Assert.Single(await WarningsAsync(pump.Id));
+        Assert.Equal((ProductWarningLevel.Low, (Guid?)null, 7m), (warning.Level, warning.RoomId, warning.Stock));
+    }
+
     [Theory]
     [InlineData(0, 5, 0, ProductWarningLevel.Empty)]
     [InlineData(0, 5, 4, ProductWarningLevel.Low)]

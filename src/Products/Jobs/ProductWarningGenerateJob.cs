@@ -58,6 +58,7 @@ public class ProductWarningGenerateJob : AsyncBackgroundJob<ProductWarningGenera
 
             // A warning's stock is summed over the SKUs of its setting's room only. For example, SKUs
             // holding 3 and 5 in that room give 8; SKUs of other rooms count for their own rooms.
+            // A setting with no room sums the SKUs of every room.
             foreach (var item in productSkuGroupList)
             {
                 var product = await _storeProductEntityRepository.FindAsync(item.Key);
@@ -72,7 +73,6 @@ public class ProductWarningGenerateJob : AsyncBackgroundJob<ProductWarningGenera
                         if (warningSetting.MinLimit > 0 || warningSetting.MaxLimit > 0)
                         {
                             // 仓库ID为空表示不需要区分仓库
-                            if (warningSetting.RoomId.HasValue)
                             {
                                 // At most one warning is kept per product and warehouse.
                                 var productWarning = await _productWarningRepository.FindAsync(x => x.ProductId == product.Id && x.RoomId == warningSetting.RoomId);
@@ -81,7 +81,7 @@ public class ProductWarningGenerateJob : AsyncBackgroundJob<ProductWarningGenera
                                     // Mended: the limits come from this setting (they came from the
                                     // product, whose own limits an update clears) and the warning keeps
                                     // the setting's room, so that the lookup above finds it next time.
-                                    productWarning = new ProductWarning(GuidGenerator.Create(), item.Key, product.ProductName, product.ProductCode, warningSetting.MaxLimit, warningSetting.MinLimit, item.Where(x => x.RoomId == warningSetting.RoomId).Sum(x => x.Num), product.TenantId) { RoomId = warningSetting.RoomId };
+                                    productWarning = new ProductWarning(GuidGenerator.Create(), item.Key, product.ProductName, product.ProductCode, warningSetting.MaxLimit, warningSetting.MinLimit, item.Where(x => !warningSetting.RoomId.HasValue || x.RoomId == warningSetting.RoomId).Sum(x => x.Num), product.TenantId) { RoomId = warningSetting.RoomId };
                                     // A new warning is saved only if its computed level is above
                                     // Passed, so in-range products never get a row.
                                     if (productWarning.Level != ProductWarningLevel.Passed)
@@ -94,7 +94,7 @@ public class ProductWarningGenerateJob : AsyncBackgroundJob<ProductWarningGenera
                                     // Recomputes the level from the current stock. A warning that
                                     // is back to Passed is deleted, so stored rows stay limited to
                                     // products that are out of range.
-                                    productWarning.Update(productWarning.Id, item.Key, product.ProductName, product.ProductCode, warningSetting.MaxLimit, warningSetting.MinLimit, item.Where(x => x.RoomId == warningSetting.RoomId).Sum(x => x.Num));
+                                    productWarning.Update(productWarning.Id, item.Key, product.ProductName, product.ProductCode, warningSetting.MaxLimit, warningSetting.MinLimit, item.Where(x => !warningSetting.RoomId.HasValue || x.RoomId == warningSetting.RoomId).Sum(x => x.Num));
                                     if (productWarning.Level != ProductWarningLevel.Passed)
                                     {
                                         await _productWarningRepository.UpdateAsync(productWarning);
