@@ -325,8 +325,8 @@ namespace Jalrinix.SparePart.StoreAmends
         }
 
         /// <summary>
-        /// Counterpart of inStoreAsync for 报废: the same BiasNum is added back to the sku and to
-        /// the warning counts.
+        /// Counterpart of inStoreAsync for 报废: the scrapped BiasNum is taken off the sku and the
+        /// warning counts.
         /// </summary>
         private async Task outStoreAsync(AmendForm entity)
         {
@@ -359,8 +359,8 @@ namespace Jalrinix.SparePart.StoreAmends
                     throw new UserFriendlyException($"不存在该库存记录[ProductSkuId:{item.ProductSkuId}]。");
                 }
 
-                // No upper bound is checked, so the stock grows by BiasNum every time this runs.
-                sku.Num += item.BiasNum;
+                // The scrapped quantity leaves the stock.
+                sku.Num -= item.BiasNum;
 
                 skuList.Add(sku);
             }
@@ -391,9 +391,9 @@ namespace Jalrinix.SparePart.StoreAmends
             var warns = (await _storeRoomWarningRepository.GetQueryableAsync()).Where(x => roomIds.Contains(x.RoomId) && productIds.Contains(x.ProductId));
             foreach (var warn in warns)
             {
-                // Warning counts rise by the same BiasNum the skus gained, which keeps the two in
+                // Warning counts fall by the same BiasNum the skus lost, which keeps the two in
                 // step for each room.
-                warn.CurrentNum += entity.Items.Where(x => x.ProductId == warn.ProductId && x.RoomId == warn.RoomId).Sum(x => x.BiasNum);
+                warn.CurrentNum -= entity.Items.Where(x => x.ProductId == warn.ProductId && x.RoomId == warn.RoomId).Sum(x => x.BiasNum);
             }
 
             await _storeRoomWarningRepository.UpdateManyAsync(warns);

@@ -279,8 +279,8 @@ public class StoreFormTests : IClassFixture<SparePartFactory>
         var inId = await PostAsync<Guid>("api/app/in-store/in-store", new { roomId = other, operatorId = s.Operator, items = new[] { new { productId = s.P2, shelfId = s.OtherShelf, num = 4 } } });
 
         await _factory.RunAsync(sp => sp.GetRequiredService<IAmendFormAppService>().CreateAsync(new CreateUpdateAmendFormDto { InOutFormId = inId, Items = { new() { ProductId = s.P1, BiasNum = 1 }, new() { ProductId = s.P2, BiasNum = 1 } } }));
-        Assert.Equal((6m, 5m), (await SkuNumAsync(s.P1), await SkuNumAsync(s.P2)));
-        Assert.Equal((6m, 5m), ((await ListAsync<StoreRoomWarning>(x => x.ProductId == s.P1)).Single().CurrentNum, (await ListAsync<StoreRoomWarning>(x => x.ProductId == s.P2)).Single().CurrentNum));
+        Assert.Equal((4m, 3m), (await SkuNumAsync(s.P1), await SkuNumAsync(s.P2)));
+        Assert.Equal((4m, 3m), ((await ListAsync<StoreRoomWarning>(x => x.ProductId == s.P1)).Single().CurrentNum, (await ListAsync<StoreRoomWarning>(x => x.ProductId == s.P2)).Single().CurrentNum));
     }
 
     [Fact]
