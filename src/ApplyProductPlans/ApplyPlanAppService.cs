@@ -99,7 +99,7 @@ namespace Jalrinix.SparePart.ApplyProductPlans
                 TenantId = CurrentTenant.Id,
                 ProductId = i.ProductId,
                 ProductSkuId = Guid.Empty,
-                ProductName = allProducts.FirstOrDefault(p => p.Id == i.ProductId).ProductName,
+                ProductName = (allProducts.FirstOrDefault(p => p.Id == i.ProductId) ?? throw new UserFriendlyException("申请的备件不存在！")).ProductName,
                 Num = i.Num
             }).ToList();
 
@@ -148,7 +148,7 @@ namespace Jalrinix.SparePart.ApplyProductPlans
             var entity = await _applyPlanRepository.GetAsync(id);
 
             // 只有待提交的状态下能编辑
-            if (input.State == ApplyProductPlanStateEnum.Audit && entity.State != ApplyProductPlanStateEnum.Draft)
+            if (entity.State != ApplyProductPlanStateEnum.Draft)
                 throw new UserFriendlyException("当前状态不能编辑！");
 
             var user = await _hdUserAppService.FindByIdAsync(input.RequestUserId.Value);
@@ -178,7 +178,7 @@ namespace Jalrinix.SparePart.ApplyProductPlans
                 TenantId = CurrentTenant.Id,
                 ProductId = i.ProductId,
                 ProductSkuId = Guid.Empty,
-                ProductName = allProducts.FirstOrDefault(p => p.Id == i.ProductId).ProductName,
+                ProductName = (allProducts.FirstOrDefault(p => p.Id == i.ProductId) ?? throw new UserFriendlyException("申请的备件不存在！")).ProductName,
                 Num = i.Num,
             }).ToList();
 

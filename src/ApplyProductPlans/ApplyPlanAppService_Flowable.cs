@@ -58,13 +58,13 @@ namespace Jalrinix.SparePart.ApplyProductPlans
                 Logger.LogInformation($"物料申请审批流程回调错误:回调函数仅应处理待审批状态的申请单,当前单据状态{form.State}！");
                 return;
             }
-            if (input.EndEventName.IsNullOrEmpty() || input.EndEventName.Contains("通过"))
+            if (input.EndEventName.IsNullOrEmpty() || (input.EndEventName.Contains("通过") && !input.EndEventName.Contains("不通过")))
             {
                 // 流转到模块结束节点，审批通过
                 form.State = ApplyProductPlanStateEnum.Pass;
                 await _applyPlanRepository.UpdateAsync(form, true); //更新状态到数据库
             }
-            else if (input.EndEventName.Contains("驳回") || input.EndEventName.Contains("拒绝"))
+            else if (input.EndEventName.Contains("驳回") || input.EndEventName.Contains("拒绝") || input.EndEventName.Contains("不通过"))
             {
                 form.State = ApplyProductPlanStateEnum.Reject;
                 await _applyPlanRepository.UpdateAsync(form, true);
@@ -91,11 +91,11 @@ namespace Jalrinix.SparePart.ApplyProductPlans
                 {
                     var flowableService = LazyServiceProvider.LazyGetRequiredService<ApplyPlanFlowableHelper>();
                     await flowableService.StopAsync(entity.WorkflowTemplateInstanceId, input.Remark);
-                    entity.State = ApplyProductPlanStateEnum.Cancelled;
-                    entity.CancelRemark = input.Remark;
-                    await _applyPlanRepository.UpdateAsync(entity, true);
                 }
             }
+            entity.State = ApplyProductPlanStateEnum.Cancelled;
+            entity.CancelRemark = input.Remark;
+            await _applyPlanRepository.UpdateAsync(entity, true);
         }
     }
 }

@@ -225,7 +225,7 @@ namespace Jalrinix.SparePart.Purchase
                 return;
             }
             if (input.EndEventName.IsNullOrEmpty()
-                || input.EndEventName.Contains("通过"))
+                || (input.EndEventName.Contains("通过") && !input.EndEventName.Contains("不通过")))
             {
                 entity.Status = PurchaseApplayEnum.已审批;
                 await _purchaseApplayRepository.UpdateAsync(entity, autoSave: true);
@@ -238,7 +238,7 @@ namespace Jalrinix.SparePart.Purchase
                     if (purchaseBudget.UsedAmount + entity.TotalAmount <= purchaseBudget.BudgetAmount)
                         purchaseBudget.UsedAmount += entity.TotalAmount;
                     else
-                        purchaseBudget.UsedAmount = entity.BudgetAmount;
+                        purchaseBudget.UsedAmount = purchaseBudget.BudgetAmount;
                     await _purchaseBudgetRepository.UpdateAsync(purchaseBudget);
                 }
                 //发布分布式事件
@@ -257,7 +257,8 @@ namespace Jalrinix.SparePart.Purchase
                 }
             }
             else if (input.EndEventName.Contains("驳回")
-                || input.EndEventName.Contains("拒绝"))
+                || input.EndEventName.Contains("拒绝")
+                || input.EndEventName.Contains("不通过"))
             {
                 entity.Status = PurchaseApplayEnum.审批驳回;
                 await _purchaseApplayRepository.UpdateAsync(entity, autoSave: true);
@@ -286,11 +287,11 @@ namespace Jalrinix.SparePart.Purchase
                 && !entity.WorkflowInstanceId.IsNullOrEmpty())
             {
                 await LazyServiceProvider.LazyGetRequiredService<ApplyPlanFlowableHelper>().StopAsync(entity.WorkflowInstanceId, input.Remark);
-
-                entity.Status = PurchaseApplayEnum.已作废;
-                entity.CancelRemark = input.Remark;
-                await _purchaseApplayRepository.UpdateAsync(entity, autoSave: true);
             }
+
+            entity.Status = PurchaseApplayEnum.已作废;
+            entity.CancelRemark = input.Remark;
+            await _purchaseApplayRepository.UpdateAsync(entity, autoSave: true);
         }
 
 
@@ -299,7 +300,6 @@ namespace Jalrinix.SparePart.Purchase
         /// 码头事件回调
         /// </summary>
         /// <param name="dto">分布式事件回调实体，目前仅支持服务对接类型</param>
-        [AllowAnonymous]
         public async Task DockEventCallback(DockEventCallbackDto dto)
         {
             using (_currentTenant.Change(dto.TenantId))//根据外部系统传过来的租户id，切换租户库

@@ -74,9 +74,9 @@ namespace Jalrinix.SparePart.Purchase
         }
         public async Task<PurchaseBudgetDto> GetByIdAsync(Guid id)
         {
-            // The id is matched against DepartmentId, not the budget's own key. Whichever of that
-            // department's budgets comes first is returned, current or not.
-            var entity = (await _repository.GetListAsync()).FirstOrDefault(s => s.DepartmentId == id);
+            // The id is matched against DepartmentId, not the budget's own key: the department's
+            // current budget (Status 1) is returned.
+            var entity = (await _repository.GetListAsync()).FirstOrDefault(s => s.DepartmentId == id && s.Status == 1);
             return ObjectMapper.Map<PurchaseBudget, PurchaseBudgetDto>(entity);
         }
     }

@@ -89,7 +89,7 @@ namespace Jalrinix.SparePart.RequestProductForms
                 TenantId = CurrentTenant.Id,
                 ProductId = i.ProductId,
                 ProductSkuId = Guid.Empty,
-                ProductName = allProducts.FirstOrDefault(p => p.Id == i.ProductId)!.ProductName,
+                ProductName = (allProducts.FirstOrDefault(p => p.Id == i.ProductId) ?? throw new UserFriendlyException(L["借用的备件不存在！"], logLevel: LogLevel.Warning)).ProductName,
                 Num = i.Num,
             }).ToList();
             await RequestProductFormManager.SetCodeAsync(newForm);
@@ -146,12 +146,12 @@ namespace Jalrinix.SparePart.RequestProductForms
                 Logger.LogInformation($"申领单审批流程回调错误:回调函数仅应处理待审批状态的申请单,当前单据状态{requestForm.State}！");
                 return;
             }
-            if (input.State.Contains("通过"))
+            if (input.State.Contains("通过") && !input.State.Contains("不通过"))
             {
                 requestForm.State = RequestProductFormStateEnum.Audited;
                 await _requestFormRepository.UpdateAsync(requestForm);
             }
-            else if (input.State.Contains("驳回") || input.State.Contains("拒绝"))
+            else if (input.State.Contains("驳回") || input.State.Contains("拒绝") || input.State.Contains("不通过"))
             {
                 requestForm.State = RequestProductFormStateEnum.Disapproved;
                 await _requestFormRepository.UpdateAsync(requestForm);

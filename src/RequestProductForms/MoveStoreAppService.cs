@@ -112,7 +112,7 @@ namespace Jalrinix.SparePart.RequestProductForms
                 TenantId = CurrentTenant.Id,
                 ProductId = i.ProductId,
                 ProductSkuId = Guid.Empty,
-                ProductName = allProducts.FirstOrDefault(p => p.Id == i.ProductId).ProductName,
+                ProductName = (allProducts.FirstOrDefault(p => p.Id == i.ProductId) ?? throw new UserFriendlyException($"备件不存在[ProductId:{i.ProductId}]")).ProductName,
                 
                 Num = i.Num
             }).ToList();
@@ -298,12 +298,12 @@ namespace Jalrinix.SparePart.RequestProductForms
                 return;
             }
 
-            if (input.State!.Contains("通过")) // 审批通过
+            if (input.State!.Contains("通过") && !input.State.Contains("不通过")) // 审批通过
             {
                 form.State = RequestProductFormStateEnum.WaitOutConfirm; // 待出库状态
                 await _requestFormRepository.UpdateAsync(form);
             }
-            else if (input.State.Contains("驳回") || input.State.Contains("拒绝")) // 审批不通过直接单据作废
+            else if (input.State.Contains("驳回") || input.State.Contains("拒绝") || input.State.Contains("不通过")) // 审批不通过直接单据作废
             {
                 form.State = RequestProductFormStateEnum.AuditRefuse; // 作废
                 await _requestFormRepository.UpdateAsync(form);

@@ -136,7 +136,7 @@ namespace Jalrinix.SparePart.RequestProductForms
                 TenantId = CurrentTenant.Id,
                 ProductId = i.ProductId,
                 ProductSkuId = Guid.Empty,
-                ProductName = allProducts.FirstOrDefault(p => p.Id == i.ProductId)!.ProductName,
+                ProductName = (allProducts.FirstOrDefault(p => p.Id == i.ProductId) ?? throw new UserFriendlyException("申领的备件不存在！")).ProductName,
                 Num = i.Num
             }).ToList();
             //汇总产品需求数量到库存预警表库存-锁定
@@ -347,7 +347,7 @@ namespace Jalrinix.SparePart.RequestProductForms
                 return;
             }
             //处理流程回调状态信息
-            if (input.EndEventName.IsNullOrEmpty() || input.EndEventName.Contains("通过"))
+            if (input.EndEventName.IsNullOrEmpty() || (input.EndEventName.Contains("通过") && !input.EndEventName.Contains("不通过")))
             {
                 formEntity.State = RequestProductFormStateEnum.已领用;
                 #region 获取最终通过时确认的产品申领数量
@@ -395,7 +395,7 @@ namespace Jalrinix.SparePart.RequestProductForms
                     entity.PublishDistributedEventData(roomCode, roomName);
                 }
             }
-            else if (input.EndEventName.Contains("驳回") || input.EndEventName.Contains("拒绝"))
+            else if (input.EndEventName.Contains("驳回") || input.EndEventName.Contains("拒绝") || input.EndEventName.Contains("不通过"))
             {
                 formEntity.State = RequestProductFormStateEnum.已驳回;
                 await _requestFormRepository.UpdateAsync(formEntity, true);
@@ -425,10 +425,11 @@ namespace Jalrinix.SparePart.RequestProductForms
             if (Options.IsFlowableRequired && !entity.WorkflowTemplateInstanceId.IsNullOrEmpty())
             {
                 await LazyServiceProvider.LazyGetRequiredService<AbpFlowableHelper>().StopAsync(entity.WorkflowTemplateInstanceId!, input.Remark);
-                entity.State = RequestProductFormStateEnum.已撤销;
-                entity.CancelRemark = input.Remark;
-                await _requestFormRepository.UpdateAsync(entity, true);
             }
+            entity.State = RequestProductFormStateEnum.已撤销;
+            entity.CancelRemark = input.Remark;
+            await _requestFormRepository.UpdateAsync(entity, true);
+            await ReduceStockLockAsync(entity.Id);
         }
 
         /// <summary>
@@ -493,7 +494,7 @@ namespace Jalrinix.SparePart.RequestProductForms
                 var entityItems = new List<RequestProductFormItemEntity>();
                 foreach (var item in dto.Items)
                 {
-                    var product = allProducts.FirstOrDefault(p => p.Id == item.ProductId);
+                    var product = allProducts.FirstOrDefault(p => p.Id == item.ProductId) ?? throw new UserFriendlyException("申领的备件不存在！");
                     entityItems.Add(new RequestProductFormItemEntity
                     {
                         TenantId = CurrentTenant.Id,
@@ -587,7 +588,6 @@ namespace Jalrinix.SparePart.RequestProductForms
         /// </summary>
         /// <param name="dto"></param>
         /// <returns></returns>
-        [AllowAnonymous]
         public async Task DockEventCallback(DockEventCallbackDto dto)
         {
             if (dto.TenantId != null)

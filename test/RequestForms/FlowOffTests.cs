@@ -43,6 +43,21 @@ public class FlowOffTests : IClassFixture<SparePartFactory>
         });
         Assert.Equal((ApplyProductPlanStateEnum.Audit, null), (plan.State, plan.WorkflowTemplateInstanceId));
     }
+
+    [Fact]
+    public async Task Without_approval_a_waiting_plan_and_purchase_are_withdrawn()
+    {
+        var stock = await _factory.RunAsync(sp => Stock.SeedAsync(sp));
+        var plan = await _factory.RunAsync(sp => sp.GetRequiredService<IApplyPlanAppService>().CreateAsync(new CreateApplyProductPlanDto { State = ApplyProductPlanStateEnum.Audit, Items = [new() { ProductId = stock.P1, Num = 1 }] }));
+        var purchase = await _factory.RunAsync(sp => sp.GetRequiredService<IPurchaseApplayAppService>().CreateAsync(new CreateUpdatePurchaseApplayDto { ApplayName = "P", Status = PurchaseApplayEnum.待审批, Items = [new() { ProductName = "Filter", Num = 1 }] }));
+        await _factory.RunAsync(sp => sp.GetRequiredService<IApplyPlanAppService>().CancelAsync(plan.Id, new CancelRequestFormDto { Remark = "plan changed" }));
+        await _factory.RunAsync(sp => sp.GetRequiredService<IPurchaseApplayAppService>().CancelAsync(purchase.Id, new CancelRequestFormDto { Remark = "too dear" }));
+
+        var withdrawnPlan = await _factory.RunAsync(sp => sp.GetRequiredService<IApplyPlanAppService>().GetDataByIdAsync(plan.Id));
+        var withdrawnPurchase = await _factory.RunAsync(sp => sp.GetRequiredService<IPurchaseApplayAppService>().GetAsync(purchase.Id));
+        Assert.Equal((ApplyProductPlanStateEnum.Cancelled, "plan changed"), (withdrawnPlan.State, withdrawnPlan.CancelRemark));
+        Assert.Equal((PurchaseApplayEnum.已作废, "too dear"), (withdrawnPurchase.Status, withdrawnPurchase.CancelRemark));
+    }
 }
 
 /// <summary>The host telling the other systems of taken requisitions and approved purchases (CommonSettings:IsPublish_*).</summary>

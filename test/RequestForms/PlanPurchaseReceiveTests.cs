@@ -52,15 +52,17 @@ public class PlanPurchaseReceiveTests : IClassFixture<FlowableSparePartFactory>
         var rejected = await Call<IApplyPlanAppService, ApplyProductPlanDto>(s => s.CreateAsync(Plan(stock, ApplyProductPlanStateEnum.Audit)));
         var withdrawn = await Call<IApplyPlanAppService, ApplyProductPlanDto>(s => s.CreateAsync(Plan(stock, ApplyProductPlanStateEnum.Audit)));
         var dropped = await Call<IApplyPlanAppService, ApplyProductPlanDto>(s => s.CreateAsync(Plan(stock, ApplyProductPlanStateEnum.Draft)));
+        var notPassed = await Call<IApplyPlanAppService, ApplyProductPlanDto>(s => s.CreateAsync(Plan(stock, ApplyProductPlanStateEnum.Audit)));
         await Call<IApplyPlanAppService>(s => s.WorkflowCallback(new ProcessCallbackRequestDto { BusinessId = draft.Id.ToString(), EndEventName = "审批通过" }));
         await Call<IApplyPlanAppService>(s => s.WorkflowCallback(new ProcessCallbackRequestDto { BusinessId = rejected.Id.ToString(), EndEventName = "审批驳回" }));
+        await Call<IApplyPlanAppService>(s => s.WorkflowCallback(new ProcessCallbackRequestDto { BusinessId = notPassed.Id.ToString(), EndEventName = "审批不通过" }));
         await Call<IApplyPlanAppService>(s => s.CancelAsync(withdrawn.Id, new CancelRequestFormDto { Remark = "plan changed" }));
         await Call<IApplyPlanAppService>(s => s.DeleteAsync(dropped.Id));
 
         var page = await Call<IApplyPlanAppService, Volo.Abp.Application.Dtos.PagedResultDto<ApplyProductPlanDto>>(s => s.GetQueryByPageAsync(new GetApplyProductPlanDto { Keyword = "Grease", MaxResultCount = 100 }));
         var states = page.Items.Where(x => x.Items.Any(i => i.ProductId == stock.P1)).ToDictionary(x => x.Id, x => x.State);
-        Assert.Equal(3, states.Count);
-        Assert.Equal((ApplyProductPlanStateEnum.Pass, ApplyProductPlanStateEnum.Reject, ApplyProductPlanStateEnum.Cancelled), (states[draft.Id], states[rejected.Id], states[withdrawn.Id]));
+        Assert.Equal(4, states.Count);
+        Assert.Equal((ApplyProductPlanStateEnum.Pass, ApplyProductPlanStateEnum.Reject, ApplyProductPlanStateEnum.Reject, ApplyProductPlanStateEnum.Cancelled), (states[draft.Id], states[rejected.Id], states[notPassed.Id], states[withdrawn.Id]));
         Assert.False(await _factory.RunAsync(sp => Task.FromResult(Stock.Process(sp, withdrawn.WorkflowTemplateInstanceId).IsRunning)));
     }
 
@@ -72,6 +74,7 @@ public class PlanPurchaseReceiveTests : IClassFixture<FlowableSparePartFactory>
 
         Assert.Equal("当前状态不能删除!", (await Assert.ThrowsAsync<UserFriendlyException>(() => Call<IApplyPlanAppService>(s => s.DeleteAsync(plan.Id)))).Message);
         Assert.Equal("当前状态不能编辑！", (await Assert.ThrowsAsync<UserFriendlyException>(() => Call<IApplyPlanAppService>(s => s.UpdateAsync(plan.Id, Plan(stock, ApplyProductPlanStateEnum.Audit))))).Message);
+        Assert.Equal("当前状态不能编辑！", (await Assert.ThrowsAsync<UserFriendlyException>(() => Call<IApplyPlanAppService>(s => s.UpdateAsync(plan.Id, Plan(stock, ApplyProductPlanStateEnum.Draft))))).Message);
         await Call<IApplyPlanAppService>(s => s.WorkflowCallback(new ProcessCallbackRequestDto { BusinessId = plan.Id.ToString() }));
         Assert.Equal("当前单据状态不支持撤销！", (await Assert.ThrowsAsync<UserFriendlyException>(() => Call<IApplyPlanAppService>(s => s.CancelAsync(plan.Id, new CancelRequestFormDto())))).Message);
         Assert.Equal(ApplyProductPlanStateEnum.Pass, (await Call<IApplyPlanAppService, ApplyProductPlanDto>(s => s.GetDataByIdAsync(plan.Id))).State);
@@ -93,7 +96,8 @@ public class PlanPurchaseReceiveTests : IClassFixture<FlowableSparePartFactory>
         var budget = await Call<IPurchaseBudgetAppService, PurchaseBudgetDto>(s => s.SaveAsync(new CreateUpdatePurchaseBudgetDto { DepartmentId = department, BudgetAmount = 2000 }));
         var budgets = await Call<IPurchaseBudgetAppService, Volo.Abp.Application.Dtos.PagedResultDto<PurchaseBudgetDto>>(s => s.GetDataAsync(new GetPurchaseBudgetDto { DepartmentId = department }));
         Assert.Equal(new[] { (budget.Id, 1), (old.Id, 0) }, budgets.Items.Select(x => (x.Id, x.Status)));
-        Assert.Equal(department, (await Call<IPurchaseBudgetAppService, PurchaseBudgetDto>(s => s.GetByIdAsync(department))).DepartmentId);
+        var current = await Call<IPurchaseBudgetAppService, PurchaseBudgetDto>(s => s.GetByIdAsync(department));
+        Assert.Equal((budget.Id, department), (current.Id, current.DepartmentId));
 
         var draft = await Call<IPurchaseApplayAppService, PurchaseApplayDto>(s => s.CreateAsync(Purchase(department, PurchaseApplayEnum.编辑中, name)));
         Assert.StartsWith("CG_", draft.ApplayNo);
@@ -119,6 +123,16 @@ public class PlanPurchaseReceiveTests : IClassFixture<FlowableSparePartFactory>
         var listed = await Call<IPurchaseApplayAppService, Volo.Abp.Application.Dtos.PagedResultDto<PurchaseApplayDto>>(s => s.GetListAsync(new GetPurchaseApplayDto { DepartmentId = department }));
         Assert.Equal(new[] { (PurchaseApplayEnum.已作废, (string)null), (PurchaseApplayEnum.已审批, "PO-17") }, listed.Items.Select(x => (x.Status, x.DockNo)));
         Assert.False(await _factory.RunAsync(sp => Task.FromResult(Stock.Process(sp, withdrawn.WorkflowInstanceId).IsRunning)));
+    }
+
+    [Fact]
+    public async Task An_approval_past_the_budget_uses_the_budget_up_to_its_amount()
+    {
+        var department = Guid.NewGuid();
+        var budget = await Call<IPurchaseBudgetAppService, PurchaseBudgetDto>(s => s.SaveAsync(new CreateUpdatePurchaseBudgetDto { DepartmentId = department, BudgetAmount = 200 }));
+        var applay = await Call<IPurchaseApplayAppService, PurchaseApplayDto>(s => s.CreateAsync(Purchase(department, PurchaseApplayEnum.待审批, "P")));
+        await Call<IPurchaseApplayAppService>(s => s.WorkflowCallback(new ProcessCallbackRequestDto { BusinessId = applay.Id.ToString(), EndEventName = "审批通过" }));
+        Assert.Equal(200m, (await Call<IPurchaseBudgetAppService, PurchaseBudgetDto>(s => s.GetAsync(budget.Id))).UsedAmount);
     }
 
     [Fact]

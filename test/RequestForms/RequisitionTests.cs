@@ -87,6 +87,7 @@ public class RequisitionTests : IClassFixture<FlowableSparePartFactory>
             var form = await sp.GetRequiredService<IRequestProductFormRepository>().GetAsync(other);
             Assert.Equal((RequestProductFormStateEnum.已撤销, "no longer needed"), (form.State, form.CancelRemark));
             Assert.Equal((false, "no longer needed"), (Stock.Process(sp, form.WorkflowTemplateInstanceId).IsRunning, Stock.Process(sp, form.WorkflowTemplateInstanceId).StopReason));
+            Assert.Equal((3m, 2m), await stock.LocksAsync(sp)); // the withdrawn form's lock is released
             return true;
         });
     }
@@ -121,8 +122,10 @@ public class RequisitionTests : IClassFixture<FlowableSparePartFactory>
         Assert.All(forms, x => Assert.Equal(RequestProductFormStateEnum.已领用, x.State));
 
         var wo1 = forms.Single(x => x.BusinessNo == "WO-1").Id;
-        var answer = await _factory.ClientFor(null).PostAsJsonAsync("/api/app/request-from/dock-event-callback", new DockEventCallbackDto { ApplayId = wo1, DockNo = "ERP-778" });
+        var answer = await _factory.ClientFor(SparePartFactory.AdminId).PostAsJsonAsync("/api/app/request-from/dock-event-callback", new DockEventCallbackDto { ApplayId = wo1, DockNo = "ERP-778" });
         Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
+        answer = await _factory.ClientFor(null).PostAsJsonAsync("/api/app/request-from/dock-event-callback", new DockEventCallbackDto { ApplayId = wo1, DockNo = "ERP-000" });
+        Assert.Equal(HttpStatusCode.Unauthorized, answer.StatusCode);
         Assert.Equal("ERP-778", (await _factory.RunAsync(sp => sp.GetRequiredService<IRequestProductFormRepository>().GetAsync(wo1))).DockNo);
     }
 

@@ -49,7 +49,7 @@ namespace Jalrinix.SparePart.RequestProductForms.AbpFlowable
                 }
 
 
-                if (input.EndEventName.IsNullOrEmpty() || input.EndEventName.Contains("通过"))
+                if (input.EndEventName.IsNullOrEmpty() || (input.EndEventName.Contains("通过") && !input.EndEventName.Contains("不通过")))
                 {
                     requestFrom.State = RequestProductFormStateEnum.Pending_Warehouse;
                     try
@@ -78,7 +78,7 @@ namespace Jalrinix.SparePart.RequestProductForms.AbpFlowable
 
                     await _requestFormRepository.UpdateAsync(requestFrom);
                 }
-                else if (input.EndEventName.Contains("驳回") || input.EndEventName.Contains("拒绝"))
+                else if (input.EndEventName.Contains("驳回") || input.EndEventName.Contains("拒绝") || input.EndEventName.Contains("不通过"))
                 {
                     requestFrom.State = RequestProductFormStateEnum.Cancel;
                     await _requestFormRepository.UpdateAsync(requestFrom);
