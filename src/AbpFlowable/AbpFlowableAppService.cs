@@ -51,7 +51,7 @@ public class AbpFlowableAppService : SparePartAppService, IAbpFlowableAppService
             return;
         }
 
-        if (input.EndEventName.IsNullOrEmpty() || input.EndEventName.Contains("通过"))
+        if (input.EndEventName.IsNullOrEmpty() || (input.EndEventName.Contains("通过") && !input.EndEventName.Contains("不通过")))
         {
             requestForm.State = RequestProductFormStateEnum.Passed;
 
@@ -80,7 +80,7 @@ public class AbpFlowableAppService : SparePartAppService, IAbpFlowableAppService
             
             await _requestFormRepository.UpdateAsync(requestForm,true);
         }
-        else if (input.EndEventName.Contains("驳回") || input.EndEventName.Contains("拒绝"))
+        else if (input.EndEventName.Contains("驳回") || input.EndEventName.Contains("拒绝") || input.EndEventName.Contains("不通过"))
 
         {
             requestForm.State = RequestProductFormStateEnum.Rejected;

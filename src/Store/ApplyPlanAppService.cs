@@ -162,8 +162,7 @@ public class ApplyPlanAppService : SparePartAppService, IApplyPlanAppService
 
         var entity = await _applyPlanRepository.GetAsync(id);
 
-        if (entity.State == ApplyProductPlanStateEnum.待审批 || entity.State == ApplyProductPlanStateEnum.已审批
-            || (input.State == ApplyProductPlanStateEnum.待审批 && entity.State != ApplyProductPlanStateEnum.草稿))
+        if (entity.State != ApplyProductPlanStateEnum.草稿)
         {
 
             throw new UserFriendlyException("当前状态不能编辑！");
@@ -331,12 +330,12 @@ public class ApplyPlanAppService : SparePartAppService, IApplyPlanAppService
             return;
         }
         //流程结束后 返回事件名称
-        if (input.EndEventName.IsNullOrEmpty() || input.EndEventName.Contains("通过"))
+        if (input.EndEventName.IsNullOrEmpty() || (input.EndEventName.Contains("通过") && !input.EndEventName.Contains("不通过")))
         {
             applyPlan.State = ApplyProductPlanStateEnum.已审批;
             await _applyPlanRepository.UpdateAsync(applyPlan, true);
         }
-        else if (input.EndEventName.Contains("驳回") || input.EndEventName.Contains("拒绝"))
+        else if (input.EndEventName.Contains("驳回") || input.EndEventName.Contains("拒绝") || input.EndEventName.Contains("不通过"))
         {
             applyPlan.State = ApplyProductPlanStateEnum.驳回;
             await _applyPlanRepository.UpdateAsync(applyPlan, true);

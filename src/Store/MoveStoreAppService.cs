@@ -314,12 +314,12 @@ public class MoveStoreAppService : ApplicationService, IMoveStoreAppService
             Logger.LogInformation($"申领单审批流程回调错误:回调函数仅应处理待审批状态的申请单,当前单据状态{form.State}！");
             return;
         }
-        if (input.State.Contains("通过"))
+        if (input.State.Contains("通过") && !input.State.Contains("不通过"))
         {
             form.State = RequestProductFormStateEnum.Completed;
             await _requestFormRepository.UpdateAsync(form);
         }
-        else if (input.State.Contains("驳回") || input.State.Contains("拒绝"))
+        else if (input.State.Contains("驳回") || input.State.Contains("拒绝") || input.State.Contains("不通过"))
         {
             form.State = RequestProductFormStateEnum.Cancelled;
             await _requestFormRepository.UpdateAsync(form);
