@@ -68,7 +68,8 @@ namespace Jalrinix.SparePart.RequestProductForms
                 input.RequestUserId = CurrentUser.Id;
             }
             // 1.获取申请人信息
-            var user = await _hdUserAppService.FindByIdAsync(input.RequestUserId.Value);
+            var user = await _hdUserAppService.FindByIdAsync(input.RequestUserId.Value)
+                ?? throw new UserFriendlyException($"申请人不存在[RequestUserId:{input.RequestUserId}]");
             // 2.验证参数合法性,获取仓库
             var room = await _storeRoomRepository.FindAsync(input.RoomId);
             if (room == null)
