@@ -1,2 +1,2 @@
-// The first commit's files order by a sorting string (dynamic LINQ) without importing its namespace.
+// The module's files order by a sorting string (dynamic LINQ) without importing its namespace.
 global using System.Linq.Dynamic.Core;

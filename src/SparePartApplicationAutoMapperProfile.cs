@@ -88,7 +88,7 @@ namespace Jalrinix.SparePart
                 .IgnoreAllPropertiesWithAnInaccessibleSetter();
             // Tag links whose Tag is null are skipped, and a null tag name becomes an empty
             // string, so the list holds no nulls.
-            CreateMap<StoreProductEntity, ProductDto>().ForMember(x=>x.Tags,d=>d.MapFrom(d=>d.Tags.Where(x=>x.Tag!=null).Select(x=>x.Tag.Name??"")));
+            CreateMap<StoreProductEntity, ProductDto>().ForMember(x=>x.Tags,d=>d.MapFrom(s=>s.Tags.Where(x=>x.Tag!=null).Select(x=>x.Tag.Name??"")));
 
             // Data dictionary entries are exposed as categories, with Name, Code and Value
             // renamed.
@@ -165,7 +165,6 @@ namespace Jalrinix.SparePart
             CreateMap<ApplyProductPlanItemDto, ApplyProductPlanItem>();
 
 
-            // Maps use the type names as declared, including the Applay spelling.
             CreateMap<PurchaseApplay, PurchaseApplayDto>();
             CreateMap<CreateUpdatePurchaseApplayDto, PurchaseApplay>(MemberList.Source);
 
