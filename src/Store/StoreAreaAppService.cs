@@ -100,19 +100,19 @@ public class StoreAreaAppService : SparePartAppService, IStoreAreaAppService
                   && c.LevelCode.StartsWith(input.ParentLevelCode))
                 .OrderByDescending(c => c.LevelCode).FirstOrDefault();
 
-        int parentLength = 1;
+        int newNumber = 1;
         //只有一级时非上述查询。
         if (previousLargest != null)
         {
             // The numeric suffix is parsed from the highest sibling code, so a parent "001" whose
             // highest child is "001005" gives 5 + 1 = 6 and the new code "001006". Sibling codes
             // freed by delete or move are never reused.
-            parentLength = int.Parse(previousLargest.LevelCode.Substring(input.ParentLevelCode.Length)) + 1;
+            newNumber = int.Parse(previousLargest.LevelCode.Substring(input.ParentLevelCode.Length)) + 1;
         }
 
         // Each level takes exactly three digits, so numbers above 999 produce a four-digit segment
         // and break the fixed-width prefix and length checks used elsewhere.
-        var levelCode = input.ParentLevelCode + parentLength.ToString().PadLeft(3, '0');
+        var levelCode = input.ParentLevelCode + newNumber.ToString().PadLeft(3, '0');
 
         var newEntity = new StoreRoomArea(GuidGenerator.Create())
         {
@@ -164,8 +164,8 @@ public class StoreAreaAppService : SparePartAppService, IStoreAreaAppService
         var productSku = await _productSkuRepository.GetQueryableAsync();
         // Products reference the area through ShelfId; an area still referenced by any SKU cannot
         // be removed.
-        var attr = productSku.Any(k => k.ShelfId == id);
-        if (attr)
+        var isInUse = productSku.Any(k => k.ShelfId == id);
+        if (isInUse)
         {
             throw new UserFriendlyException(L["该区域包含有库存的产品禁止删除！"]);
         }
@@ -223,17 +223,17 @@ public class StoreAreaAppService : SparePartAppService, IStoreAreaAppService
               && c.LevelCode.StartsWith(newParentCode))
             .OrderByDescending(c => c.LevelCode).FirstOrDefault();
 
-        int parentLength = 1;
+        int newNumber = 1;
         //只有一级时非上述查询。
         if (previousLargest != null)
         {
             // Same numbering as creation: the moved area is appended after the highest existing
             // sibling under the new parent.
-            parentLength = int.Parse(previousLargest.LevelCode.Substring(newParentCode.Length)) + 1;
+            newNumber = int.Parse(previousLargest.LevelCode.Substring(newParentCode.Length)) + 1;
         }
 
         //为移动点下的类别设置新的characodeId
-        string newCode = newParentCode + parentLength.ToString().PadLeft(3, '0');
+        string newCode = newParentCode + newNumber.ToString().PadLeft(3, '0');
         //保存旧code
         string oldCode = area.LevelCode;
         //设置新code
@@ -246,8 +246,8 @@ public class StoreAreaAppService : SparePartAppService, IStoreAreaAppService
         {
             // Only the prefix is swapped: with old "002" and new "001004", child "002003" becomes
             // "001004003".
-            string cc = newCode + c.LevelCode.Substring(oldCode.Length);
-            c.SetLevelCode(cc);
+            string newChildCode = newCode + c.LevelCode.Substring(oldCode.Length);
+            c.SetLevelCode(newChildCode);
         });
         await _storeRoomAreaRepository.UpdateManyAsync(children);
     }
@@ -288,8 +288,8 @@ public class StoreAreaAppService : SparePartAppService, IStoreAreaAppService
 
             children.ForEach(c =>
             {
-                string cc = newCode + c.LevelCode.Substring(oldCode.Length);
-                c.SetLevelCode(cc);
+                string newChildCode = newCode + c.LevelCode.Substring(oldCode.Length);
+                c.SetLevelCode(newChildCode);
             });
 
             await _storeRoomAreaRepository.UpdateManyAsync(children);
