@@ -111,9 +111,9 @@ public class MoveStoreAppService : ApplicationService, IMoveStoreAppService
 
         //获取出入库的产品信息
         var allProductIds = input.Items.Select(i => i.ProductId).ToList();
-        var productIdQuery = (await _productRepository.GetQueryableAsync())
+        var productQuery = (await _productRepository.GetQueryableAsync())
             .Where(p => allProductIds.Contains(p.Id));
-        var allProducts = productIdQuery.ToList();
+        var allProducts = productQuery.ToList();
 
         newForm.RequestProductFormItems = input.Items.Select(i => new RequestProductFormItemEntity()
         {
@@ -147,8 +147,8 @@ public class MoveStoreAppService : ApplicationService, IMoveStoreAppService
         //插入出库记录
         if (!input.OutStoreItems.IsNullOrEmpty())
         {
-            var ouStoreAppService = LazyServiceProvider.LazyGetRequiredService<OutStoreAppService>();
-            await ouStoreAppService.OutStoreAsync(new CreateOutStoreFormDto()
+            var outStoreAppService = LazyServiceProvider.LazyGetRequiredService<OutStoreAppService>();
+            await outStoreAppService.OutStoreAsync(new CreateOutStoreFormDto()
             {
                 RoomId = input.RoomId,
                 OperatorId = CurrentUser.GetId(),
@@ -206,9 +206,9 @@ public class MoveStoreAppService : ApplicationService, IMoveStoreAppService
         formDto.ToRoomName = toRoom?.RoomName;
 
         var allProductIds = formDto.Items?.Select(i => i.ProductId).ToList();
-        var productIdQuery = (await _productRepository.GetQueryableAsync())
+        var productQuery = (await _productRepository.GetQueryableAsync())
             .Where(p => allProductIds.Contains(p.Id));
-        var allProductDtoList = ObjectMapper.Map<List<StoreProductEntity>, List<ProductDto>>(productIdQuery.ToList());
+        var allProductDtoList = ObjectMapper.Map<List<StoreProductEntity>, List<ProductDto>>(productQuery.ToList());
 
         //赋值
         formDto.Items.ForEach(i =>
