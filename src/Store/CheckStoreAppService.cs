@@ -144,18 +144,18 @@ namespace Jalrinix.SparePart.Store
             var user = await _hdUserAppService.FindByIdAsync(input.OperatorId.Value)
                 ?? throw new UserFriendlyException($"操作人不存在[OperatorId:{input.OperatorId}]！");
             //盘点任务
-            int orderByCount;
+            int formNumber;
             using (_dataFilter.Disable<ISoftDelete>())
             {
-                orderByCount = (await _storeFormRepository.GetQueryableAsync()).Where(m => m.OperationTime.Date == DateTime.Now.Date)
+                formNumber = (await _storeFormRepository.GetQueryableAsync()).Where(m => m.OperationTime.Date == DateTime.Now.Date)
                     .Where(m => m.FormType == StoreFormOperateTypeEnum.Check).Count() + 1;
             }
             //保存主单
             StoreFormEntity newStoreForm = new StoreFormEntity(GuidGenerator.Create())
             {
                 TenantId = CurrentTenant.Id,
-                Title = "盘点单" + DateTime.Now.ToString("yyyyMMdd") + "-" + orderByCount.ToString().PadLeft(4, '0'),
-                Batch = "PD" + DateTime.Now.ToString("yyyyMMdd") + orderByCount.ToString().PadLeft(4, '0'),
+                Title = "盘点单" + DateTime.Now.ToString("yyyyMMdd") + "-" + formNumber.ToString().PadLeft(4, '0'),
+                Batch = "PD" + DateTime.Now.ToString("yyyyMMdd") + formNumber.ToString().PadLeft(4, '0'),
                 FormType = StoreFormOperateTypeEnum.Check,
                 OperatorId = user.Id,
                 OperatorName = user.Surname + user.Name,
@@ -285,7 +285,7 @@ namespace Jalrinix.SparePart.Store
 
             //说明：只拿盘点的仓库进行预警数据比较
             var allWarnings = _storeRoomWarningRepository.GetQueryableAsync().Result.Where(w => w.RoomId == storeRoom.Id && allProductIds.Contains(w.ProductId));
-            var updateWarnings = new List<StoreRoomWarning>();
+            var newWarnings = new List<StoreRoomWarning>();
             var inventoryEntitys = new List<InventoryEntity>();
 
             // 更新库存盈亏，预警
@@ -314,7 +314,7 @@ namespace Jalrinix.SparePart.Store
                         MaxLimit = 0,
                         MinLimit = 0
                     };
-                    updateWarnings.Add(warning);
+                    newWarnings.Add(warning);
                 }
                 // 保存到数据
                 #region 添加盘盈盘亏记录 InventoryEntity
@@ -353,7 +353,7 @@ namespace Jalrinix.SparePart.Store
                 #endregion
             }
             // 保存警告信息
-            await _storeRoomWarningRepository.InsertManyAsync(updateWarnings);
+            await _storeRoomWarningRepository.InsertManyAsync(newWarnings);
             await _storeRoomWarningRepository.UpdateManyAsync(allWarnings);
             // 出入库记录
             await _inventoryEntityRepository.InsertManyAsync(inventoryEntitys);
