@@ -297,16 +297,16 @@ public class ApplyPlanAppService : SparePartAppService, IApplyPlanAppService
 
         ApplyProductPlanDto MapProductPlan(ApplyProductPlan form)
         {
-            var entity = ObjectMapper.Map<ApplyProductPlan, ApplyProductPlanDto>(form);
-            entity.Items = ObjectMapper.Map<List<ApplyProductPlanItem>, List<ApplyProductPlanItemDto>>(form.RequestProductFormItems?.ToList());
-            entity.Items.ForEach(i =>
+            var dto = ObjectMapper.Map<ApplyProductPlan, ApplyProductPlanDto>(form);
+            dto.Items = ObjectMapper.Map<List<ApplyProductPlanItem>, List<ApplyProductPlanItemDto>>(form.RequestProductFormItems?.ToList());
+            dto.Items.ForEach(i =>
             {
                 i.Product = allProductDtoList.FirstOrDefault(p => p.Id == i.ProductId);
             });
-            return entity;
+            return dto;
         }
-        var rqDtos = data.Select(MapProductPlan).ToList();
-        return new PagedResultDto<ApplyProductPlanDto>(totalCount, rqDtos);
+        var planDtos = data.Select(MapProductPlan).ToList();
+        return new PagedResultDto<ApplyProductPlanDto>(totalCount, planDtos);
     }
 
     //物料申请回调API
