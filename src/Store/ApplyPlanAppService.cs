@@ -284,7 +284,7 @@ public class ApplyPlanAppService : SparePartAppService, IApplyPlanAppService
             query = query.Where(f => f.RequestProductFormItems.Any(i => productIdQuery.Contains(i.ProductId)));
         }
 
-        query = query.WhereIf(param.StartDate != null, f => f.CreationTime >= param.StartDate.Value.Date).WhereIf(param.EndDate != null, f => f.CreationTime < param.EndDate.Value.Date.AddDays(1)).WhereIf(param.UserId != null, f => f.RequestUserId == param.UserId).WhereIf(param.State != null, f => (int?)f.State == (int?)param.State).OrderBy(param.Sorting);
+        query = query.WhereIf(param.StartDate != null, f => f.CreationTime >= param.StartDate.Value.Date).WhereIf(param.EndDate != null, f => f.CreationTime < param.EndDate.Value.Date.AddDays(1)).WhereIf(param.UserId != null, f => f.RequestUserId == param.UserId).WhereIf(param.State != null, f => f.State == param.State).OrderBy(param.Sorting);
 
 
         var totalCount = await AsyncExecuter.LongCountAsync(query);

@@ -331,7 +331,7 @@ namespace Jalrinix.SparePart.Store
                 .Where(r => allRoomIds.Contains(r.Id))
                 .ToList();
 
-            var allShelfIds = allSkuList.Select(k => (Guid?)k.ShelfId).Distinct().ToList();
+            var allShelfIds = allSkuList.Select(k => k.ShelfId).Distinct().ToList();
             var allShelfList = (await _storeRoomAreaRepository.GetQueryableAsync())
                 .Where(a => allShelfIds.Contains(a.Id))
                 .ToList();
@@ -392,7 +392,7 @@ namespace Jalrinix.SparePart.Store
                 .Where(r => allRoomIds.Contains(r.Id))
                 .ToList();
 
-            var allShelfIds = allSkuList.Select(k => (Guid?)k.ShelfId).Distinct().ToList();
+            var allShelfIds = allSkuList.Select(k => k.ShelfId).Distinct().ToList();
             var allShelfList = (await _storeRoomAreaRepository.GetQueryableAsync())
                 .Where(a => allShelfIds.Contains(a.Id))
                 .ToList();
