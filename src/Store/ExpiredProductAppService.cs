@@ -130,22 +130,22 @@ namespace Jalrinix.SparePart.Store
             var queryCount = await AsyncExecuter.LongCountAsync(query);
             query = query.PageBy(param);
 
-            var productSkuLits = await AsyncExecuter.ToListAsync(query);
+            var productSkuList = await AsyncExecuter.ToListAsync(query);
             // Rooms and shelves are loaded once per page in two batched queries, rather than one
             // lookup per item.
-            var allRoomIds = productSkuLits.Select(c => c.RoomId).Distinct().ToList();
+            var allRoomIds = productSkuList.Select(c => c.RoomId).Distinct().ToList();
             var allRoomList = (await _storeRoomRepository.GetQueryableAsync())
                 .Where(r => allRoomIds.Contains(r.Id))
                 .ToList();
             // Items without a shelf are left out of the shelf lookup; their ShelfName stays null.
-            var allShelfIds = productSkuLits
+            var allShelfIds = productSkuList
                 .Select(l => l.ShelfId)
                 .Where(i => i.HasValue)
                 .Distinct();
             var allShelfList = (await _storeRoomAreaRepository.GetQueryableAsync())
                 .Where(s => allShelfIds.Contains(s.Id))
                 .ToList();
-            var productSkuDtoList = productSkuLits.Select(item =>
+            var productSkuDtoList = productSkuList.Select(item =>
             {
                 var dto = ObjectMapper.Map<ProductSku, ProductSkuDto>(item);
                 // A room id with no matching room gives a null RoomName instead of an error.

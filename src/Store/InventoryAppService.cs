@@ -122,7 +122,7 @@ namespace Jalrinix.SparePart.Store
             if (!cateIds.IsNullOrEmpty())
             {
                 //获取所有子集
-                var temp = cateIds.AsReadOnly().ToList();
+                var categoryIdsWithChildren = cateIds.AsReadOnly().ToList();
                 foreach (var id in cateIds)
                 {
                     var category = await _categoryRepository.FindAsync(id);
@@ -133,12 +133,12 @@ namespace Jalrinix.SparePart.Store
                             x.Code.StartsWith(category.Code))).Select(x => x.Id);
                         foreach (var childId in allChildrenIds)
                         {
-                            temp.AddIfNotContains(childId);
+                            categoryIdsWithChildren.AddIfNotContains(childId);
                         }
                     }
                 }
 
-                cateIds = temp;
+                cateIds = categoryIdsWithChildren;
             }
 
             // 2. 解析商品ID
