@@ -161,10 +161,10 @@ public class StoreAreaAppService : SparePartAppService, IStoreAreaAppService
             throw new UserFriendlyException(L["该区域包含子区域，请先删除子区域！"]);
         }
 
-        var productSku = await _productSkuRepository.GetQueryableAsync();
+        var skuQueryable = await _productSkuRepository.GetQueryableAsync();
         // Products reference the area through ShelfId; an area still referenced by any SKU cannot
         // be removed.
-        var isInUse = productSku.Any(k => k.ShelfId == id);
+        var isInUse = skuQueryable.Any(k => k.ShelfId == id);
         if (isInUse)
         {
             throw new UserFriendlyException(L["该区域包含有库存的产品禁止删除！"]);
@@ -255,9 +255,9 @@ public class StoreAreaAppService : SparePartAppService, IStoreAreaAppService
     [HttpPost]
     public async Task ReOrderAreaAsync(ReOrderAreaDto input)
     {
-        var queryNeedUpdates = (await _storeRoomAreaRepository.GetQueryableAsync());
+        var areaQueryable = (await _storeRoomAreaRepository.GetQueryableAsync());
 
-        var items =  queryNeedUpdates.Where(c => c.RoomId == input.RoomId && input.AreaIds.Contains(c.Id)).ToList();
+        var items =  areaQueryable.Where(c => c.RoomId == input.RoomId && input.AreaIds.Contains(c.Id)).ToList();
         //除去最后三位得到父Code
         if (items.Select(c => c.LevelCode.Substring(0, c.LevelCode.Length - 3)).Distinct().Count() > 1)
         {
@@ -265,7 +265,7 @@ public class StoreAreaAppService : SparePartAppService, IStoreAreaAppService
         }
         var parentCode = items.Select(c => c.LevelCode.Substring(0, c.LevelCode.Length - 3)).FirstOrDefault();
 
-        var allSiblings = queryNeedUpdates.Where(c => c.RoomId == input.RoomId && c.LevelCode.Length == parentCode.Length + 3
+        var allSiblings = areaQueryable.Where(c => c.RoomId == input.RoomId && c.LevelCode.Length == parentCode.Length + 3
              && c.LevelCode.StartsWith(parentCode)).ToList();
 
 
