@@ -502,8 +502,8 @@ namespace Jalrinix.SparePart.Store
                 .WhereIf(param.CheckStoreType == CheckStoreTypeEnum.LossNum, f => f.Num < f.NumBefore);
             // 总记录
             var totalCount = query.Count();
-            decimal TotalNumPY = query.Where(f => f.Num > f.NumBefore).Sum(f => (f.Num - f.NumBefore.Value));
-            decimal TotalNumPK = query.Where(f => f.Num < f.NumBefore).Sum(f => (f.Num - f.NumBefore.Value));
+            decimal totalNumPY = query.Where(f => f.Num > f.NumBefore).Sum(f => (f.Num - f.NumBefore.Value));
+            decimal totalNumPK = query.Where(f => f.Num < f.NumBefore).Sum(f => (f.Num - f.NumBefore.Value));
             // 启用排序和页码参数
             query = query.OrderBy(param.Sorting).PageBy(param);
             var list = await AsyncExecuter.ToListAsync(query);
@@ -543,7 +543,7 @@ namespace Jalrinix.SparePart.Store
             return new CheckStoreFormItemPagedResultDto<CheckStoreFormItemDto>(
                 totalCount, dtoList
             )
-            { TotalNumPY = TotalNumPY, TotalNumPK = TotalNumPK };
+            { TotalNumPY = totalNumPY, TotalNumPK = totalNumPK };
         }
     }
 }
