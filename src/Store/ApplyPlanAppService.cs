@@ -284,7 +284,7 @@ public class ApplyPlanAppService : SparePartAppService, IApplyPlanAppService
             query = query.Where(f => f.RequestProductFormItems.Any(i => productIdQuery.Contains(i.ProductId)));
         }
 
-        query = query.WhereIf(param.StartDate != null, f => f.CreationTime >= param.StartDate.Value.Date).WhereIf(param.EndDate != null, f => f.CreationTime < param.EndDate.Value.Date.AddDays(1)).WhereIf(param.UserId != null, f => f.RequestUserId == param.UserId).WhereIf(param.State != null, f => (int?)f.State == (int?)param.State).OrderBy(param.Sorting);
+        query = query.WhereIf(param.StartDate != null, f => f.CreationTime >= param.StartDate.Value.Date).WhereIf(param.EndDate != null, f => f.CreationTime < param.EndDate.Value.Date.AddDays(1)).WhereIf(param.UserId != null, f => f.RequestUserId == param.UserId).WhereIf(param.State != null, f => f.State == param.State).OrderBy(param.Sorting);
 
 
         var totalCount = await AsyncExecuter.LongCountAsync(query);
@@ -297,16 +297,16 @@ public class ApplyPlanAppService : SparePartAppService, IApplyPlanAppService
 
         ApplyProductPlanDto MapProductPlan(ApplyProductPlan form)
         {
-            var entity = ObjectMapper.Map<ApplyProductPlan, ApplyProductPlanDto>(form);
-            entity.Items = ObjectMapper.Map<List<ApplyProductPlanItem>, List<ApplyProductPlanItemDto>>(form.RequestProductFormItems?.ToList());
-            entity.Items.ForEach(i =>
+            var dto = ObjectMapper.Map<ApplyProductPlan, ApplyProductPlanDto>(form);
+            dto.Items = ObjectMapper.Map<List<ApplyProductPlanItem>, List<ApplyProductPlanItemDto>>(form.RequestProductFormItems?.ToList());
+            dto.Items.ForEach(i =>
             {
                 i.Product = allProductDtoList.FirstOrDefault(p => p.Id == i.ProductId);
             });
-            return entity;
+            return dto;
         }
-        var rqDtos = data.Select(MapProductPlan).ToList();
-        return new PagedResultDto<ApplyProductPlanDto>(totalCount, rqDtos);
+        var planDtos = data.Select(MapProductPlan).ToList();
+        return new PagedResultDto<ApplyProductPlanDto>(totalCount, planDtos);
     }
 
     //物料申请回调API

@@ -100,19 +100,19 @@ public class StoreAreaAppService : SparePartAppService, IStoreAreaAppService
                   && c.LevelCode.StartsWith(input.ParentLevelCode))
                 .OrderByDescending(c => c.LevelCode).FirstOrDefault();
 
-        int parentLength = 1;
+        int newNumber = 1;
         //只有一级时非上述查询。
         if (previousLargest != null)
         {
             // The numeric suffix is parsed from the highest sibling code, so a parent "001" whose
             // highest child is "001005" gives 5 + 1 = 6 and the new code "001006". Sibling codes
             // freed by delete or move are never reused.
-            parentLength = int.Parse(previousLargest.LevelCode.Substring(input.ParentLevelCode.Length)) + 1;
+            newNumber = int.Parse(previousLargest.LevelCode.Substring(input.ParentLevelCode.Length)) + 1;
         }
 
         // Each level takes exactly three digits, so numbers above 999 produce a four-digit segment
         // and break the fixed-width prefix and length checks used elsewhere.
-        var levelCode = input.ParentLevelCode + parentLength.ToString().PadLeft(3, '0');
+        var levelCode = input.ParentLevelCode + newNumber.ToString().PadLeft(3, '0');
 
         var newEntity = new StoreRoomArea(GuidGenerator.Create())
         {
@@ -161,11 +161,11 @@ public class StoreAreaAppService : SparePartAppService, IStoreAreaAppService
             throw new UserFriendlyException(L["该区域包含子区域，请先删除子区域！"]);
         }
 
-        var productSku = await _productSkuRepository.GetQueryableAsync();
+        var skuQueryable = await _productSkuRepository.GetQueryableAsync();
         // Products reference the area through ShelfId; an area still referenced by any SKU cannot
         // be removed.
-        var attr = productSku.Any(k => k.ShelfId == id);
-        if (attr)
+        var isInUse = skuQueryable.Any(k => k.ShelfId == id);
+        if (isInUse)
         {
             throw new UserFriendlyException(L["该区域包含有库存的产品禁止删除！"]);
         }
@@ -223,17 +223,17 @@ public class StoreAreaAppService : SparePartAppService, IStoreAreaAppService
               && c.LevelCode.StartsWith(newParentCode))
             .OrderByDescending(c => c.LevelCode).FirstOrDefault();
 
-        int parentLength = 1;
+        int newNumber = 1;
         //只有一级时非上述查询。
         if (previousLargest != null)
         {
             // Same numbering as creation: the moved area is appended after the highest existing
             // sibling under the new parent.
-            parentLength = int.Parse(previousLargest.LevelCode.Substring(newParentCode.Length)) + 1;
+            newNumber = int.Parse(previousLargest.LevelCode.Substring(newParentCode.Length)) + 1;
         }
 
         //为移动点下的类别设置新的characodeId
-        string newCode = newParentCode + parentLength.ToString().PadLeft(3, '0');
+        string newCode = newParentCode + newNumber.ToString().PadLeft(3, '0');
         //保存旧code
         string oldCode = area.LevelCode;
         //设置新code
@@ -246,8 +246,8 @@ public class StoreAreaAppService : SparePartAppService, IStoreAreaAppService
         {
             // Only the prefix is swapped: with old "002" and new "001004", child "002003" becomes
             // "001004003".
-            string cc = newCode + c.LevelCode.Substring(oldCode.Length);
-            c.SetLevelCode(cc);
+            string newChildCode = newCode + c.LevelCode.Substring(oldCode.Length);
+            c.SetLevelCode(newChildCode);
         });
         await _storeRoomAreaRepository.UpdateManyAsync(children);
     }
@@ -255,9 +255,9 @@ public class StoreAreaAppService : SparePartAppService, IStoreAreaAppService
     [HttpPost]
     public async Task ReOrderAreaAsync(ReOrderAreaDto input)
     {
-        var queryNeedUpdates = (await _storeRoomAreaRepository.GetQueryableAsync());
+        var areaQueryable = (await _storeRoomAreaRepository.GetQueryableAsync());
 
-        var items =  queryNeedUpdates.Where(c => c.RoomId == input.RoomId && input.AreaIds.Contains(c.Id)).ToList();
+        var items =  areaQueryable.Where(c => c.RoomId == input.RoomId && input.AreaIds.Contains(c.Id)).ToList();
         //除去最后三位得到父Code
         if (items.Select(c => c.LevelCode.Substring(0, c.LevelCode.Length - 3)).Distinct().Count() > 1)
         {
@@ -265,7 +265,7 @@ public class StoreAreaAppService : SparePartAppService, IStoreAreaAppService
         }
         var parentCode = items.Select(c => c.LevelCode.Substring(0, c.LevelCode.Length - 3)).FirstOrDefault();
 
-        var allSiblings = queryNeedUpdates.Where(c => c.RoomId == input.RoomId && c.LevelCode.Length == parentCode.Length + 3
+        var allSiblings = areaQueryable.Where(c => c.RoomId == input.RoomId && c.LevelCode.Length == parentCode.Length + 3
              && c.LevelCode.StartsWith(parentCode)).ToList();
 
 
@@ -288,8 +288,8 @@ public class StoreAreaAppService : SparePartAppService, IStoreAreaAppService
 
             children.ForEach(c =>
             {
-                string cc = newCode + c.LevelCode.Substring(oldCode.Length);
-                c.SetLevelCode(cc);
+                string newChildCode = newCode + c.LevelCode.Substring(oldCode.Length);
+                c.SetLevelCode(newChildCode);
             });
 
             await _storeRoomAreaRepository.UpdateManyAsync(children);
