@@ -37,7 +37,7 @@ public class InventoryStatisticsAppService : SparePartAppService, IInventoryStat
     private readonly IRepository<Products.ProductSkus.ProductSku, Guid> _productSkuRepository;
 
     public InventoryStatisticsAppService(
-        IRepository<Extension.DataManager.DataDictionary, Guid> repository,
+        IRepository<Extension.DataManager.DataDictionary, Guid> categoryRepository,
         IProductRepository productRepository,
         IRepository<InventoryEntity, Guid> inventoryRepository,
         IRepository<StoreFormEntity, Guid> storeFormRepository,
@@ -48,7 +48,7 @@ public class InventoryStatisticsAppService : SparePartAppService, IInventoryStat
         IStoreRoomStockStatisticsRepository storeRoomStockStatisticsRepository,
         IRepository<Products.ProductSkus.ProductSku, Guid> productSkuRepository)
     {
-        _categoryRepository = repository;
+        _categoryRepository = categoryRepository;
         _inventoryRepository = inventoryRepository;
         _productRepository = productRepository;
         _storeFormRepository = storeFormRepository;
@@ -106,34 +106,34 @@ public class InventoryStatisticsAppService : SparePartAppService, IInventoryStat
         {
             //统计子集
             var roomAreaList = await _storeRoomAreaRepository.GetListAsync(x => x.RoomId == room.Id && x.LevelCode.StartsWith(item.LevelCode));
-            var listid = roomAreaList.Select(x => x.Id).ToList();
+            var areaIds = roomAreaList.Select(x => x.Id).ToList();
 
-            var storeFormItemEntityqu = await _storeFormItemEntityRepository.GetQueryableAsync();
+            var storeFormItemQuery = await _storeFormItemEntityRepository.GetQueryableAsync();
 
             // Items are matched by shelf id against the area ids, so only items placed on a shelf
             // in the subtree are counted.
-            var inStoreList = await AsyncExecuter.ToListAsync(storeFormItemEntityqu
-                .Where(x => x.ShelfId.HasValue && listid.Contains(x.ShelfId.Value))
+            var inStoreList = await AsyncExecuter.ToListAsync(storeFormItemQuery
+                .Where(x => x.ShelfId.HasValue && areaIds.Contains(x.ShelfId.Value))
                 .WhereIf(begin.HasValue, x => x.StoreForm.OperationTime >= begin.Value)
                 .WhereIf(end.HasValue, x => x.StoreForm.OperationTime <= end.Value)
                 .Where(x => x.StoreForm.FormType == StoreFormTypeEnum.In));
 
-            var outStoreList = await AsyncExecuter.ToListAsync(storeFormItemEntityqu
-                .Where(x => x.ShelfId.HasValue && listid.Contains(x.ShelfId.Value))
+            var outStoreList = await AsyncExecuter.ToListAsync(storeFormItemQuery
+                .Where(x => x.ShelfId.HasValue && areaIds.Contains(x.ShelfId.Value))
                 .WhereIf(begin.HasValue, x => x.StoreForm.OperationTime >= begin.Value)
                 .WhereIf(end.HasValue, x => x.StoreForm.OperationTime <= end.Value)
                 .Where(x => x.StoreForm.FormType == StoreFormTypeEnum.Out));
 
-            var querya = await _productSkuRepository.GetQueryableAsync();
+            var skuQuery = await _productSkuRepository.GetQueryableAsync();
             //库存
-            var resulta = await AsyncExecuter.ToListAsync(querya.Where(x => x.RoomId == room.Id && x.ShelfId.HasValue && listid.Contains(x.ShelfId.Value)));
+            var skus = await AsyncExecuter.ToListAsync(skuQuery.Where(x => x.RoomId == room.Id && x.ShelfId.HasValue && areaIds.Contains(x.ShelfId.Value)));
 
             var areaResult = new StoreRoomStatisticsDto
             {
                 TotalStock = Convert.ToInt32(room.MaxLimit),
                 StoreRoomCode = room.RoomCode,
                 StoreRoomAreaCode = item.AreaCode,
-                CurrentStock = resulta.Sum(x => x.Num),
+                CurrentStock = skus.Sum(x => x.Num),
                 InFormCount = inStoreList.Sum(x => x.Num),
                 OutFormCount = outStoreList.Sum(x => x.Num),
             };
@@ -163,8 +163,8 @@ public class InventoryStatisticsAppService : SparePartAppService, IInventoryStat
             .Where(x => x.FormType == StoreFormTypeEnum.Out));
 
         //库房库存
-        var querya = await _productSkuRepository.GetQueryableAsync();
-        var resulta = await AsyncExecuter.ToListAsync(querya.Where(x => x.RoomId == room.Id));
+        var skuQuery = await _productSkuRepository.GetQueryableAsync();
+        var skus = await AsyncExecuter.ToListAsync(skuQuery.Where(x => x.RoomId == room.Id));
 
         return new StoreRoomStatisticsDto
         {
@@ -172,7 +172,7 @@ public class InventoryStatisticsAppService : SparePartAppService, IInventoryStat
             StoreRoomCode = room.RoomCode,
             InFormCount = inStoreForms.SelectMany(x => x.StoreFormItems).Where(x => x.RoomId == room.Id).Sum(x => x.Num),
             OutFormCount = outStoreForms.SelectMany(x => x.StoreFormItems).Where(x => x.RoomId == room.Id).Sum(x => x.Num),
-            CurrentStock = resulta.Sum(x => x.Num),
+            CurrentStock = skus.Sum(x => x.Num),
         };
     }
 
@@ -211,8 +211,8 @@ public class InventoryStatisticsAppService : SparePartAppService, IInventoryStat
         // batches are counted too.
         if (input.RoomId != null)
         {
-            var @storeForms = await _storeFormRepository.GetQueryableAsync();
-            var result = await AsyncExecuter.ToListAsync(@storeForms.Where(x => x.OperationTime >= input.Begin.Begin() && x.OperationTime <= input.End.End())
+            var storeForms = await _storeFormRepository.GetQueryableAsync();
+            var result = await AsyncExecuter.ToListAsync(storeForms.Where(x => x.OperationTime >= input.Begin.Begin() && x.OperationTime <= input.End.End())
                 .Where(x => x.StoreFormItems.Any(i => i.RoomId == input.RoomId!.Value)));
 
             batchs = result.Select(x => x.Batch).ToList();
@@ -472,10 +472,10 @@ public class InventoryStatisticsAppService : SparePartAppService, IInventoryStat
             var dateStart = input.Start.Value.Begin().AddDays(i);
             var dateEnd = dateStart.End();
 
-            var inFes = inStoreFormItems.Where(x => x.StoreForm.OperationTime >= dateStart && x.StoreForm.OperationTime <= dateEnd).ToList();
-            var inCount = inFes.Sum(x => x.Num);
-            var outFes = outStoreFormItems.Where(x => x.StoreForm.OperationTime >= dateStart && x.StoreForm.OperationTime <= dateEnd).ToList();
-            var outCount = outFes.Sum(x => x.Num);
+            var inItems = inStoreFormItems.Where(x => x.StoreForm.OperationTime >= dateStart && x.StoreForm.OperationTime <= dateEnd).ToList();
+            var inCount = inItems.Sum(x => x.Num);
+            var outItems = outStoreFormItems.Where(x => x.StoreForm.OperationTime >= dateStart && x.StoreForm.OperationTime <= dateEnd).ToList();
+            var outCount = outItems.Sum(x => x.Num);
 
             resultList.Add(new StoreRoomInAndOutStoreDto
             {
