@@ -201,7 +201,7 @@ public class InventoryAppService : ApplicationService, IInventoryAppService
         // count carries no operator.
         var inDto = new CreateInStoreFormDto()
         {
-            RoomId = input.RoomId, OperatorId = input.OperatorId, FormType = 1, Items = input.InItems
+            RoomId = input.RoomId, OperatorId = input.OperatorId, FormType = (int)StoreFormOperateTypeEnum.In, Items = input.InItems
         };
         
         var outDto = new CreateOutStoreFormDto()
