@@ -645,7 +645,7 @@ public class InventoryAppService : ApplicationService, IInventoryAppService
             // With a room filter, CurrentNum is that room's stock, or 0 when the product has
             // no warning record there. Without a room filter it falls back to TotalNum across
             // all rooms.
-            dto.CurrentNum = roomId.HasValue ? roomWarning?.CurrentNum ?? 0 : (decimal)dto.TotalNum;
+            dto.CurrentNum = roomId.HasValue ? roomWarning?.CurrentNum ?? 0 : dto.TotalNum;
             // Pending issue quantity for the product across all rooms. It is 0 when no
             // outbound application form includes the product.
             dto.NeedNum = needListDict.GetOrDefault(p.Id); // 待领取数量
