@@ -303,7 +303,7 @@ public class InventoryAppService : ApplicationService, IInventoryAppService
         var requestLockRoomProducts = (await _requestFormItemRepository.GetQueryableAsync())
             .Where(s => (s.MaterialRequisitionsFormStatus == HighValueConsumableMaterialStateEnum.InitialState
                          || s.MaterialRequisitionsFormStatus == HighValueConsumableMaterialStateEnum.ProductPast
-                         // Mended: grouped in memory (AsEnumerable), as SQLite cannot run the nested grouping (no APPLY).
+                         // Grouped in memory (AsEnumerable), as SQLite cannot run the nested grouping (no APPLY).
                          || s.MaterialRequisitionsFormStatus == HighValueConsumableMaterialStateEnum.SendStorage)).AsEnumerable().GroupBy(g => new { g.ProductId, g.RoomId })
             .Select(g => new
             {
