@@ -123,7 +123,7 @@ namespace Jalrinix.SparePart.Inventories
 
             // The Select runs on the materialized list, so the lambda bodies execute on the
             // client. The projection is lazy and only runs at the final ToList.
-            var handles = (await this._storeProductRepository
+            var dtos = (await this._storeProductRepository
                     .Where(s => productIds.Contains(s.Id))
                     .ToListAsync())
                 .Select(p =>
@@ -249,7 +249,7 @@ namespace Jalrinix.SparePart.Inventories
                     return dto;
                 });
 
-            return handles.ToList();
+            return dtos.ToList();
         }
 
         /// <summary>
@@ -307,7 +307,7 @@ namespace Jalrinix.SparePart.Inventories
 
             var allSkuList = this._skuRepository.ToList();
             var allShelfList = this._storeRoomAreaRepository.ToList();
-            var handles = (await this._storeProductRepository.Where(s => productIds.Contains(s.Id))
+            var dtos = (await this._storeProductRepository.Where(s => productIds.Contains(s.Id))
                     .ToListAsync())
                 .Select(p =>
                 {
@@ -359,7 +359,7 @@ namespace Jalrinix.SparePart.Inventories
                     return dto;
                 });
 
-            return handles.ToList();
+            return dtos.ToList();
         }
     }
 }
