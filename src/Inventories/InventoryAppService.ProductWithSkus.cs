@@ -119,7 +119,7 @@ namespace Jalrinix.SparePart.Inventories
             }
             var product = await _productRepository.GetAsync(productId);
 
-            var productWithSkusAsync = this.ObjectMapper.Map<StoreProductEntity, ProductWithSkuDto>(product);
+            var productWithSkus = this.ObjectMapper.Map<StoreProductEntity, ProductWithSkuDto>(product);
 
             await TryRefreshProductWaringAsync(productId);
 
@@ -127,7 +127,7 @@ namespace Jalrinix.SparePart.Inventories
             // an empty shelf name, so it sorts before shelved lots in the same room.
             var skuList = _productSkuRepository.Where(k => k.ProductId == product.Id).ToList();
             var roomlist = await _storeRoomRepository.GetListAsync();
-            productWithSkusAsync.SkuList = skuList.Select(k => new SkuDto
+            productWithSkus.SkuList = skuList.Select(k => new SkuDto
             {
                 Id = k.Id,
                 ProductId = k.ProductId,
@@ -142,8 +142,8 @@ namespace Jalrinix.SparePart.Inventories
             }).OrderBy(s=>s.RoomName).ThenBy(s=>s.ShelfName).ThenBy(s => s.ProductionInDate).ToList();
 
             // On-hand quantity is the sum of the product's lots, and 0 when it has none.
-            productWithSkusAsync.CurrentNum = productWithSkusAsync.SkuList?.Sum(s => s.Num) ?? 0;
-            return productWithSkusAsync;
+            productWithSkus.CurrentNum = productWithSkus.SkuList?.Sum(s => s.Num) ?? 0;
+            return productWithSkus;
 
         }
 
@@ -170,14 +170,14 @@ namespace Jalrinix.SparePart.Inventories
                     CombinPropertyTool.CombinTwoSource(item, existSkus);
                     await _productSkuRepository.UpdateAsync(existSkus, true);
                     // As in the add path, only the last processed lot is kept in the result.
-                    result.Skus = combinSkuIParams(existSkus, item);
+                    result.Skus = ToSkuDtoWithInput(existSkus, item);
                 }
                 else
                 {
                     var dbitem = this.ObjectMapper.Map<SkuInputDto, ProductSku>(item);
                     dbitem.ProductId = productId;
                     var entity = await _productSkuRepository.InsertAsync(dbitem, true);
-                    result.Skus = combinSkuIParams(entity, item);
+                    result.Skus = ToSkuDtoWithInput(entity, item);
                    
                 }
             }
@@ -186,7 +186,7 @@ namespace Jalrinix.SparePart.Inventories
 
             // LocationNumber and ProductManufacturer on the returned lot come from the input item
             // when it sets them, and otherwise from the product.
-            SkuDto combinSkuIParams(ProductSku productSku, SkuInputDto item)
+            SkuDto ToSkuDtoWithInput(ProductSku productSku, SkuInputDto item)
             {
                 var skuMap = ObjectMapper.Map<ProductSku, SkuDto>(productSku);
                 skuMap.LocationNumber = item.LocationNumber ?? productEntity
@@ -290,9 +290,9 @@ namespace Jalrinix.SparePart.Inventories
         {
             // Sums CurrentNum of the product's warning rows, limited to one room when roomId is
             // given.
-            var checkProductIds = (await _storeRoomWarningRepository.GetQueryableAsync()).Where(w => w.ProductId == productId)
+            var warnings = (await _storeRoomWarningRepository.GetQueryableAsync()).Where(w => w.ProductId == productId)
               .WhereIf(roomId.HasValue, w => w.RoomId == roomId);
-            return await AsyncExecuter.SumAsync(checkProductIds, w => (int)w.CurrentNum);
+            return await AsyncExecuter.SumAsync(warnings, w => (int)w.CurrentNum);
         }
     }
 }
