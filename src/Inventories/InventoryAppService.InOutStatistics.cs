@@ -66,9 +66,9 @@ namespace Jalrinix.SparePart.Inventories
             {
                 // Day bounds are built by formatting: for 2024-03-05 14:20 this gives 00:00:00 and
                 // 23:59:59, so a movement at 23:59:59.5 falls outside the range.
-                var day = Convert.ToDateTime(param.DayTime.Value.ToString("yyyy-MM-dd 00:00:00"));
-                var day2 = Convert.ToDateTime(param.DayTime.Value.ToString("yyyy-MM-dd 23:59:59"));
-                invQueryable = invQueryable.Where(k => k.OperationTime >= day && k.OperationTime <= day2);
+                var dayStart = Convert.ToDateTime(param.DayTime.Value.ToString("yyyy-MM-dd 00:00:00"));
+                var dayEnd = Convert.ToDateTime(param.DayTime.Value.ToString("yyyy-MM-dd 23:59:59"));
+                invQueryable = invQueryable.Where(k => k.OperationTime >= dayStart && k.OperationTime <= dayEnd);
             }
             var inventoryList = invQueryable.OrderByDescending(k => k.OperationTime).ToList();
             // Rooms, shelves and categories are loaded in full into fields for MapToGetOutputDto
