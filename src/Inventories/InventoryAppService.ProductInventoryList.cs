@@ -69,8 +69,8 @@ public partial class InventoryAppService:ApplicationService,IInventoryAppService
             var boms = await DataDictionaryItemCache.GetListByParentIdAsync(dataManager.Id);
             // ToDictionary throws if two WBOM items share the same Value1.
             var bomStr = boms.ToDictionary(k => k.Value1, v => v.Value);
-            var queryableSetting = await settingManager.GetByCodeAsync("BACKWAREHOUSE_BOMALL");
-            var showBOM = queryableSetting.Value;
+            var bomAllSetting = await settingManager.GetByCodeAsync("BACKWAREHOUSE_BOMALL");
+            var showBOM = bomAllSetting.Value;
             if (showBOM == "是")
             {
                 // ToList copies only the list, not the entities, so these ExtraProperties edits
