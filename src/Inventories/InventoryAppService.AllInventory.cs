@@ -125,10 +125,10 @@ namespace Jalrinix.SparePart.Inventories
                 dic.Add(item.Id, warnings);
             }
             var allProductIds = entities.Select(p => p.Id).ToList();
-            var listEntity = await _productSkuRepository.GetQueryableAsync();
+            var skuQueryable = await _productSkuRepository.GetQueryableAsync();
             // Only stock positions with Num above zero are kept. When a room is given, positions
             // are also limited to that room.
-            var allSkuList = listEntity.WhereIf(param.RoomId != null, k => k.RoomId == param.RoomId).Where(k => allProductIds.Contains(k.ProductId) && k.Num > 0).ToList();
+            var allSkuList = skuQueryable.WhereIf(param.RoomId != null, k => k.RoomId == param.RoomId).Where(k => allProductIds.Contains(k.ProductId) && k.Num > 0).ToList();
             var allRoomList = await _storeRoomRepository.GetListAsync();
             var allShelfList = await _storeRoomAreaRepository.GetListAsync();
             var categories = await _categoryRepository.GetListAsync();
