@@ -51,7 +51,7 @@ namespace Jalrinix.SparePart.Inventories
             // Products are left-joined to their skus, so a product without skus yields one row
             // with a null Sku. When SearchTxt is given, the same dynamic search also narrows the
             // skus of each product.
-            var petails = products.GroupJoin(skus, product => product.Id, sku => sku.ProductId, (product, sku) => new
+            var productSkuRows = products.GroupJoin(skus, product => product.Id, sku => sku.ProductId, (product, sku) => new
             {
                 product = product,
                 sku = sku.WhereIf(!string.IsNullOrEmpty(param.SearchTxt), LinqDynamicSearchExt.SearchExpression<ProductSku>(param.SearchTxt).IsDynamic<ProductSku>())
@@ -64,7 +64,7 @@ namespace Jalrinix.SparePart.Inventories
             // latest price. Skus with no item rows still appear, with a null Count and a null
             // price. The rows are read once, untracked, so the loop below can query by room and
             // its room name and area reach the list without being saved to the products.
-            var db = petails.GroupJoin(counts, product => product.Sku.Id, sku => sku.ProductSkuId, (product, sku) => new
+            var rows = productSkuRows.GroupJoin(counts, product => product.Sku.Id, sku => sku.ProductSkuId, (product, sku) => new
             {
                 product = product,
                 sku = sku
@@ -82,9 +82,9 @@ namespace Jalrinix.SparePart.Inventories
                 product1 = y
             }).AsNoTracking().ToList();
 
-            var names = await _storeRoomRepository.GetQueryableAsync();
+            var rooms = await _storeRoomRepository.GetQueryableAsync();
             var areas =await _storeRoomAreaRepository.GetQueryableAsync();
-            foreach (var item in db)
+            foreach (var item in rows)
             {
                 // Products without an org path get no store room name or area text.
                 if (item.product.product.OrgpathDownLevelIds is null || !item.product.product.OrgpathDownLevelIds.Trim().IsNotEmpty())
@@ -100,14 +100,14 @@ namespace Jalrinix.SparePart.Inventories
                 // For "3,17,42" the room looked up is 42. A non-numeric last entry makes
                 // long.Parse throw.
                 long lastid = long.Parse(orgIds.LastOrDefault());
-                var name =await names.Where(r=>r.Id== lastid).FirstOrDefaultAsync() is StoreRoom storeRoom ? storeRoom.Name : "";
+                var name =await rooms.Where(r=>r.Id== lastid).FirstOrDefaultAsync() is StoreRoom storeRoom ? storeRoom.Name : "";
                 //库区;
                 var area = initAreas(areas, item.product.product.StoreRoomAreaIds);
                 item.product.product.Remark1 = name;
                 item.product.product.Remark2 = area;
             }
 
-            var list = db.Select(r => new ProductInventoryDto
+            var list = rows.Select(r => new ProductInventoryDto
             {
                 StandardAndSpec = r.product.product.StandardAndSpec,
                 CenterizePrice = r.product1 == null ? 0 : (decimal)r.product1.Price,
