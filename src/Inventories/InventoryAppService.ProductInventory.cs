@@ -84,23 +84,23 @@ public partial class InventoryAppService : ApplicationService, IInventoryAppServ
         //盘点状态查询没有盘点过的商品
         if (param.CheckState == CheckStateEnum.UnChecked)
         {
-            var query1 = await _storeFormItemRepository.GetQueryableAsync();
+            var formItemQuery = await _storeFormItemRepository.GetQueryableAsync();
             // The cutoff is local midnight five days back. Run at 15:00 on the 10th, it keeps
             // check-form items created after 00:00 on the 5th. This query is not run here; it
             // stays a subquery inside the product filter.
-            var checkProductIds1 = query1.Where(i=>i.CreationTime>DateTime.Now.Date.AddDays(-5))
+            var checkedProductIds = formItemQuery.Where(i=>i.CreationTime>DateTime.Now.Date.AddDays(-5))
                 .Where(c=>c.StoreForm.FormType==StoreFormTypeEnum.Check)
                 .Select(i=>i.ProductId);
-            queryable = queryable.Where(p => !checkProductIds1.Contains(p.Id));
+            queryable = queryable.Where(p => !checkedProductIds.Contains(p.Id));
         }
         //按盘点状态查询已经盘点过的商品
         else if (param.CheckState == CheckStateEnum.Checked)
         {
-            var query1 = await _storeFormItemRepository.GetQueryableAsync();
-            var checkProductIds1 = query1.Where(i => i.CreationTime > DateTime.Now.Date.AddDays(-5))
+            var formItemQuery = await _storeFormItemRepository.GetQueryableAsync();
+            var checkedProductIds = formItemQuery.Where(i => i.CreationTime > DateTime.Now.Date.AddDays(-5))
                 .Where(c => c.StoreForm.FormType == StoreFormTypeEnum.Check)
                 .Select(i => i.ProductId);
-            queryable = queryable.Where(p => checkProductIds1.Contains(p.Id));
+            queryable = queryable.Where(p => checkedProductIds.Contains(p.Id));
         }
 
         // Sorting comes before the count and the paging, so each page is cut from the same order.
@@ -116,12 +116,12 @@ public partial class InventoryAppService : ApplicationService, IInventoryAppServ
         var allProductIds = items.Select(p=>p.Id).ToList();
         // SKUs are loaded only for products on this page. With a room given, only that room's SKUs
         // are kept.
-        var queryable2 = (await _productSkuRepository.GetQueryableAsync())
+        var skuQueryable = (await _productSkuRepository.GetQueryableAsync())
             .WhereIf(param.RoomId != null,k=>k.RoomId==param.RoomId)  //是否需要一个库房的Sku,按需求查不同的Sku个数
             .Where(k=>allProductIds.Contains(k.ProductId));
         // ToProductWithSkuDto reads this field and the room and shelf lists, so all three must be
         // set before the mapping.
-        allSkuList=queryable2.ToList();
+        allSkuList=skuQueryable.ToList();
 
 
         // Every room and every shelf is loaded, with no filter by product.
