@@ -69,9 +69,9 @@ namespace Jalrinix.SparePart.Inventories
             var allRoomList = await _storeRoomRepository.GetListAsync();
             var allShelfList = await _storeRoomAreaRepository.GetListAsync();
 
-            var categoryCoeds = await _categoryRepository.GetListAsync();
+            var categories = await _categoryRepository.GetListAsync();
             var dto = ObjectMapper.Map<StoreProductEntity, ProductInventoryInOutDto>(entity);
-            dto.CategoryCode = categoryCoeds.FirstOrDefault(w => w.Id == entity.CategoryId)?.Code;
+            dto.CategoryCode = categories.FirstOrDefault(w => w.Id == entity.CategoryId)?.Code;
 
             dto.RoomList = entity.StoreRoomWarnings?.Select(s =>
             {
@@ -147,12 +147,12 @@ namespace Jalrinix.SparePart.Inventories
             var sorting = string.IsNullOrWhiteSpace(param.Sorting) ? null : BuildProductSorting(param.Sorting);
             queryable = queryable.OrderBy(sorting ?? "FirstFlag asc ,SecondFlag asc,ProductCode asc");
             //统计数量
-            var cn = await AsyncExecuter.CountAsync(queryable);
+            var totalCount = await AsyncExecuter.CountAsync(queryable);
             var queryProduct = await AsyncExecuter.ToListAsync(queryable.PageBy(param.SkipCount, param.MaxResultCount));
 
 
             var res = ObjectMapper.Map<List<StoreProductEntity>, List<ProductInventoryInOutDto>>(queryProduct);
-            // An empty page returns a total of 0 even when cn is larger, for example when
+            // An empty page returns a total of 0 even when totalCount is larger, for example when
             // SkipCount is past the end.
             if (res == null || !res.Any())
                 return new PagedResultDto<ProductInventoryInOutDto>(0, res);
@@ -162,14 +162,14 @@ namespace Jalrinix.SparePart.Inventories
             var allRoomList = await _storeRoomRepository.GetListAsync();
             var allShelfList = await _storeRoomAreaRepository.GetListAsync();
 
-            var categoryCoeds = await _categoryRepository.GetListAsync();
+            var categories = await _categoryRepository.GetListAsync();
 
             foreach (var dto in res)
             {
                 // The page entities and the DTOs are matched by Id, so each DTO reads the category
                 // and warning rows of its own entity.
                 var entity = queryProduct.FirstOrDefault(w => w.Id == dto.Id);
-                dto.CategoryCode = categoryCoeds.FirstOrDefault(w => w.Id == entity.CategoryId)?.Code;
+                dto.CategoryCode = categories.FirstOrDefault(w => w.Id == entity.CategoryId)?.Code;
                 //仓库固定预警总量
                 if (entity?.StoreRoomWarnings?.Count > 0)
                 {
@@ -200,7 +200,7 @@ namespace Jalrinix.SparePart.Inventories
                 var inv = allInventory.FirstOrDefault(w => w.ProductSkuCode == dto.Id);
                 dto.Inventory = inv?.Qty ?? 0; dto.LockedInventory = inv?.LockedQty ?? 0;
             }
-            return new PagedResultDto<ProductInventoryInOutDto>(cn, res);
+            return new PagedResultDto<ProductInventoryInOutDto>(totalCount, res);
         }
 
         /// <summary>
