@@ -201,7 +201,7 @@ public class InventoryAppService : ApplicationService, IInventoryAppService
         // count carries no operator.
         var inDto = new CreateInStoreFormDto()
         {
-            RoomId = input.RoomId, OperatorId = input.OperatorId, FormType = 1, Items = input.InItems
+            RoomId = input.RoomId, OperatorId = input.OperatorId, FormType = (int)StoreFormOperateTypeEnum.In, Items = input.InItems
         };
         
         var outDto = new CreateOutStoreFormDto()
@@ -303,7 +303,7 @@ public class InventoryAppService : ApplicationService, IInventoryAppService
         var requestLockRoomProducts = (await _requestFormItemRepository.GetQueryableAsync())
             .Where(s => (s.MaterialRequisitionsFormStatus == HighValueConsumableMaterialStateEnum.InitialState
                          || s.MaterialRequisitionsFormStatus == HighValueConsumableMaterialStateEnum.ProductPast
-                         // Mended: grouped in memory (AsEnumerable), as SQLite cannot run the nested grouping (no APPLY).
+                         // Grouped in memory (AsEnumerable), as SQLite cannot run the nested grouping (no APPLY).
                          || s.MaterialRequisitionsFormStatus == HighValueConsumableMaterialStateEnum.SendStorage)).AsEnumerable().GroupBy(g => new { g.ProductId, g.RoomId })
             .Select(g => new
             {
@@ -645,7 +645,7 @@ public class InventoryAppService : ApplicationService, IInventoryAppService
             // With a room filter, CurrentNum is that room's stock, or 0 when the product has
             // no warning record there. Without a room filter it falls back to TotalNum across
             // all rooms.
-            dto.CurrentNum = roomId.HasValue ? roomWarning?.CurrentNum ?? 0 : (decimal)dto.TotalNum;
+            dto.CurrentNum = roomId.HasValue ? roomWarning?.CurrentNum ?? 0 : dto.TotalNum;
             // Pending issue quantity for the product across all rooms. It is 0 when no
             // outbound application form includes the product.
             dto.NeedNum = needListDict.GetOrDefault(p.Id); // 待领取数量
