@@ -592,7 +592,6 @@ public class InventoryAppService : ApplicationService, IInventoryAppService
         return true;
     }
 
-    // GetProductWarningListAsync, moved here from src/Store/InventoryAppService.cs (another version of this class, kept out of the build) in place of an unfinished draft.
     /// <summary>
     /// 库存预警列表
     /// </summary>
