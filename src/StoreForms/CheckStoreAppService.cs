@@ -244,8 +244,7 @@ namespace Jalrinix.SparePart.StoreForms
                     {
                         throw new UserFriendlyException($"不允许更改当前库存记录的产品：ProductSkuId={productSku.Id},ProductId={item.ProductId},CurrentProductId={productSku.ProductId}。");
                     }
-                    // mended (dropped): "productSku.Num = item.Num;" stood here, so NumBefore below took the new count
-                    // instead of the one held before; the count is set further down
+                    // The new count is set further down, once NumBefore has taken the one held before.
                 }
                 else
                 {
@@ -366,7 +365,7 @@ namespace Jalrinix.SparePart.StoreForms
                 //生成操作记录
                 if (changeNum != 0)
                 {
-                    // mended: changeNum is the stock before less the count, so a positive change is a shortage (it was booked as a gain)
+                    // changeNum is the stock before less the count, so a positive change is a shortage.
                     var operateType = (changeNum > 0) ? InventoryOperateTypeEnum.CheckMinus : InventoryOperateTypeEnum.CheckPlus;
 
                     var inventory = new InventoryEntity(GuidGenerator.Create())

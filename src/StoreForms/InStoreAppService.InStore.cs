@@ -19,7 +19,7 @@ using Volo.Abp.Users;
 
 namespace Jalrinix.SparePart.StoreForms;
 
-// InStoreAsync, moved here from src/Store/InStoreAppService.cs (another version of this class, kept out of the build).
+// InStoreAsync; src/Store/InStoreAppService.cs holds another version of this class, kept out of the build.
 public partial class InStoreAppService
 {
     /// <summary>
@@ -122,7 +122,7 @@ public partial class InStoreAppService
             OperatorId = input.OperatorId ?? currentUser?.Id,
             OperatorName = input.OperatorName ?? currentUser?.Name,
             OperationTime = input.OperationTime ?? Clock.Now,
-            UserId = CurrentUser.Id, // mended: GetId() threw for a caller without a signed-in user
+            UserId = CurrentUser.Id, // null for a caller without a signed-in user
             FormBusinessType = input.FormBusinessType,
             StockCheckFormId = input.StockCheckFormId,
             IsFinished = input.IsFinished,
@@ -134,7 +134,7 @@ public partial class InStoreAppService
 
         #region 入库合单
 
-        // mended: the quantities put in now; merging below raises a line to the day's total, which the stock must not count twice
+        // The quantities put in now; merging below raises a line to the day's total, which the stock must not count twice.
         var inNums = input.Items.Select(i => i.Num).ToList();
 
         var allStoreFormQueryable = await _storeFormRepository.GetQueryableAsync();
@@ -158,9 +158,10 @@ public partial class InStoreAppService
             var sameItems = (from a in input.Items
                              from b in allExistFormItems
                              where a.ProductId == b.ProductId && a.ShelfId == b.ShelfId && a.ProductionDate == b.ProductionDate && a.Num > 0
-                             select a).Distinct().ToList(); // mended: a line matching two earlier lines was listed, and merged, twice
+                             select a).Distinct().ToList(); // a line matching two earlier lines is merged once
 
-            // 入库产品数量加上入库记录中的产品数量（mended: the newest earlier line already holds the day's total, so it alone is added）
+            // 入库产品数量加上入库记录中的产品数量
+            // The newest earlier line already holds the day's total, so it alone is added.
             foreach (var item in sameItems)
             {
                 item.Num += allExistFormItems.Where(
@@ -336,7 +337,7 @@ public partial class InStoreAppService
                 Batch = newStoreForm.Batch,
                 IsAccounOf = false,
                 OperateType = InventoryOperateTypeEnum.InStore,
-                Num = inNum, // mended: was the merged total
+                Num = inNum,
                 ProductId = item.ProductId,
                 ProductName = item.ProductName,
                 OperatorId = newStoreForm.OperatorId,
@@ -345,12 +346,12 @@ public partial class InStoreAppService
             };
             addInventoryList.Add(changeLog);
 
-            var addWarning = allExistWarningList.FirstOrDefault(w => w.ProductId == item.ProductId && w.RoomId == item.RoomId); // mended: this room's row
+            var addWarning = allExistWarningList.FirstOrDefault(w => w.ProductId == item.ProductId && w.RoomId == item.RoomId);
             if (addWarning == null)
             {
                 addWarning = addWarningList.FirstOrDefault(w => w.ProductId == item.ProductId);
             }
-            // mended: a product without a row in this room got none (the remark below then threw), and the row's count did not grow
+            // A product without a row in this room gets one, and the row's count grows by what was put in.
             if (addWarning == null) addWarningList.Add(addWarning = new StoreRoomWarning(GuidGenerator.Create()) { TenantId = CurrentTenant.Id, RoomId = item.RoomId, ProductId = item.ProductId, ProductName = item.ProductName });
             addWarning.CurrentNum += inNum;
 
@@ -359,7 +360,7 @@ public partial class InStoreAppService
                 TenantId = CurrentTenant.Id,
                 ProductId = item.ProductId,
                 ProductName = item.ProductName,
-                Count = inNum, // mended: the record told the merged total
+                Count = inNum,
                 InventoryOperateType = InventoryOperateTypeEnum.InStore,
                 Remark = $"{item.ProductName}备件新入库{storeRoom.RoomName}仓库{inNum}{item.Unit}," +
                          $"本仓库余量{addWarning.CurrentNum}",
@@ -385,8 +386,8 @@ public partial class InStoreAppService
                 {
                     TenantId = CurrentTenant.Id,
                     ProductId = item.ProductId,
-                    ProductCode = allProducts.First(p => p.Id == item.ProductId).ProductCode, // mended: was the product's name
-                    ProductName = item.ProductName, // mended: the new SKU had no product name (outbound lines and ledger rows copy it)
+                    ProductCode = allProducts.First(p => p.Id == item.ProductId).ProductCode,
+                    ProductName = item.ProductName,
                     FactoryId = item.FactoryId,
                     SupplierId = item.SupplierId,
                     TatolMoeny = item.TotalPrice,
@@ -397,11 +398,11 @@ public partial class InStoreAppService
                     ProductionDate = item.ProductionDate,
                     RoomId = item.RoomId,
                     ShelfId = item.ShelfId,
-                    Num = inNums[storeFormItems.IndexOf(item)], // mended: a new SKU held nothing of what was put in
+                    Num = inNums[storeFormItems.IndexOf(item)],
                 };
 
                 await _productSkuRepository.InsertAsync(addSku);
-                item.ProductSkuId = addSku.Id; // mended: inbound lines named no SKU
+                item.ProductSkuId = addSku.Id;
             }
             else
             {
@@ -416,21 +417,21 @@ public partial class InStoreAppService
                     throw new UserFriendlyException($"该产品：{itemProName}库存不足，更新入库失败！", null, null, null, LogLevel.Warning);
                 }
 
-                updatePs.AddNum(inNums[storeFormItems.IndexOf(item)]); // mended: was the merged total
+                updatePs.AddNum(inNums[storeFormItems.IndexOf(item)]);
                 item.ProductSkuId = updatePs.Id;
             }
         }
 
         #endregion
 
-        newStoreForm.StoreFormItems.AddRange(storeFormItems); // mended: the form's lines were never saved
+        newStoreForm.StoreFormItems.AddRange(storeFormItems);
         await _storeFormRepository.InsertAsync(newStoreForm);
         if (addWarningList.IsNotNullOrEmpty())
         {
             await _storeRoomWarningRepository.InsertManyAsync(addWarningList);
         }
         await _operateRecordRepository.InsertManyAsync(addOperateRecordList);
-        await _inventoryEntityRepository.InsertManyAsync(addInventoryList); // mended: the ledger rows were built, never saved
+        await _inventoryEntityRepository.InsertManyAsync(addInventoryList);
 
         return newStoreForm.Id;
     }

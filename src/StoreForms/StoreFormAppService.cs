@@ -252,7 +252,7 @@ public class StoreFormAppService : SparePartAppService, IStoreFormAppService
             var queryable = await _storeFormRepository.WithDetailsAsync();
 
             var monthStorForms = await AsyncExecuter.ToListAsync(
-                queryable.WhereIf(input.RoomId != null, x => x.StoreFormItems.Any(i => i.RoomId == input.RoomId!.Value)) // mended: the room was ignored
+                queryable.WhereIf(input.RoomId != null, x => x.StoreFormItems.Any(i => i.RoomId == input.RoomId!.Value))
                 .Where(x => x.OperationTime >= thisMonthStart && x.OperationTime <= thisMonthEnd)
             );
 
