@@ -138,19 +138,19 @@ public partial class InStoreAppService
         var inNums = input.Items.Select(i => i.Num).ToList();
 
         var allStoreFormQueryable = await _storeFormRepository.GetQueryableAsync();
-        var allExistForms = allStoreFormQueryable
+        var allExistFormIds = allStoreFormQueryable
             .Where(f => f.FormType == StoreFormOperateTypeEnum.In && f.FormDate.Date == newStoreForm.FormDate.Date
             && f.OperatorId == newStoreForm.OperatorId)
             .Select(f => f.Id)
             .ToList();
 
-        if (allExistForms.IsNotNullOrEmpty())
+        if (allExistFormIds.IsNotNullOrEmpty())
         {
             List<StoreFormItemEntity> allExistFormItems;
             using (_dataFilter.Disable<ISoftDelete>())
             {
                 allExistFormItems = allStoreFormQueryable
-                    .Where(f => allExistForms.Contains(f.Id))
+                    .Where(f => allExistFormIds.Contains(f.Id))
                     .SelectMany(f => f.StoreFormItems)
                     .ToList();
             }

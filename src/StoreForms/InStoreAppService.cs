@@ -230,7 +230,7 @@ namespace Jalrinix.SparePart.StoreForms
                 throw new UserFriendlyException("产品编码不能为空！");
 
 
-            var roomRoom = await _storeRoomRepository.FindAsync(r => r.RoomCode == input.RoomCode)
+            var storeRoom = await _storeRoomRepository.FindAsync(r => r.RoomCode == input.RoomCode)
                            ?? throw new UserFriendlyException("编号[" + input.RoomCode + "]的仓库不存在！");
 
             //查询产品信息
@@ -263,7 +263,7 @@ namespace Jalrinix.SparePart.StoreForms
             //入库
             var inStoreFormDto = new CreateInStoreFormDto()
             {
-                RoomId = roomRoom.Id,
+                RoomId = storeRoom.Id,
                 StoreFormRemark = "WMS入库",
                 FormType = (int)FormTypeEnum.InStore,
                 Items = allItemList
