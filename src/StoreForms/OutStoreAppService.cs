@@ -172,11 +172,11 @@ namespace Jalrinix.SparePart.StoreForms
             var room = await _storeRoomRepository.FindAsync(roomId);
             var allShelfList = await _storeRoomAreaRepository.GetListAsync();
             var query = await _productSkuRepository.GetQueryableAsync();
-            var introductionQuery = query.Where(x => x.ProductId == productId && x.RoomId == roomId)
+            var skuQuery = query.Where(x => x.ProductId == productId && x.RoomId == roomId)
                                          .Where(k => k.Num > 0)
                                          .OrderBy(k => k.ProductionDate);
 
-            var list = await AsyncExecuter.ToListAsync(introductionQuery);
+            var list = await AsyncExecuter.ToListAsync(skuQuery);
             return list.Select(item =>
             {
                 var productSku = ObjectMapper.Map<ProductSku, ProductSkuDto>(item);
@@ -432,9 +432,9 @@ namespace Jalrinix.SparePart.StoreForms
             query = query.OrderBy(param.Sorting).PageBy(param);
             var list = await AsyncExecuter.ToListAsync(query);
             var listDto = await MapStoreFormEntityListAsync(list);
-            var timeSek = param.GetKey();
+            var key = param.GetKey();
             //编写缓存
-            await FormCaches.SetAsync(timeSek, new StoreFormDtoCache { Items = listDto, TotalCount = totalCount },
+            await FormCaches.SetAsync(key, new StoreFormDtoCache { Items = listDto, TotalCount = totalCount },
                 new DistributedCacheEntryOptions { AbsoluteExpirationRelativeToNow = TimeSpan.FromMinutes(5) });
             return new PagedResultDto<StoreFormDto>(totalCount, listDto);
         }
