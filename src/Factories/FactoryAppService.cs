@@ -97,11 +97,11 @@ public class FactoryAppService : ApplicationService, IFactoryAppService
     {
         // Only three product names are fetched, which is enough for the error message and bounds
         // the query; the message lists them followed by "etc.", so more products may exist.
-        var using_product = (await _productRepository.GetQueryableAsync()).Where(p => p.FactoryId == id).Select(p => p.ProductName).Take(3)
+        var usingProductNames = (await _productRepository.GetQueryableAsync()).Where(p => p.FactoryId == id).Select(p => p.ProductName).Take(3)
             .ToList();
-        if (using_product.Count > 0)
+        if (usingProductNames.Count > 0)
         {
-            throw new UserFriendlyException($"删除失败：{using_product.JoinAsString($",")}等产品正在使用该厂商！");
+            throw new UserFriendlyException($"删除失败：{usingProductNames.JoinAsString($",")}等产品正在使用该厂商！");
         }
 
         await _factoryRepository.DeleteAsync(id);

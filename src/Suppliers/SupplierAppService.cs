@@ -84,10 +84,10 @@ namespace Jalrinix.SparePart.Suppliers
         {
             // Up to three product names are taken only to list them in the error message; any
             // match blocks deletion.
-            var masterIds = (await _productRepository.GetQueryableAsync()).Where(p => p.SupplierId == id).Select(p => p.ProductName).Take(3).ToList();
-            if (masterIds.Count > 0)
+            var usingProductNames = (await _productRepository.GetQueryableAsync()).Where(p => p.SupplierId == id).Select(p => p.ProductName).Take(3).ToList();
+            if (usingProductNames.Count > 0)
             {
-                throw new UserFriendlyException($"删除失败：{string.Join(",", masterIds)}等产品正在使用该厂商！");
+                throw new UserFriendlyException($"删除失败：{string.Join(",", usingProductNames)}等产品正在使用该厂商！");
             }
             await _supplierRepository.DeleteAsync(id);
             return "删除成功！";
