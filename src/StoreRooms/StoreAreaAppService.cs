@@ -158,21 +158,19 @@ namespace Jalrinix.SparePart.StoreRooms
         public async Task<StoreAreaDto> UpdateAsync(UpdateStoreAreaDto input)
         {
             var area = await _storeRoomAreaRepository.GetAsync(input.Id);
-            var entity = area;
             // Any match on the same code counts as a duplicate unless it is the area being edited.
             // Otherwise saving an unchanged code would be refused.
-            var areaExit = await _storeRoomAreaRepository.FindAsync(x => x.AreaCode == input.AreaCode && x.RoomId == entity.RoomId);
-            if (areaExit != null && areaExit.Id != entity.Id)
+            var sameCodeArea = await _storeRoomAreaRepository.FindAsync(x => x.AreaCode == input.AreaCode && x.RoomId == area.RoomId);
+            if (sameCodeArea != null && sameCodeArea.Id != area.Id)
             {
                 throw new UserFriendlyException("库位编码不能重复");
             }
             // Only the name and area code change here. The level code, and so the area's place in
             // the tree, stays as it is.
-            entity.AreaName = input.AreaName;
-            entity.AreaCode = input.AreaCode;
-            area = await _storeRoomAreaRepository.UpdateAsync(entity);
-            entity = area;
-            var storeAreaDto = ObjectMapper.Map<StoreRoomArea, StoreAreaDto>(entity);
+            area.AreaName = input.AreaName;
+            area.AreaCode = input.AreaCode;
+            area = await _storeRoomAreaRepository.UpdateAsync(area);
+            var storeAreaDto = ObjectMapper.Map<StoreRoomArea, StoreAreaDto>(area);
             storeAreaDto.ParentLevelCode = storeAreaDto.LevelCode.Substring(0, storeAreaDto.LevelCode.Length - 3);
             return storeAreaDto;
         }
@@ -184,12 +182,11 @@ namespace Jalrinix.SparePart.StoreRooms
         public async Task DeleteAsync(Guid id)
         {
             var area = await _storeRoomAreaRepository.GetAsync(id);
-            var entity = area;
 
             // Any area whose code starts with this one's code and is longer is a descendant. For
             // example, "002" has "002001" and "002001003" below it.
             if ((await _storeRoomAreaRepository.GetQueryableAsync())
-                .Any(a => a.RoomId == entity.RoomId && a.LevelCode.StartsWith(entity.LevelCode) && a.LevelCode != entity.LevelCode))
+                .Any(a => a.RoomId == area.RoomId && a.LevelCode.StartsWith(area.LevelCode) && a.LevelCode != area.LevelCode))
             {
                 throw new UserFriendlyException(L["该区域包含子区域，请先删除子区域！"]);
             }
