@@ -127,8 +127,8 @@ namespace Jalrinix.SparePart.StoreRooms
         {
             var queryable = await _storeRoomRepository.WithDetailsAsync(s=>s.StoreRoomAdministrators);
             queryable = queryable.OrderBy(s => s.RoomName);
-            var query = await AsyncExecuter.ToListAsync(queryable);
-            return ObjectMapper.Map<List<StoreRoom>, List<StoreRoomDto>>(query);
+            var storeRooms = await AsyncExecuter.ToListAsync(queryable);
+            return ObjectMapper.Map<List<StoreRoom>, List<StoreRoomDto>>(storeRooms);
         }
 
         public async Task<string> DeleteAsync(Guid id)
@@ -175,8 +175,8 @@ namespace Jalrinix.SparePart.StoreRooms
                 var storeCount = (await _storeRoomRepository.GetQueryableAsync()).Count();
                 if (storeCount == 0)
                 {
-                    List<StoreRoom> sList = new List<StoreRoom>();
-                    sList.Add(new StoreRoom(GuidGenerator.Create())
+                    List<StoreRoom> storeRoomList = new List<StoreRoom>();
+                    storeRoomList.Add(new StoreRoom(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
                         RoomName = "A01仓库",
@@ -185,7 +185,7 @@ namespace Jalrinix.SparePart.StoreRooms
                         MaxLimit = "100",
                         IsUse = true
                     });
-                    sList.Add(new StoreRoom(GuidGenerator.Create())
+                    storeRoomList.Add(new StoreRoom(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
                         RoomName = "A02仓库",
@@ -195,7 +195,7 @@ namespace Jalrinix.SparePart.StoreRooms
                         IsUse = true
                     });
                     
-                    await _storeRoomRepository.InsertManyAsync(sList);
+                    await _storeRoomRepository.InsertManyAsync(storeRoomList);
                 }
 
                 #endregion
