@@ -111,7 +111,7 @@ namespace Jalrinix.SparePart.StoreForms
                 if (product != null)
                 {
                     storeFormItem.ProductCode = product.ProductCode;
-                    storeFormItem.CategoryId = (Guid?)product.CategoryId;
+                    storeFormItem.CategoryId = product.CategoryId;
                     storeFormItem.CategoryName = product.CategoryName;
                     storeFormItem.SpecificationName = product?.SpecificationName;
                     storeFormItem.ProductImages = product?.ProductImages;
@@ -148,7 +148,7 @@ namespace Jalrinix.SparePart.StoreForms
                     if (product != null)
                     {
                         storeFormItem.ProductCode = product.ProductCode;
-                        storeFormItem.CategoryId = (Guid?)product.CategoryId;
+                        storeFormItem.CategoryId = product.CategoryId;
                         storeFormItem.CategoryName = product.CategoryName;
                         storeFormItem.SpecificationName = product?.SpecificationName;
                         storeFormItem.ProductImages = product?.ProductImages;

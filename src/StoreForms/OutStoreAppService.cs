@@ -303,7 +303,7 @@ namespace Jalrinix.SparePart.StoreForms
                         throw new UserFriendlyException($"仓库{storeRoom.RoomName}未指定位置");
                     }
                     //更新仓位容量
-                    AsyncHelper.RunSync(() => _distributedEventBus.PublishAsync(new OutStoreEto { TenantId = CurrentTenant.Id, AssetCodes = item.AssetCodes, PositionId = Guid.Parse(storeRoom.RoomPosition) }));
+                    AsyncHelper.RunSync(() => _distributedEventBus.PublishAsync(new OutStoreEto { TenantId = CurrentTenant.Id, AssetCodes = item.AssetCodes, PositionId = positionId }));
 
                     productSku.Num -= item.Num;
                     var assets = productSku.AssetCodes == null ? new List<string>() : productSku.AssetCodes.Split(",").Where(x => !x.IsNullOrWhiteSpace()).ToList();

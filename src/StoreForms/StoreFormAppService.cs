@@ -177,12 +177,10 @@ public class StoreFormAppService : SparePartAppService, IStoreFormAppService
         // ordered by creation time ascending.
         var storeForms = await AsyncExecuter.ToListAsync(query.OrderBy(input.Sorting ?? nameof(StoreFormEntity.CreationTime)).PageBy(input));
 
-        var totalCountLong = totalCount;
-
         var resultDtos = await MapStoreFormEntityListAsync(storeForms);
 
         return new PagedResultDto<StoreFormDto>(
-            totalCountLong,
+            totalCount,
             resultDtos);
     }
 
