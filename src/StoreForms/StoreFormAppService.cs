@@ -177,12 +177,10 @@ public class StoreFormAppService : SparePartAppService, IStoreFormAppService
         // ordered by creation time ascending.
         var storeForms = await AsyncExecuter.ToListAsync(query.OrderBy(input.Sorting ?? nameof(StoreFormEntity.CreationTime)).PageBy(input));
 
-        var totalCountLong = totalCount;
-
         var resultDtos = await MapStoreFormEntityListAsync(storeForms);
 
         return new PagedResultDto<StoreFormDto>(
-            totalCountLong,
+            totalCount,
             resultDtos);
     }
 
@@ -252,7 +250,7 @@ public class StoreFormAppService : SparePartAppService, IStoreFormAppService
             var queryable = await _storeFormRepository.WithDetailsAsync();
 
             var monthStorForms = await AsyncExecuter.ToListAsync(
-                queryable.WhereIf(input.RoomId != null, x => x.StoreFormItems.Any(i => i.RoomId == input.RoomId!.Value)) // mended: the room was ignored
+                queryable.WhereIf(input.RoomId != null, x => x.StoreFormItems.Any(i => i.RoomId == input.RoomId!.Value))
                 .Where(x => x.OperationTime >= thisMonthStart && x.OperationTime <= thisMonthEnd)
             );
 
