@@ -35,23 +35,23 @@ namespace Jalrinix.SparePart.RequestProductForms.AbpFlowable
                     Logger.LogInformation($"申领单审批流程回调错误:BusinessId为空!");
                     return;
                 }
-                var requestFrom=await _requestFormRepository.FindAsync(Guid.Parse(input.BusinessId));
-                if (requestFrom == null)
+                var requestForm=await _requestFormRepository.FindAsync(Guid.Parse(input.BusinessId));
+                if (requestForm == null)
                 {
                     Logger.LogInformation($"申领单审批流程回调错误:申请单不存在,RequestFormId={input.BusinessId}!");
                     return;
                 }
 
-                if (requestFrom.State != RequestProductFormStateEnum.Pending)
+                if (requestForm.State != RequestProductFormStateEnum.Pending)
                 {
-                    Logger.LogInformation($"申领单审批流程回调错误:回调函数仅应处理待审批状态的申请单,当前单据状态{requestFrom.State}！");
+                    Logger.LogInformation($"申领单审批流程回调错误:回调函数仅应处理待审批状态的申请单,当前单据状态{requestForm.State}！");
                     return;
                 }
 
 
                 if (input.EndEventName.IsNullOrEmpty() || (input.EndEventName.Contains("通过") && !input.EndEventName.Contains("不通过")))
                 {
-                    requestFrom.State = RequestProductFormStateEnum.Pending_Warehouse;
+                    requestForm.State = RequestProductFormStateEnum.Pending_Warehouse;
                     try
                     {
                         //如果ExtraProperties有ProductCounts属性，进行检查！怕意外情况
@@ -60,7 +60,7 @@ namespace Jalrinix.SparePart.RequestProductForms.AbpFlowable
                             var countInfos = (List<WorkflowCallbackProductCountInfoDto>)input.ExtraProperties["ProductCounts"];
                             foreach (var countInfo in countInfos)
                             {
-                                var item = requestFrom.RequestProductFormItems.FirstOrDefault(x => x.ProductId == countInfo.ProductId);
+                                var item = requestForm.RequestProductFormItems.FirstOrDefault(x => x.ProductId == countInfo.ProductId);
                                 if (item != null)
                                 {
                                     item.Num = countInfo.Count;
@@ -76,12 +76,12 @@ namespace Jalrinix.SparePart.RequestProductForms.AbpFlowable
                         Logger.LogException(e);
                     }
 
-                    await _requestFormRepository.UpdateAsync(requestFrom);
+                    await _requestFormRepository.UpdateAsync(requestForm);
                 }
                 else if (input.EndEventName.Contains("驳回") || input.EndEventName.Contains("拒绝") || input.EndEventName.Contains("不通过"))
                 {
-                    requestFrom.State = RequestProductFormStateEnum.Cancel;
-                    await _requestFormRepository.UpdateAsync(requestFrom);
+                    requestForm.State = RequestProductFormStateEnum.Cancel;
+                    await _requestFormRepository.UpdateAsync(requestForm);
                 }
                 else
                 {
