@@ -91,8 +91,8 @@ namespace Jalrinix.SparePart.ApplyProductPlans
 
             //===先把用户申请的备件查出来
             var allProductIds = input.Items.Select(i => i.ProductId).ToList();
-            var productIdQuery = (await _productRepository.GetQueryableAsync()).Where(p => allProductIds.Contains(p.Id));
-            var allProducts = productIdQuery.ToList();
+            var productQuery = (await _productRepository.GetQueryableAsync()).Where(p => allProductIds.Contains(p.Id));
+            var allProducts = productQuery.ToList();
 
             entity.RequestProductFormItems = input.Items.Select(i => new ApplyProductPlanItem
             {
@@ -170,8 +170,8 @@ namespace Jalrinix.SparePart.ApplyProductPlans
 
             //===先把用户申请的备件查出来
             var allProductIds = input.Items.Select(i => i.ProductId).ToList();
-            var productIdQuery = (await _productRepository.GetQueryableAsync()).Where(p => allProductIds.Contains(p.Id));
-            var allProducts = productIdQuery.ToList();
+            var productQuery = (await _productRepository.GetQueryableAsync()).Where(p => allProductIds.Contains(p.Id));
+            var allProducts = productQuery.ToList();
 
             entity.RequestProductFormItems = input.Items.Select(i => new ApplyProductPlanItem
             {
@@ -230,8 +230,8 @@ namespace Jalrinix.SparePart.ApplyProductPlans
             entityDto.Items = ObjectMapper.Map<List<ApplyProductPlanItem>, List<ApplyProductPlanItemDto>>(entity.RequestProductFormItems?.ToList());
 
             var allProductIds = entityDto.Items?.Select(i => i.ProductId).ToList();
-            var productIdQuery = (await _productRepository.GetQueryableAsync()).Where(p => allProductIds.Contains(p.Id));
-            var allProducts = productIdQuery.ToList();
+            var productQuery = (await _productRepository.GetQueryableAsync()).Where(p => allProductIds.Contains(p.Id));
+            var allProducts = productQuery.ToList();
             var allProductDtoList = ObjectMapper.Map<List<StoreProductEntity>, List<ProductDto>>(allProducts);
 
             entityDto.Items.ForEach(i =>
@@ -244,10 +244,10 @@ namespace Jalrinix.SparePart.ApplyProductPlans
         public async Task DeleteAsync(Guid id)
         {
             //加载
-            var p = await _applyPlanRepository.GetAsync(id);
-            if (p == null)
+            var plan = await _applyPlanRepository.GetAsync(id);
+            if (plan == null)
                 throw new UserFriendlyException($"数据Id={id}无此数据!");
-            if (p.State != ApplyProductPlanStateEnum.Draft)
+            if (plan.State != ApplyProductPlanStateEnum.Draft)
                 throw new UserFriendlyException("当前状态不能删除!");
             await _applyPlanRepository.DeleteAsync(id);
         }
