@@ -165,15 +165,15 @@ namespace Jalrinix.SparePart.Purchase
                .ToList();
             var ids = entitys.Select(s => s.Id).ToArray();
 
-            var servicesQuery = (await _purchaseApplayItemRepository.GetQueryableAsync()).Where(s => ids.Contains(s.ApplayId));
+            var itemQuery = (await _purchaseApplayItemRepository.GetQueryableAsync()).Where(s => ids.Contains(s.ApplayId));
 
-            var count = await servicesQuery.CountAsync();
-            var entityWorkOrders = await servicesQuery
+            var count = await itemQuery.CountAsync();
+            var items = await itemQuery
                 .OrderBy(s => s.ApplayId).ThenByDescending(s => s.CreationTime)
                 .PageBy(input)
                 .ToListAsync();
 
-            var dtos = ObjectMapper.Map<List<PurchaseApplayItem>, List<PurchaseApplayViewDto>>(entityWorkOrders);
+            var dtos = ObjectMapper.Map<List<PurchaseApplayItem>, List<PurchaseApplayViewDto>>(items);
 
             foreach (var dto in dtos)
             {

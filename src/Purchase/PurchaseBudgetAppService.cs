@@ -27,12 +27,12 @@ namespace Jalrinix.SparePart.Purchase
         {
             // This loads every budget into memory and filters in-process, so the cost grows with
             // the whole table, not with one department.
-            var query = await _repository.GetListAsync();
+            var budgets = await _repository.GetListAsync();
                 
             // Status 1 marks the department's current budget and 0 marks an inactive one. Only the
             // first match is taken, so if a department somehow has two current rows, only one gets
             // retired here.
-            var entity = query.FirstOrDefault(s => s.DepartmentId == input.DepartmentId && s.Status == 1);
+            var entity = budgets.FirstOrDefault(s => s.DepartmentId == input.DepartmentId && s.Status == 1);
             if(entity == null ) 
             {
                 entity = ObjectMapper.Map<CreateUpdatePurchaseBudgetDto, PurchaseBudget>(input);
@@ -41,15 +41,15 @@ namespace Jalrinix.SparePart.Purchase
                 await _repository.InsertAsync(entity);
                 return ObjectMapper.Map<PurchaseBudget, PurchaseBudgetDto>(entity);
             }
-            var entity_new = ObjectMapper.Map<CreateUpdatePurchaseBudgetDto, PurchaseBudget>(input);
-            entity_new.Status = 1;
-            entity_new.CreatorName = CurrentUser.SurName + CurrentUser.Name;
+            var newEntity = ObjectMapper.Map<CreateUpdatePurchaseBudgetDto, PurchaseBudget>(input);
+            newEntity.Status = 1;
+            newEntity.CreatorName = CurrentUser.SurName + CurrentUser.Name;
             // The new budget is inserted before the old one is set to 0, so the department always
             // has a current row. Both changes go through the same repository call sequence.
-            await _repository.InsertAsync(entity_new);
+            await _repository.InsertAsync(newEntity);
             entity.Status = 0;
             await _repository.UpdateAsync(entity);
-            return ObjectMapper.Map<PurchaseBudget, PurchaseBudgetDto>(entity_new);
+            return ObjectMapper.Map<PurchaseBudget, PurchaseBudgetDto>(newEntity);
         }
         //采购预算明细列表
         public async Task<PagedResultDto<PurchaseBudgetDto>> GetDataAsync(GetPurchaseBudgetDto input)

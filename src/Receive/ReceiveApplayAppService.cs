@@ -58,11 +58,11 @@ public class ReceiveApplayAppService : CrudAppService<ReceiveApplay,
         {
             throw new UserFriendlyException("物料不能为空!");
         }
-        var createInput = await base.MapToEntityAsync(input);
+        var receiveApplay = await base.MapToEntityAsync(input);
         // The number uses local time to the second, so two requests created in the same second get
         // the same number, for example WLSL_20240101_093005.
-        createInput.ApplayNo = "WLSL_" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
-        return createInput;
+        receiveApplay.ApplayNo = "WLSL_" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
+        return receiveApplay;
     }
 
     public override async Task<ReceiveApplayDto> UpdateAsync(Guid id, CreateUpdateReceiveApplayDto input)
