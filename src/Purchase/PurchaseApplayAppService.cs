@@ -230,8 +230,8 @@ namespace Jalrinix.SparePart.Purchase
                 entity.Status = PurchaseApplayEnum.已审批;
                 await _purchaseApplayRepository.UpdateAsync(entity, autoSave: true);
 
-                // Mended: only the department's current budget (Status 1); once a new budget retired the old one, the
-                // department has two and a lookup by department alone failed.
+                // Only the department's current budget (Status 1): once a new budget retired the old one, the
+                // department has two.
                 var purchaseBudget = await _purchaseBudgetRepository.FindAsync(s => s.DepartmentId == entity.DepartmentId && s.Status == 1);
                 if (purchaseBudget != null)
                 {
