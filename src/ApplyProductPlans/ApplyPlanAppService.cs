@@ -271,7 +271,7 @@ namespace Jalrinix.SparePart.ApplyProductPlans
                 .WhereIf(param.StartDate.HasValue, f => f.CreationTime >= param.StartDate.Value.Date)
                 .WhereIf(param.EndDate.HasValue, f => f.CreationTime < param.EndDate.Value.Date.AddDays(1))
                 .WhereIf(param.UserId.HasValue, f => f.RequestUserId == param.UserId)
-                .WhereIf(param.State.HasValue, f => (int?)f.State == (int?)param.State)
+                .WhereIf(param.State.HasValue, f => f.State == param.State)
                 .OrderBy(param.Sorting);
             var totalCount = await AsyncExecuter.LongCountAsync(queryable);
             //分页

@@ -231,7 +231,7 @@ namespace Jalrinix.SparePart.RequestProductForms
                 .WhereIf(param.EndDate != null, f => f.CreationTime < param.EndDate.Value.Date.AddDays(1))
                 .WhereIf(param.RequestUserId.HasValue, f => f.RequestUserId == param.RequestUserId)
                 .WhereIf(param.RequestUserName.IsNullOrWhiteSpace() == false, f => f.RequestUserName.Contains(param.RequestUserName))
-                .WhereIf(param.State != null, f => f.State == (RequestProductFormStateEnum)param.State)
+                .WhereIf(param.State != null, f => f.State == param.State)
                 .WhereIf(param.RoomId.HasValue, f => f.RoomId == param.RoomId)
                 .WhereIf(param.ToRoomId.HasValue, f => f.ToRoomId == param.ToRoomId);
 

@@ -219,7 +219,7 @@ namespace Jalrinix.SparePart.RequestProductForms
 
                 var query = await _requestFormRepository.WithDetailsAsync(f => f.RequestProductFormItems);
 
-                query = query.Where(f => (int)f.FormType == (int)RequestFormTypeEnum.领用);
+                query = query.Where(f => f.FormType == RequestFormTypeEnum.领用);
 
                 if (!param.Keyword.IsNullOrWhiteSpace())
                 {
