@@ -167,7 +167,7 @@ namespace Jalrinix.SparePart.RequestProductForms
                     OperatorId = CurrentUser.GetId(),
                     StoreFormRemark = "移库入库",
                     StoreFormImages = "",
-                    FormType = 4,
+                    FormType = (int)StoreFormOperateTypeEnum.StoreMove,
                     RequestFormId = newForm.Id,
                     Items = inFormItems?.Select(x => new InStoreFormItemDto
                     {
