@@ -131,8 +131,7 @@ namespace Jalrinix.SparePart.ApplyProductPlans
                     await CurrentUnitOfWork.SaveChangesAsync();
                 }
             }
-            var appDto = ObjectMapper.Map<ApplyProductPlan, ApplyProductPlanDto>(result);
-            return appDto;
+            return ObjectMapper.Map<ApplyProductPlan, ApplyProductPlanDto>(result);
         }
 
         public async Task<ApplyProductPlanDto> UpdateAsync(Guid id, CreateApplyProductPlanDto input)
@@ -215,8 +214,7 @@ namespace Jalrinix.SparePart.ApplyProductPlans
                 }
             }
 
-            var appDto = ObjectMapper.Map<ApplyProductPlan, ApplyProductPlanDto>(result);
-            return appDto;
+            return ObjectMapper.Map<ApplyProductPlan, ApplyProductPlanDto>(result);
         }
 
         public async Task<ApplyProductPlanDto> GetDataByIdAsync(Guid id)

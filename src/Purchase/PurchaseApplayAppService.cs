@@ -90,7 +90,6 @@ namespace Jalrinix.SparePart.Purchase
         protected override async Task MapToEntityAsync(CreateUpdatePurchaseApplayDto input, PurchaseApplay entity)
         {
             await base.MapToEntityAsync(input, entity);
-            var productIds = input.Items.Select(s => s.ProductId).ToList();
         }
         public override async Task<PurchaseApplayDto> CreateAsync(CreateUpdatePurchaseApplayDto input)
         {

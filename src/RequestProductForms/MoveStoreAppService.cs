@@ -139,7 +139,6 @@ namespace Jalrinix.SparePart.RequestProductForms
             // 4.出库操作
             if (!input.OutStoreItems.IsNullOrEmpty())
             {
-                var outFormItems = input.OutStoreItems;
                 var outCreateDto = new CreateOutStoreFormDto
                 {
                     RoomId = input.RoomId,
@@ -148,7 +147,7 @@ namespace Jalrinix.SparePart.RequestProductForms
                     StoreFormImages = "",
                     FormType = StoreFormOperateTypeEnum.StoreMove,
                     RequestFormId = newForm.Id,
-                    Items = outFormItems?.Select(x => new OutStoreFormItemDto
+                    Items = input.OutStoreItems?.Select(x => new OutStoreFormItemDto
                     {
                         Num = x.Num,
                         ProductSkuId = x.ProductSkuId
@@ -160,7 +159,6 @@ namespace Jalrinix.SparePart.RequestProductForms
             // 5.入库操作
             if (!input.InStoreItems.IsNullOrEmpty())
             {
-                var inFormItems = input.InStoreItems;
                 var inCreateDto = new CreateInStoreFormDto
                 {
                     RoomId = input.ToRoomId,
@@ -169,7 +167,7 @@ namespace Jalrinix.SparePart.RequestProductForms
                     StoreFormImages = "",
                     FormType = (int)StoreFormOperateTypeEnum.StoreMove,
                     RequestFormId = newForm.Id,
-                    Items = inFormItems?.Select(x => new InStoreFormItemDto
+                    Items = input.InStoreItems?.Select(x => new InStoreFormItemDto
                     {
                         Num = x.Num,
                         ProductId = x.ProductId,

@@ -277,8 +277,7 @@ namespace Jalrinix.SparePart.RequestProductForms
                     return formDto;
                 }).ToList();
 
-                var result = new PagedResultDto<RequestFormDto>(totalCount, formDtoList);
-                return result;
+                return new PagedResultDto<RequestFormDto>(totalCount, formDtoList);
             }
         }
 
