@@ -90,7 +90,6 @@ namespace Jalrinix.SparePart.Purchase
         protected override async Task MapToEntityAsync(CreateUpdatePurchaseApplayDto input, PurchaseApplay entity)
         {
             await base.MapToEntityAsync(input, entity);
-            var productIds = input.Items.Select(s => s.ProductId).ToList();
         }
         public override async Task<PurchaseApplayDto> CreateAsync(CreateUpdatePurchaseApplayDto input)
         {
@@ -165,15 +164,15 @@ namespace Jalrinix.SparePart.Purchase
                .ToList();
             var ids = entitys.Select(s => s.Id).ToArray();
 
-            var servicesQuery = (await _purchaseApplayItemRepository.GetQueryableAsync()).Where(s => ids.Contains(s.ApplayId));
+            var itemQuery = (await _purchaseApplayItemRepository.GetQueryableAsync()).Where(s => ids.Contains(s.ApplayId));
 
-            var count = await servicesQuery.CountAsync();
-            var entityWorkOrders = await servicesQuery
+            var count = await itemQuery.CountAsync();
+            var items = await itemQuery
                 .OrderBy(s => s.ApplayId).ThenByDescending(s => s.CreationTime)
                 .PageBy(input)
                 .ToListAsync();
 
-            var dtos = ObjectMapper.Map<List<PurchaseApplayItem>, List<PurchaseApplayViewDto>>(entityWorkOrders);
+            var dtos = ObjectMapper.Map<List<PurchaseApplayItem>, List<PurchaseApplayViewDto>>(items);
 
             foreach (var dto in dtos)
             {
@@ -230,8 +229,8 @@ namespace Jalrinix.SparePart.Purchase
                 entity.Status = PurchaseApplayEnum.已审批;
                 await _purchaseApplayRepository.UpdateAsync(entity, autoSave: true);
 
-                // Mended: only the department's current budget (Status 1); once a new budget retired the old one, the
-                // department has two and a lookup by department alone failed.
+                // Only the department's current budget (Status 1): once a new budget retired the old one, the
+                // department has two.
                 var purchaseBudget = await _purchaseBudgetRepository.FindAsync(s => s.DepartmentId == entity.DepartmentId && s.Status == 1);
                 if (purchaseBudget != null)
                 {

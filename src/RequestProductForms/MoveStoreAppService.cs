@@ -139,7 +139,6 @@ namespace Jalrinix.SparePart.RequestProductForms
             // 4.出库操作
             if (!input.OutStoreItems.IsNullOrEmpty())
             {
-                var outFormItems = input.OutStoreItems;
                 var outCreateDto = new CreateOutStoreFormDto
                 {
                     RoomId = input.RoomId,
@@ -148,7 +147,7 @@ namespace Jalrinix.SparePart.RequestProductForms
                     StoreFormImages = "",
                     FormType = StoreFormOperateTypeEnum.StoreMove,
                     RequestFormId = newForm.Id,
-                    Items = outFormItems?.Select(x => new OutStoreFormItemDto
+                    Items = input.OutStoreItems?.Select(x => new OutStoreFormItemDto
                     {
                         Num = x.Num,
                         ProductSkuId = x.ProductSkuId
@@ -160,16 +159,15 @@ namespace Jalrinix.SparePart.RequestProductForms
             // 5.入库操作
             if (!input.InStoreItems.IsNullOrEmpty())
             {
-                var inFormItems = input.InStoreItems;
                 var inCreateDto = new CreateInStoreFormDto
                 {
                     RoomId = input.ToRoomId,
                     OperatorId = CurrentUser.GetId(),
                     StoreFormRemark = "移库入库",
                     StoreFormImages = "",
-                    FormType = 4,
+                    FormType = (int)StoreFormOperateTypeEnum.StoreMove,
                     RequestFormId = newForm.Id,
-                    Items = inFormItems?.Select(x => new InStoreFormItemDto
+                    Items = input.InStoreItems?.Select(x => new InStoreFormItemDto
                     {
                         Num = x.Num,
                         ProductId = x.ProductId,
@@ -231,7 +229,7 @@ namespace Jalrinix.SparePart.RequestProductForms
                 .WhereIf(param.EndDate != null, f => f.CreationTime < param.EndDate.Value.Date.AddDays(1))
                 .WhereIf(param.RequestUserId.HasValue, f => f.RequestUserId == param.RequestUserId)
                 .WhereIf(param.RequestUserName.IsNullOrWhiteSpace() == false, f => f.RequestUserName.Contains(param.RequestUserName))
-                .WhereIf(param.State != null, f => f.State == (RequestProductFormStateEnum)param.State)
+                .WhereIf(param.State != null, f => f.State == param.State)
                 .WhereIf(param.RoomId.HasValue, f => f.RoomId == param.RoomId)
                 .WhereIf(param.ToRoomId.HasValue, f => f.ToRoomId == param.ToRoomId);
 
