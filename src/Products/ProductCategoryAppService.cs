@@ -219,20 +219,20 @@ namespace Jalrinix.SparePart.Products
             lock ("ProductCategory")
             {
                 var category = _categoryRepository.GetAsync(input.CategoryId).Result;
-                DataDictionary toCagegory = null;
+                DataDictionary toCategory = null;
                 if (input.ToCategoryId.HasValue)
                 {
-                    toCagegory = _categoryRepository.GetAsync(input.ToCategoryId.Value).Result;
+                    toCategory = _categoryRepository.GetAsync(input.ToCategoryId.Value).Result;
                 }
                 //如果没有移动位置，那就直接返回
-                if (category.ParentCode == (toCagegory?.Code ?? ""))
+                if (category.ParentCode == (toCategory?.Code ?? ""))
                 {
                     return ;
                 }
 
                
                 // Null or missing ToCategoryId moves the category to the root level.
-                string newParentCode = toCagegory?.Code ?? "";
+                string newParentCode = toCategory?.Code ?? "";
                 // A category cannot go under itself or under one of its own descendants.
                 if (newParentCode.StartsWith(category.Code))
                 {
