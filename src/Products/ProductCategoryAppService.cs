@@ -157,10 +157,9 @@ namespace Jalrinix.SparePart.Products
         public async Task DeleteAsync(Guid id)
         {
             var category = await _categoryRepository.GetAsync(id);
-            var entity = category;
             // Only a leaf category may be removed. A child row is found through its ParentCode,
             // which equals this Code.
-            if ((await _categoryRepository.GetQueryableAsync()).Any(c => c.ParentCode == entity.Code))
+            if ((await _categoryRepository.GetQueryableAsync()).Any(c => c.ParentCode == category.Code))
             {
                 throw new UserFriendlyException($"删除失败：请先删除所有子类别！", null, null, null, LogLevel.Warning);
             }
