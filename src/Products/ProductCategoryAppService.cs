@@ -1,6 +1,7 @@
 using AutoMapper;
 using Extension.DataManager;
 using Jalrinix.SparePart.Products.Dtos;
+using Jalrinix.SparePart.Products.ProductCategories;
 using Jalrinix.SparePart.Products.Products;
 using Jalrinix.SparePart.StoreFroms;
 using Jalrinix.SparePart.StoreRoomAreas;
@@ -122,7 +123,7 @@ namespace Jalrinix.SparePart.Products
             string newCode = input.ParentCode + num.ToString().PadLeft(_levelCodeLength, '0');
             var dataDictionary = new DataDictionary(GuidGenerator.Create())
             {
-                CategoryCode = "s",
+                CategoryCode = ProductCategoryManager.CategoryDictionaryCode,
                 Name=input.CategoryName,
                 Value=input.CategoryName,
                 Code=newCode,
