@@ -113,8 +113,8 @@ namespace Jalrinix.SparePart.Products
             }
             // A product is unique by name plus specification; UpdateAsync does not repeat this
             // check.
-            var isExit = (await _productRepository.GetQueryableAsync()).Any(p => p.ProductName == input.ProductName && p.SpecificationName == input.SpecificationName);
-            if (isExit)
+            var exists = (await _productRepository.GetQueryableAsync()).Any(p => p.ProductName == input.ProductName && p.SpecificationName == input.SpecificationName);
+            if (exists)
             {
                 throw new UserFriendlyException("已存在相同规格的产品:" + input.ProductName + "_" + input.SpecificationName + "！");
             }
@@ -309,7 +309,7 @@ namespace Jalrinix.SparePart.Products
             //查出子分类的Ids
             if (!cateIds.IsNullOrEmpty())
             {
-                var cateIdss = cateIds.ToList();
+                var withSubCategoryIds = cateIds.ToList();
                 foreach (var categoryId in cateIds)
                 {
                     var category = await _categoryRepository.FindAsync(categoryId);
@@ -319,11 +319,11 @@ namespace Jalrinix.SparePart.Products
                             x.Code.StartsWith(category.Code));
                         foreach (var id in allCategory.Select(x => x.Id))
                         {
-                            cateIdss.AddIfNotContains(id);
+                            withSubCategoryIds.AddIfNotContains(id);
                         }
                     }
                 }
-                cateIds = cateIdss;
+                cateIds = withSubCategoryIds;
             }
             var query = await _productRepository.GetQueryableAsync();
            
