@@ -102,9 +102,8 @@ namespace Jalrinix.SparePart.Products
             var totalCount = await AsyncExecuter.LongCountAsync(queryable);
             queryable = queryable.PageBy(param);
             var list = await AsyncExecuter.ToListAsync(queryable);
-            long total = totalCount;
             var dtoList = await MapAsync(list);
-            return new PagedResultDto<ProductSkuDto>(total, dtoList);
+            return new PagedResultDto<ProductSkuDto>(totalCount, dtoList);
         }
     }
 }
