@@ -31,7 +31,7 @@ namespace Jalrinix.SparePart.ProductDevices.Works
 
         protected override async Task DoWorkAsync(PeriodicBackgroundWorkerContext workerContext)
         {
-            var tenants = new List<StoreProductEntity>();
+            var devices = new List<StoreProductEntity>();
             var dataFilter = workerContext.ServiceProvider.GetRequiredService<IDataFilter<IMultiTenant>>();
             var currentTenant = workerContext.ServiceProvider.GetRequiredService<ICurrentTenant>();
             var productDeviceManager = workerContext.ServiceProvider.GetRequiredService<IProductDeviceManager>();
@@ -39,18 +39,18 @@ namespace Jalrinix.SparePart.ProductDevices.Works
             // query.
             using (dataFilter.Disable())
             {
-                tenants = await workerContext.ServiceProvider.GetRequiredService<IRepository<StoreProductEntity, Guid>>()
+                devices = await workerContext.ServiceProvider.GetRequiredService<IRepository<StoreProductEntity, Guid>>()
                     .GetListAsync(x => x.Tags.Where(t=>t.Tag.Name =="设备").Any());
             }
 
-            foreach (var item in tenants)
+            foreach (var device in devices)
             {
                 // Each product is processed inside its own tenant so the maintenance entry is
                 // created under that tenant.
-                using (currentTenant.Change(item.TenantId))
+                using (currentTenant.Change(device.TenantId))
                 {
                     // Safe to repeat each run: only products without an entry get one.
-                    await productDeviceManager.CreateIfNotContains(item.Id, item.MaintenancePeriod);
+                    await productDeviceManager.CreateIfNotContains(device.Id, device.MaintenancePeriod);
                 }
             }
         }
