@@ -78,9 +78,9 @@ public class ProductWarningGenerateJob : AsyncBackgroundJob<ProductWarningGenera
                                 var productWarning = await _productWarningRepository.FindAsync(x => x.ProductId == product.Id && x.RoomId == warningSetting.RoomId);
                                 if (productWarning == null)
                                 {
-                                    // Mended: the limits come from this setting (they came from the
-                                    // product, whose own limits an update clears) and the warning keeps
-                                    // the setting's room, so that the lookup above finds it next time.
+                                    // The limits come from this setting (the product's own limits are
+                                    // cleared on update) and the warning keeps the setting's room, so
+                                    // that the lookup above finds it next time.
                                     productWarning = new ProductWarning(GuidGenerator.Create(), item.Key, product.ProductName, product.ProductCode, warningSetting.MaxLimit, warningSetting.MinLimit, item.Where(x => !warningSetting.RoomId.HasValue || x.RoomId == warningSetting.RoomId).Sum(x => x.Num), product.TenantId) { RoomId = warningSetting.RoomId };
                                     // A new warning is saved only if its computed level is above
                                     // Passed, so in-range products never get a row.
