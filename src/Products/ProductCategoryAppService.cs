@@ -1,6 +1,7 @@
 using AutoMapper;
 using Extension.DataManager;
 using Jalrinix.SparePart.Products.Dtos;
+using Jalrinix.SparePart.Products.ProductCategories;
 using Jalrinix.SparePart.Products.Products;
 using Jalrinix.SparePart.StoreFroms;
 using Jalrinix.SparePart.StoreRoomAreas;
@@ -122,7 +123,7 @@ namespace Jalrinix.SparePart.Products
             string newCode = input.ParentCode + num.ToString().PadLeft(_levelCodeLength, '0');
             var dataDictionary = new DataDictionary(GuidGenerator.Create())
             {
-                CategoryCode = "s",
+                CategoryCode = ProductCategoryManager.CategoryDictionaryCode,
                 Name=input.CategoryName,
                 Value=input.CategoryName,
                 Code=newCode,
@@ -157,10 +158,9 @@ namespace Jalrinix.SparePart.Products
         public async Task DeleteAsync(Guid id)
         {
             var category = await _categoryRepository.GetAsync(id);
-            var entity = category;
             // Only a leaf category may be removed. A child row is found through its ParentCode,
             // which equals this Code.
-            if ((await _categoryRepository.GetQueryableAsync()).Any(c => c.ParentCode == entity.Code))
+            if ((await _categoryRepository.GetQueryableAsync()).Any(c => c.ParentCode == category.Code))
             {
                 throw new UserFriendlyException($"删除失败：请先删除所有子类别！", null, null, null, LogLevel.Warning);
             }
@@ -219,20 +219,20 @@ namespace Jalrinix.SparePart.Products
             lock ("ProductCategory")
             {
                 var category = _categoryRepository.GetAsync(input.CategoryId).Result;
-                DataDictionary toCagegory = null;
+                DataDictionary toCategory = null;
                 if (input.ToCategoryId.HasValue)
                 {
-                    toCagegory = _categoryRepository.GetAsync(input.ToCategoryId.Value).Result;
+                    toCategory = _categoryRepository.GetAsync(input.ToCategoryId.Value).Result;
                 }
                 //如果没有移动位置，那就直接返回
-                if (category.ParentCode == (toCagegory?.Code ?? ""))
+                if (category.ParentCode == (toCategory?.Code ?? ""))
                 {
                     return ;
                 }
 
                
                 // Null or missing ToCategoryId moves the category to the root level.
-                string newParentCode = toCagegory?.Code ?? "";
+                string newParentCode = toCategory?.Code ?? "";
                 // A category cannot go under itself or under one of its own descendants.
                 if (newParentCode.StartsWith(category.Code))
                 {
