@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Jalrinix.SparePart.Factories;
 using Jalrinix.SparePart.Inventories;
+using Jalrinix.SparePart.Products.ProductCategories;
 using Jalrinix.SparePart.Products.ProductSkus;
 using Jalrinix.SparePart.StoreFroms;
 using Jalrinix.SparePart.Store;
@@ -211,7 +212,7 @@ namespace Jalrinix.SparePart.StoreRooms
                     categoryList.Add(new DataDictionary(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
-                        CategoryCode = "s",
+                        CategoryCode = ProductCategoryManager.CategoryDictionaryCode,
                         Code = "001",
                         ParentCode = "",
                         Name = "油品",
@@ -221,7 +222,7 @@ namespace Jalrinix.SparePart.StoreRooms
                     categoryList.Add(new DataDictionary(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
-                        CategoryCode = "s",
+                        CategoryCode = ProductCategoryManager.CategoryDictionaryCode,
                         Code = "002",
                         ParentCode = "",
                         Name = "辅材",
@@ -231,7 +232,7 @@ namespace Jalrinix.SparePart.StoreRooms
                     categoryList.Add(new DataDictionary(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
-                        CategoryCode = "s",
+                        CategoryCode = ProductCategoryManager.CategoryDictionaryCode,
                         Code = "003",
                         ParentCode = "",
                         Name = "五金",
@@ -241,7 +242,7 @@ namespace Jalrinix.SparePart.StoreRooms
                     categoryList.Add(new DataDictionary(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
-                        CategoryCode = "s",
+                        CategoryCode = ProductCategoryManager.CategoryDictionaryCode,
                         Code = "001001",
                         ParentCode = "001",
                         Name = "润滑油",
@@ -251,7 +252,7 @@ namespace Jalrinix.SparePart.StoreRooms
                     categoryList.Add(new DataDictionary(GuidGenerator.Create())
                     {
                         TenantId = CurrentTenant.Id,
-                        CategoryCode = "s",
+                        CategoryCode = ProductCategoryManager.CategoryDictionaryCode,
                         Code = "001002",
                         ParentCode = "001",
                         Name = "液压油",
